@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.IO;
-using HistoryModal;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DrabeVio.Utils;

@@ -1,5 +1,4 @@
 using System;
-using ValreDex.ZktPulse;
 
 namespace ValreDex.Hardware {
     internal interface IZktPulseSession : IDisposable {

@@ -13,7 +13,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DrabeVio.RequestModals;
+using static DrabeVio.RequestModals;
 using DrabeVio.Utils;
 using ValreDex.Utils;
 

@@ -11,7 +11,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using DrabeVio.RequestModals;
+using static DrabeVio.RequestModals;
 using DrabeVio.Utils;
 using ValreDex.Utils;
 
