@@ -49,6 +49,8 @@ namespace DrabeVio
             history = new UC_History { Dock = DockStyle.Fill, Visible = false };
             panelContent.Controls.AddRange(new Control[] { home, vehicleIn, history });
             ShowPage(btnDashboard);
+            // Tools menu: the forms that nothing else opens.
+            AddTool("Camera settings", () => { using (var settings = new CameraSettingsForm()) settings.ShowDialog(this); });
             SessionRecovery.Changed += SessionChanged;
             Shown += Dashboard_Shown;
             FormClosed += Dashboard_FormClosed;
