@@ -1,5 +1,13 @@
+// Stand-in for the TorreRia LAN helpers (outside library, not available): written from their callers here.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
 
 namespace TorreRia
 {
@@ -15,11 +23,72 @@ namespace TorreRia
     /// <summary>LAN helpers for finding LED display boards.</summary>
     public static class DisplayNetwork
     {
-        const string Pending = "LED board discovery is not available yet.";
-        public static IEnumerable<LanAdapter> Adapters() => throw new NotSupportedException(Pending);
-        public static bool Private(string ip) => throw new NotSupportedException(Pending);
-        public static string Subnet(string ip) => throw new NotSupportedException(Pending);
-        public static bool IsDisplay(string ip, int port) => throw new NotSupportedException(Pending);
-        public static string Arp(string ip, string sourceIp) => throw new NotSupportedException(Pending);
+        [DllImport("iphlpapi.dll")] static extern int SendARP(uint destination, uint source, byte[] mac, ref int length);
+
+        /// <summary>Up, non-loopback adapters with their private IPv4 addresses; the first is the ARP source.</summary>
+        public static IEnumerable<LanAdapter> Adapters()
+        {
+            var list = new List<LanAdapter>();
+            foreach (var n in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (n.OperationalStatus != OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                var ips = n.GetIPProperties().UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Select(a => a.Address.ToString()).Where(Private).ToArray();
+                if (ips.Length > 0) list.Add(new LanAdapter { Addresses = ips, Source = ips[0], Index = n.GetIPProperties().GetIPv4Properties().Index, Mac = Mac(n.GetPhysicalAddress().GetAddressBytes()) });
+            }
+            return list;
+        }
+
+        /// <summary>10/8, 172.16/12 or 192.168/16.</summary>
+        public static bool Private(string ip)
+        {
+            if (!IPAddress.TryParse(ip, out IPAddress address) || address.AddressFamily != AddressFamily.InterNetwork) return false;
+            var a = address.GetAddressBytes();
+            return a[0] == 10 || a[0] == 172 && a[1] >= 16 && a[1] <= 31 || a[0] == 192 && a[1] == 168;
+        }
+
+        /// <summary>The /24 prefix with its trailing dot, e.g. "192.168.1.".</summary>
+        public static string Subnet(string ip) => ip.Substring(0, ip.LastIndexOf('.') + 1);
+
+        /// <summary>True when an SE-1050 answers "HELLO" at the address (see TrafficLed).</summary>
+        public static bool IsDisplay(string ip, int port)
+        {
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    if (!client.ConnectAsync(ip, port).Wait(700)) return false;
+                    client.ReceiveTimeout = client.SendTimeout = 1000;
+                    var stream = client.GetStream(); var hello = Encoding.ASCII.GetBytes("HELLO\n"); stream.Write(hello, 0, hello.Length);
+                    return (new StreamReader(stream, Encoding.ASCII).ReadLine() ?? "").StartsWith("SE-1050");
+                }
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// The MAC that answers for ip on the adapter holding sourceIp, or null. Windows asks by
+        /// ARP; elsewhere the adapter's neighbour table (/proc/net/arp) answers.
+        /// </summary>
+        public static string Arp(string ip, string sourceIp)
+        {
+            try
+            {
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    var mac = new byte[6]; int length = 6;
+                    return SendARP(BitConverter.ToUInt32(IPAddress.Parse(ip).GetAddressBytes(), 0), BitConverter.ToUInt32(IPAddress.Parse(sourceIp).GetAddressBytes(), 0), mac, ref length) == 0 && length == 6 ? Mac(mac) : null;
+                }
+                string device = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.GetIPProperties().UnicastAddresses.Any(a => a.Address.ToString() == sourceIp))?.Name;
+                foreach (var line in File.ReadAllLines("/proc/net/arp").Skip(1))
+                {
+                    var f = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (f.Length >= 6 && f[0] == ip && f[5] == device && (Convert.ToInt32(f[2], 16) & 2) != 0) return f[3].ToUpperInvariant().Replace(':', '-');
+                }
+                return null;
+            }
+            catch { return null; }
+        }
+
+        static string Mac(byte[] bytes) => BitConverter.ToString(bytes);
     }
 }
