@@ -51,6 +51,9 @@ namespace DrabeVio
             ShowPage(btnDashboard);
             // Tools menu: the forms that nothing else opens.
             AddTool("Camera settings", () => { using (var settings = new CameraSettingsForm()) settings.ShowDialog(this); });
+            AddTool("Customer display", () => CustomerDisplay.Configure(this));
+            AddTool("Customer TV", () => CustomerTv.Configure(this));
+            AddTool("LED boards", () => { using (var settings = new TrafficLedSettings()) settings.ShowDialog(this); });
             SessionRecovery.Changed += SessionChanged;
             Shown += Dashboard_Shown;
             FormClosed += Dashboard_FormClosed;

@@ -426,7 +426,7 @@ namespace ValreDex.Payments
             countdown.Visible = false;
             client.Text = (string)json["client"];
             method.Text = (string)json["method"];
-            bool paid = (bool?)json["paid"] ?? false;
+            bool paid = (bool?)json["complete"] ?? false;
             paidAmount.Text = (string)json["amount"];
             paidAmount.ForeColor = paid ? Color.FromArgb(8, 124, 85) : Color.FromArgb(155, 100, 24);
             paidBadge.Text = (paid ? "✓  " : "") + (string)json["method"];
@@ -435,7 +435,7 @@ namespace ValreDex.Payments
             paidCard.Edge = paid ? Color.FromArgb(185, 229, 207) : Color.FromArgb(239, 215, 172);
             paidCard.Invalidate();
             receiptReference.Text = (string)json["receiptReference"];
-            visit.Text = (string)json["visit"];
+            visit.Text = (string)json["visitLine"];
             if (receiptView) method.Text = "VEHICLE " + (string)json["direction"];
             method.ForeColor = (string)json["direction"] == "OUT" ? Color.FromArgb(218, 113, 35) : Color.FromArgb(14, 145, 110);
             amount.Text = (string)json["stage"] == "complete" ? (string)json["amount"] : (string)json["heading"];

@@ -66,7 +66,7 @@ internal static class TvLan{
       if(RetryFrame(reply)){SessionStatus(session,"TV rejected this display. Update ValreDex TV; waiting for the next screen…");await Task.Delay(1000,cancel);continue;}
       // Any other refusal ends the session with no retry, because reconnecting with the same token
       // would be refused the same way.
-      SessionStatus(session,(string)reply["error"]=="Another display connection is active."?"Another desktop display is using this TV. Close the other connection, then reconnect.":"Pair this PC again using the code on the TV.");break;}
+      SessionStatus(session,(string)reply["error"]=="Another display connection is active."?"Another desktop display is using this TV. Close the other connection, then reconnect.":"Pair this PC again using the code on the TV.");return;}
      SessionStatus(session,$"Connected to TV · {choice.Address} · {DisplayCaption(frame)}");await Task.Delay(500,cancel);}}}
    catch(OperationCanceledException){break;}
    catch(AuthenticationException){SessionStatus(session,"TV key changed. Verify and pair the TV again.");break;}
