@@ -25,6 +25,7 @@ namespace DrabeVio
         private Label lblParkingName;
         private Label lblStaffName;
         private HeaderAvatar avatar;
+        private HeaderActionButton btnScanQr;
         private HeaderActionButton btnTools;
         private HeaderActionButton btnLogout;
         private ContextMenuStrip toolsMenu;
@@ -79,6 +80,26 @@ namespace DrabeVio
         private void AddTool(string text, Action open)
         {
             toolsMenu.Items.Add(text, null, (s, e) => open());
+        }
+
+        /// <summary>
+        /// Scan QR: the QR scanner types the pass code into the box and ends it with Enter; the
+        /// Vehicle In page fills itself from the code.
+        /// </summary>
+        private async void btnScanQr_Click(object sender, EventArgs e)
+        {
+            string code;
+            using (var scan = new Form { Name = "ScanQr", Text = "Scan QR", ClientSize = new Size(420, 130), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false })
+            {
+                var box = new TextBox { Name = "txtQrCode", Bounds = new Rectangle(16, 40, 388, 26) };
+                var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(304, 82, 100, 32) };
+                scan.Controls.AddRange(new Control[] { new Label { Text = "Scan the parking pass QR code.", Bounds = new Rectangle(16, 12, 388, 24) }, box, ok });
+                scan.AcceptButton = ok;
+                if (scan.ShowDialog(this) != DialogResult.OK || box.Text.Trim() == "") return;
+                code = box.Text.Trim();
+            }
+            ShowPage(btnVehicleIn);
+            await vehicleIn.VehicleScanByCode(code);
         }
 
         /// <summary>Raised off the UI thread: the banner follows SessionRecovery.Required.</summary>
@@ -148,6 +169,7 @@ namespace DrabeVio
             this.lblParkingName = new Label();
             this.lblStaffName = new Label();
             this.avatar = new HeaderAvatar();
+            this.btnScanQr = new HeaderActionButton("btnScanQr", "Scan QR", "upi", LightTheme.Accent);
             this.btnTools = new HeaderActionButton("btnTools", "Settings", "settings", LightTheme.Accent);
             this.btnLogout = new HeaderActionButton("btnLogout", "Logout", "logout", Color.FromArgb(195, 66, 76));
             this.toolsMenu = new ContextMenuStrip();
@@ -161,13 +183,16 @@ namespace DrabeVio
             this.lblParkingName.Name = "lblParkingName";
             this.lblStaffName.Bounds = new Rectangle(68, 36, 420, 22);
             this.lblStaffName.Name = "lblStaffName";
+            this.btnScanQr.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            this.btnScanQr.Bounds = new Rectangle(680, 12, 130, 40);
+            this.btnScanQr.Click += new EventHandler(this.btnScanQr_Click);
             this.btnTools.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             this.btnTools.Bounds = new Rectangle(820, 12, 130, 40);
             this.btnTools.Click += (s, e) => this.toolsMenu.Show(this.btnTools, new Point(0, this.btnTools.Height));
             this.btnLogout.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             this.btnLogout.Bounds = new Rectangle(960, 12, 120, 40);
             this.btnLogout.Click += new EventHandler(this.btnLogout_Click);
-            this.panelHeader.Controls.AddRange(new Control[] { this.avatar, this.lblParkingName, this.lblStaffName, this.btnTools, this.btnLogout });
+            this.panelHeader.Controls.AddRange(new Control[] { this.avatar, this.lblParkingName, this.lblStaffName, this.btnScanQr, this.btnTools, this.btnLogout });
             this.panelSession.Dock = DockStyle.Top;
             this.panelSession.Height = 44;
             this.panelSession.Name = "panelSession";

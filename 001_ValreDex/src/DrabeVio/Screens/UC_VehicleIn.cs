@@ -300,7 +300,7 @@ namespace DrabeVio.Screens
             await Task.Yield();
             try
             {
-                string params1 = JsonConvert.SerializeObject(new { vendor_id = staff, staff_id = vendor });
+                string params1 = JsonConvert.SerializeObject(new { vendor_id = vendor, staff_id = staff });
                 string endpoint1 = "https://api.backend-one.example/staff/api/booking_types.php";
                 RestClient restClient1 = new RestClient(endpoint1, HttpVerb.GET);
                 params1 = "?request=" + params1;
@@ -792,7 +792,7 @@ namespace DrabeVio.Screens
             txtVehicleNumber.ReadOnly = true;
             try
             {
-                string param1 = JsonConvert.SerializeObject(new { vendor_id = staff.ToString(), staff_id = vendor.ToString(), tag_id = tag });
+                string param1 = JsonConvert.SerializeObject(new { vendor_id = vendor.ToString(), staff_id = staff.ToString(), tag_id = tag });
                 string endpoint1 = "https://api.backend-two.example/staff/api/vehicleInSync.php";
                 RestClient restClient1 = new RestClient(endpoint1, HttpVerb.GET);
                 string json = await Task.Run(() => restClient1.MakeRequest("?request=" + param1));

@@ -60,13 +60,20 @@ namespace ValreDex.Utils
                 float height;
                 // Measures the slip once without drawing so the page height can match the content;
                 // the extra 3 mm leaves room below the last line.
-                using (var probe = pdoc.PrinterSettings.CreateMeasurementGraphics(pdoc.DefaultPageSettings)) { probe.PageUnit = GraphicsUnit.Millimeter; height = Render(probe, _printData, ContentArea(width, pdoc.DefaultPageSettings.PrintableArea), false) + 3; }
+                using (var probe = MeasurementGraphics(pdoc)) { probe.PageUnit = GraphicsUnit.Millimeter; height = Render(probe, _printData, ContentArea(width, pdoc.DefaultPageSettings.PrintableArea), false) + 3; }
                 // Height in hundredths of an inch, rounded up: 120 mm of content gives 120 / 0.254
                 // = 472.4, so 473.
                 pdoc.DefaultPageSettings.PaperSize = new PaperSize("ValreDex thermal", width, (int)Math.Ceiling(height / Mm));
                 pdoc.PrintPage += pdoc_PrintPage;
                 pdoc.Print();
             }
+        }
+
+        /// <summary>The printer's measuring surface; Mono has none, so a bitmap's stands in there.</summary>
+        static Graphics MeasurementGraphics(PrintDocument pdoc)
+        {
+            try { return pdoc.PrinterSettings.CreateMeasurementGraphics(pdoc.DefaultPageSettings); }
+            catch (NotImplementedException) { return Graphics.FromImage(new Bitmap(1, 1)); }
         }
 
         internal static string Failure(Exception error)
