@@ -52,6 +52,7 @@ namespace DrabeVio
             ShowPage(btnDashboard);
             // Tools menu: the forms that nothing else opens.
             AddTool("Camera settings", () => { using (var settings = new CameraSettingsForm()) settings.ShowDialog(this); });
+            AddTool("Hardware settings", () => { using (var settings = new LaneWorkstationSettings(this)) settings.ShowDialog(this); });
             SessionRecovery.Changed += SessionChanged;
             Shown += Dashboard_Shown;
             FormClosed += Dashboard_FormClosed;
@@ -175,7 +176,7 @@ namespace DrabeVio
             this.toolsMenu = new ContextMenuStrip();
             this.SuspendLayout();
             this.panelHeader.Dock = DockStyle.Top;
-            this.panelHeader.Height = 64;
+            this.panelHeader.Size = new Size(1100, 64); // the client width, so the right-anchored buttons keep their place
             this.panelHeader.Name = "panelHeader";
             this.avatar.Bounds = new Rectangle(16, 12, 40, 40);
             this.lblParkingName.Bounds = new Rectangle(66, 8, 420, 28);
