@@ -17,7 +17,6 @@ namespace ValreDex
         internal static void Main(string[] args)
         {
             SettingsCompatibility.Initialize();
-            LightTheme.Install();
             string mode = args.Length > 0 ? args[0] : "";
             switch (mode)
             {
@@ -32,6 +31,8 @@ namespace ValreDex
                     Environment.Exit(Environment.ExitCode);
                     return;
             }
+            // Only the windowed modes touch WinForms: the worker modes above need no display.
+            LightTheme.Install();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             if (mode == "--led-setup")
