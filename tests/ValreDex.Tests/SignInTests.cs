@@ -1,6 +1,9 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using DrabeVio;
 using DrabeVio.Utils;
 using ValreDex.Utils;
 using Xunit;
@@ -8,6 +11,7 @@ using Xunit;
 namespace ValreDex.Tests
 {
     /// <summary>Sign-in against the parking web API stand-in (stubs/start-server).</summary>
+    [Collection("GlobalData")]
     public class SignInTests
     {
         [Fact]
@@ -21,5 +25,65 @@ namespace ValreDex.Tests
                 () => new SessionSignInClient().Authenticate("asha", "wrong-password", 0, 0, CancellationToken.None));
             Assert.Equal("Sign-in was not accepted. Check your staff login and password.", refused.Message);
         }
+
+        /// <summary>Signs in through the sign-in form as staff do; returns once it closed with OK.</summary>
+        static async Task SignIn(string user, string password)
+        {
+            using (var login = new Login())
+            {
+                UiThread.Find<TextBox>(login, "txtUsername").Text = user;
+                UiThread.Find<TextBox>(login, "txtPassword").Text = password;
+                login.Show();
+                UiThread.Find<Button>(login, "btnLogin").PerformClick();
+                await UiThread.Until(() => login.DialogResult == DialogResult.OK, "sign-in");
+            }
+        }
+
+        [Fact]
+        public void SignInFormFillsTheSignedInStaff() => UiThread.Run(async () =>
+        {
+            using (var login = new Login())
+            {
+                login.Show();
+                var button = UiThread.Find<Button>(login, "btnLogin");
+                button.PerformClick();
+                await UiThread.Until(() => button.Enabled, "the refusal");
+                Assert.Equal("Enter your staff login and password.", UiThread.Find<Label>(login, "DesktopVersionMessage").Text);
+                Assert.Equal(DialogResult.None, login.DialogResult);
+            }
+            await SignIn("asha", "asha-pass-21");
+            Assert.Equal(21, GlobalData.StaffId);
+            Assert.Equal(7, GlobalData.VendroId);
+            Assert.Matches("^[a-f0-9]{64}$", GlobalData.AuthToken);
+            Assert.Same(RememberedGate.Current.Token, GlobalData.AuthToken);
+            Assert.False(string.IsNullOrEmpty(GlobalData.StaffName));
+            Assert.False(string.IsNullOrEmpty(GlobalData.ParkingName));
+            Assert.False(string.IsNullOrEmpty(GlobalData.ParkingAddress));
+            Assert.Equal("Out", GlobalData.PayScreen);
+            Assert.Equal("1", GlobalData.MonthlyPass);
+            Assert.Contains("car", GlobalData.fare_info_price.Keys);
+        });
+
+        [Fact]
+        public void RejectedSessionAsksForSignInUntilStaffSignInAgain() => UiThread.Run(async () =>
+        {
+            await SignIn("ravi", "ravi-pass-22");
+            string rejected = GlobalData.AuthToken;
+            await RememberedGate.SignOut(rejected);
+            Assert.False(await AppAccess.Refresh());
+            Assert.True(SessionRecovery.Required);
+
+            using (var restore = new SessionSignInForm())
+            {
+                restore.Show();
+                UiThread.Find<TextBox>(restore, "StaffLogin").Text = "ravi";
+                UiThread.Find<TextBox>(restore, "StaffPassword").Text = "ravi-pass-22";
+                restore.Controls.OfType<Button>().Single().PerformClick();
+                await UiThread.Until(() => restore.DialogResult == DialogResult.OK, "the restored session");
+            }
+            Assert.False(SessionRecovery.Required);
+            Assert.NotEqual(rejected, GlobalData.AuthToken);
+            Assert.True(await AppAccess.Refresh());
+        });
     }
 }
