@@ -30,9 +30,11 @@ namespace DrabeVio
         private ContextMenuStrip toolsMenu;
         private Button btnDashboard;
         private Button btnVehicleIn;
+        private Button btnVehicleOut;
         private Button btnHistory;
         private UC_Dashboard home;
         private UC_VehicleIn vehicleIn;
+        private UC_VehicleOut vehicleOut;
         private UC_History history;
         private CameraAuditMonitor auditMonitor;
 
@@ -46,8 +48,9 @@ namespace DrabeVio
             lblStaffName.Text = GlobalData.StaffName;
             home = new UC_Dashboard { Dock = DockStyle.Fill, Visible = false };
             vehicleIn = new UC_VehicleIn { Dock = DockStyle.Fill, Visible = false };
+            vehicleOut = new UC_VehicleOut { Dock = DockStyle.Fill, Visible = false };
             history = new UC_History { Dock = DockStyle.Fill, Visible = false };
-            panelContent.Controls.AddRange(new Control[] { home, vehicleIn, history });
+            panelContent.Controls.AddRange(new Control[] { home, vehicleIn, vehicleOut, history });
             ShowPage(btnDashboard);
             // Tools menu: the forms that nothing else opens.
             AddTool("Camera settings", () => { using (var settings = new CameraSettingsForm()) settings.ShowDialog(this); });
@@ -70,8 +73,9 @@ namespace DrabeVio
         {
             home.Visible = selected == btnDashboard;
             vehicleIn.Visible = selected == btnVehicleIn;
+            vehicleOut.Visible = selected == btnVehicleOut;
             history.Visible = selected == btnHistory;
-            foreach (Button button in new[] { btnDashboard, btnVehicleIn, btnHistory })
+            foreach (Button button in new[] { btnDashboard, btnVehicleIn, btnVehicleOut, btnHistory })
                 LightTheme.Navigation(button, button == selected);
         }
 
@@ -118,7 +122,7 @@ namespace DrabeVio
             LocalAnprStartup.Cancel();
             auditMonitor?.Dispose();
             auditMonitor = null;
-            foreach (Control page in new Control[] { home, vehicleIn, history }) page.Dispose();
+            foreach (Control page in new Control[] { home, vehicleIn, vehicleOut, history }) page.Dispose();
             if (LoggedOut) Login.Clear();
         }
 
@@ -187,6 +191,7 @@ namespace DrabeVio
             this.panelMenu.Name = "panelMenu";
             this.btnDashboard = NavigationButton("btnDashboard", "Dashboard", 12);
             this.btnVehicleIn = NavigationButton("btnVehicleIn", "Vehicle In", 62);
+            this.btnVehicleOut = NavigationButton("btnVehicleOut", "Vehicle Out", 112);
             this.btnHistory = NavigationButton("btnHistory", "History", 162);
             this.panelContent.Dock = DockStyle.Fill;
             this.panelContent.Name = "panelContent";

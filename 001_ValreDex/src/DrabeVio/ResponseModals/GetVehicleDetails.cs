@@ -19,6 +19,9 @@ namespace DrabeVio.ResponseModals.GetVehicleDetails
         public string serial_number { get; set; }
         public string vehicle_number { get; set; }
         public string vehicle_type { get; set; }
+        public string mobile_number { get; set; }
+        /// <summary>FASTag recorded with the booking at IN, if any.</summary>
+        public string tagId { get; set; }
         public string vehicle_in_date_time { get; set; }
         public string vehicle_out_date_time { get; set; }
         public string vehicle_status { get; set; }
