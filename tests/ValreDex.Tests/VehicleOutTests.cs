@@ -21,7 +21,9 @@ namespace ValreDex.Tests
     public class VehicleOutTests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "vdx-out-" + Guid.NewGuid().ToString("N"));
-        readonly Form host = new Form { Width = 1200, Height = 800 };
+        Form host;
+        SynchronizationContext runner;
+        ThisThread resume;
         UC_VehicleOut page;
 
         public VehicleOutTests()
@@ -32,7 +34,12 @@ namespace ValreDex.Tests
             Task.Run(async () => Login.Apply(await new SessionSignInClient().Authenticate("ravi", "ravi-pass-22", 0, 0, CancellationToken.None))).Wait();
         }
 
-        public void Dispose() { host.Dispose(); Login.Clear(); }
+        public void Dispose()
+        {
+            host?.Dispose(); resume?.Stop(); Login.Clear();
+            WindowsFormsSynchronizationContext.AutoInstall = true;
+            if (resume != null) SynchronizationContext.SetSynchronizationContext(runner);
+        }
 
         static string Server(string url, object request) =>
             new RestClient(url, HttpVerb.GET).MakeJsonRequest(request);
@@ -48,6 +55,26 @@ namespace ValreDex.Tests
             return (JObject)reply["response"];
         }
 
+        /// <summary>
+        /// The page's awaits resume on the test thread, run by a timer of this thread so they also
+        /// run inside dialogs' modal loops. Mono's WinForms context would post them to the first
+        /// UI thread of the process (maybe another test's), and every new Control installs it
+        /// unless AutoInstall is off.
+        /// </summary>
+        sealed class ThisThread : SynchronizationContext
+        {
+            readonly System.Collections.Concurrent.ConcurrentQueue<Action> posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+            readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 10 };
+            internal ThisThread()
+            {
+                SetSynchronizationContext(this);
+                timer.Tick += delegate { while (posted.TryDequeue(out Action next)) next(); };
+                timer.Start();
+            }
+            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue(() => d(state));
+            internal void Stop() => timer.Dispose();
+        }
+
         static string Plate() => "TS" + new Random().Next(10, 99) + "OUT" + new Random().Next(1000, 9999);
 
         T Find<T>(string name) where T : Control => (T)page.Controls.Find(name, true).Single();
@@ -61,7 +88,15 @@ namespace ValreDex.Tests
         /// <summary>Opens the page in a window, searches the text and waits for the booking or the server's message.</summary>
         string Search(string text)
         {
-            if (page == null) { page = new UC_VehicleOut { Dock = DockStyle.Fill }; host.Controls.Add(page); host.Show(); }
+            if (page == null)
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                runner = SynchronizationContext.Current;
+                host = new Form { Width = 1200, Height = 800 };
+                host.Controls.Add(page = new UC_VehicleOut { Dock = DockStyle.Fill });
+                host.Show();
+                resume = new ThisThread();
+            }
             Find<TextBox>("txtVehicleNumber1").Text = text;
             Find<Button>("btnOutDetails").PerformClick();
             Pump(() => Find<Control>("lblMessage").Text != "");

@@ -545,7 +545,7 @@ namespace DrabeVio.Screens
             btnPrint = new Button { Name = "btnPrint", Text = "Print", Enabled = false };
             btnRefresh = new Button { Name = "btnRefresh", Text = "Refresh" };
             picBoxSignal = new PictureBox { Name = "picBoxSignal", TabStop = false };
-            lblMessage = new Label { Name = "lblMessage", Text = "..." };
+            lblMessage = new Label { Name = "lblMessage", Text = "...", UseMnemonic = false };
             imgLoader = new PictureBox { Name = "imgLoader", Image = Resources.loading_gif, Size = new Size(150, 150), SizeMode = PictureBoxSizeMode.StretchImage, Visible = false, TabStop = false };
             fastagTimer = new System.Windows.Forms.Timer(components) { Interval = 1000 };
             panel1.SuspendLayout();
