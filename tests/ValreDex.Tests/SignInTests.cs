@@ -29,6 +29,8 @@ namespace ValreDex.Tests
         /// <summary>Signs in through the sign-in form as staff do; returns once it closed with OK.</summary>
         static async Task SignIn(string user, string password)
         {
+            // Without this, the form signs in the session that an earlier test left remembered.
+            DesktopSession.Clear();
             using (var login = new Login())
             {
                 UiThread.Find<TextBox>(login, "txtUsername").Text = user;
