@@ -25,14 +25,17 @@ namespace DrabeVio
         private Label lblParkingName;
         private Label lblStaffName;
         private HeaderAvatar avatar;
+        private HeaderActionButton btnScanQr;
         private HeaderActionButton btnTools;
         private HeaderActionButton btnLogout;
         private ContextMenuStrip toolsMenu;
         private Button btnDashboard;
         private Button btnVehicleIn;
+        private Button btnVehicleOut;
         private Button btnHistory;
         private UC_Dashboard home;
         private UC_VehicleIn vehicleIn;
+        private UC_VehicleOut vehicleOut;
         private UC_History history;
         private CameraAuditMonitor auditMonitor;
 
@@ -46,11 +49,13 @@ namespace DrabeVio
             lblStaffName.Text = GlobalData.StaffName;
             home = new UC_Dashboard { Dock = DockStyle.Fill, Visible = false };
             vehicleIn = new UC_VehicleIn { Dock = DockStyle.Fill, Visible = false };
+            vehicleOut = new UC_VehicleOut { Dock = DockStyle.Fill, Visible = false };
             history = new UC_History { Dock = DockStyle.Fill, Visible = false };
-            panelContent.Controls.AddRange(new Control[] { home, vehicleIn, history });
+            panelContent.Controls.AddRange(new Control[] { home, vehicleIn, vehicleOut, history });
             ShowPage(btnDashboard);
             // Tools menu: the forms that nothing else opens.
             AddTool("Camera settings", () => { using (var settings = new CameraSettingsForm()) settings.ShowDialog(this); });
+            AddTool("Hardware settings", () => { using (var settings = new LaneWorkstationSettings(this)) settings.ShowDialog(this); });
             AddTool("Customer display", () => CustomerDisplay.Configure(this));
             AddTool("Customer TV", () => CustomerTv.Configure(this));
             AddTool("LED boards", () => { using (var settings = new TrafficLedSettings()) settings.ShowDialog(this); });
@@ -73,8 +78,9 @@ namespace DrabeVio
         {
             home.Visible = selected == btnDashboard;
             vehicleIn.Visible = selected == btnVehicleIn;
+            vehicleOut.Visible = selected == btnVehicleOut;
             history.Visible = selected == btnHistory;
-            foreach (Button button in new[] { btnDashboard, btnVehicleIn, btnHistory })
+            foreach (Button button in new[] { btnDashboard, btnVehicleIn, btnVehicleOut, btnHistory })
                 LightTheme.Navigation(button, button == selected);
         }
 
@@ -82,6 +88,26 @@ namespace DrabeVio
         private void AddTool(string text, Action open)
         {
             toolsMenu.Items.Add(text, null, (s, e) => open());
+        }
+
+        /// <summary>
+        /// Scan QR: the QR scanner types the pass code into the box and ends it with Enter; the
+        /// Vehicle In page fills itself from the code.
+        /// </summary>
+        private async void btnScanQr_Click(object sender, EventArgs e)
+        {
+            string code;
+            using (var scan = new Form { Name = "ScanQr", Text = "Scan QR", ClientSize = new Size(420, 130), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false })
+            {
+                var box = new TextBox { Name = "txtQrCode", Bounds = new Rectangle(16, 40, 388, 26) };
+                var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(304, 82, 100, 32) };
+                scan.Controls.AddRange(new Control[] { new Label { Text = "Scan the parking pass QR code.", Bounds = new Rectangle(16, 12, 388, 24) }, box, ok });
+                scan.AcceptButton = ok;
+                if (scan.ShowDialog(this) != DialogResult.OK || box.Text.Trim() == "") return;
+                code = box.Text.Trim();
+            }
+            ShowPage(btnVehicleIn);
+            await vehicleIn.VehicleScanByCode(code);
         }
 
         /// <summary>Raised off the UI thread: the banner follows SessionRecovery.Required.</summary>
@@ -121,7 +147,7 @@ namespace DrabeVio
             LocalAnprStartup.Cancel();
             auditMonitor?.Dispose();
             auditMonitor = null;
-            foreach (Control page in new Control[] { home, vehicleIn, history }) page.Dispose();
+            foreach (Control page in new Control[] { home, vehicleIn, vehicleOut, history }) page.Dispose();
             if (LoggedOut) Login.Clear();
         }
 
@@ -151,12 +177,13 @@ namespace DrabeVio
             this.lblParkingName = new Label();
             this.lblStaffName = new Label();
             this.avatar = new HeaderAvatar();
+            this.btnScanQr = new HeaderActionButton("btnScanQr", "Scan QR", "upi", LightTheme.Accent);
             this.btnTools = new HeaderActionButton("btnTools", "Settings", "settings", LightTheme.Accent);
             this.btnLogout = new HeaderActionButton("btnLogout", "Logout", "logout", Color.FromArgb(195, 66, 76));
             this.toolsMenu = new ContextMenuStrip();
             this.SuspendLayout();
             this.panelHeader.Dock = DockStyle.Top;
-            this.panelHeader.Height = 64;
+            this.panelHeader.Size = new Size(1100, 64); // the client width, so the right-anchored buttons keep their place
             this.panelHeader.Name = "panelHeader";
             this.avatar.Bounds = new Rectangle(16, 12, 40, 40);
             this.lblParkingName.Bounds = new Rectangle(66, 8, 420, 28);
@@ -164,13 +191,16 @@ namespace DrabeVio
             this.lblParkingName.Name = "lblParkingName";
             this.lblStaffName.Bounds = new Rectangle(68, 36, 420, 22);
             this.lblStaffName.Name = "lblStaffName";
+            this.btnScanQr.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            this.btnScanQr.Bounds = new Rectangle(680, 12, 130, 40);
+            this.btnScanQr.Click += new EventHandler(this.btnScanQr_Click);
             this.btnTools.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             this.btnTools.Bounds = new Rectangle(820, 12, 130, 40);
             this.btnTools.Click += (s, e) => this.toolsMenu.Show(this.btnTools, new Point(0, this.btnTools.Height));
             this.btnLogout.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             this.btnLogout.Bounds = new Rectangle(960, 12, 120, 40);
             this.btnLogout.Click += new EventHandler(this.btnLogout_Click);
-            this.panelHeader.Controls.AddRange(new Control[] { this.avatar, this.lblParkingName, this.lblStaffName, this.btnTools, this.btnLogout });
+            this.panelHeader.Controls.AddRange(new Control[] { this.avatar, this.lblParkingName, this.lblStaffName, this.btnScanQr, this.btnTools, this.btnLogout });
             this.panelSession.Dock = DockStyle.Top;
             this.panelSession.Height = 44;
             this.panelSession.Name = "panelSession";
@@ -190,6 +220,7 @@ namespace DrabeVio
             this.panelMenu.Name = "panelMenu";
             this.btnDashboard = NavigationButton("btnDashboard", "Dashboard", 12);
             this.btnVehicleIn = NavigationButton("btnVehicleIn", "Vehicle In", 62);
+            this.btnVehicleOut = NavigationButton("btnVehicleOut", "Vehicle Out", 112);
             this.btnHistory = NavigationButton("btnHistory", "History", 162);
             this.panelContent.Dock = DockStyle.Fill;
             this.panelContent.Name = "panelContent";
