@@ -79,7 +79,7 @@ public sealed class TvReceiver : IDisposable
                     if (showing != null && showing != connection && DateTime.UtcNow - showingSeen < TimeSpan.FromSeconds(5)) return new JObject { ["ok"] = false, ["error"] = "Another display connection is active." };
                     if (!(request["snapshot"] is JObject frame)) return new JObject { ["ok"] = false, ["error"] = "Invalid display frame." };
                     string text = (string)frame["heading"] + " · " + (string)frame["client"] + " · " + (string)frame["vehicle"];
-                    if (showing != connection || Shown.Count == 0 || last != text) { last = text; Shown.Add(text); }
+                    if (last != text) { last = text; Shown.Add(text); }
                     showing = connection; showingSeen = DateTime.UtcNow;
                     return new JObject { ["ok"] = true };
                 default: return new JObject { ["ok"] = false, ["error"] = "Unknown message." };

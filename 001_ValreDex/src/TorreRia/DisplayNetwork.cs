@@ -54,11 +54,14 @@ namespace TorreRia
         {
             try
             {
-                using (var client = new TcpClient())
+                // A non-blocking connect polled here, so a sweep of many silent addresses does not
+                // wait on the thread pool.
+                using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { Blocking = false })
                 {
-                    if (!client.ConnectAsync(ip, port).Wait(700)) return false;
-                    client.ReceiveTimeout = client.SendTimeout = 1000;
-                    var stream = client.GetStream(); var hello = Encoding.ASCII.GetBytes("HELLO\n"); stream.Write(hello, 0, hello.Length);
+                    try { socket.Connect(IPAddress.Parse(ip), port); } catch (SocketException e) when (e.SocketErrorCode == SocketError.WouldBlock || e.SocketErrorCode == SocketError.InProgress) { }
+                    if (!socket.Poll(700000, SelectMode.SelectWrite) || (int)socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error) != 0) return false;
+                    socket.Blocking = true; socket.ReceiveTimeout = socket.SendTimeout = 1000;
+                    var stream = new NetworkStream(socket); var hello = Encoding.ASCII.GetBytes("HELLO\n"); stream.Write(hello, 0, hello.Length);
                     return (new StreamReader(stream, Encoding.ASCII).ReadLine() ?? "").StartsWith("SE-1050");
                 }
             }
