@@ -27,6 +27,7 @@ namespace ValreDex.Tests
         public void CustomerScreenShowsTheParkingWithItsLogoThenFollowsAVehicleIn()
         {
             int port; var free = new TcpListener(IPAddress.Loopback, 0); free.Start(); port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            GlobalData.PreviewOnly = false; GlobalData.ParkingName = "City Mall";
             using (var http = new HttpListener())
             using (var host = new Form())
             using (var screen = new CustomerPaymentScreen())
@@ -37,7 +38,6 @@ namespace ValreDex.Tests
                     using (var logo = new Bitmap(64, 32)) logo.Save(t.Result.Response.OutputStream, ImageFormat.Png);
                     t.Result.Response.Close();
                 });
-                GlobalData.PreviewOnly = false; GlobalData.ParkingName = "City Mall";
                 GlobalData.fare_info_price = JsonConvert.DeserializeObject<Dictionary<string, List<FareInfo>>>("{\"car\":[{\"initial_hr\":\"0\",\"ending_hr\":\"2\",\"amount\":\"40\",\"hr_status\":\"bs_fare\"}]}");
                 RememberedGate.Current = new DesktopSession { Profile = new LoginModal.Result { vendor_details = new LoginModal.VendorDetails { profile_image = "http://127.0.0.1:" + port + "/logo.png" } } };
                 CustomerTv.State.Idle(GlobalData.ParkingName);
