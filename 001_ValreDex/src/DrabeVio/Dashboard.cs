@@ -51,6 +51,10 @@ namespace DrabeVio
             ShowPage(btnDashboard);
             // Tools menu: the forms that nothing else opens.
             AddTool("Camera settings", () => { using (var settings = new CameraSettingsForm()) settings.ShowDialog(this); });
+            AddTool("ANPR setup", () => { try { using (var setup = new LocalAnprSettings()) setup.ShowDialog(this); } catch (InvalidOperationException error) { MessageBox.Show(this, error.Message, "ANPR setup"); } });
+            AddTool("Camera live", () => { using (var live = new CameraLiveForm()) live.ShowDialog(this); });
+            AddTool("Camera audit", () => { using (var audit = new CameraAuditForm(auditMonitor)) audit.ShowDialog(this); });
+            AddTool("Camera review", () => { using (var review = new CameraReviewForm(auditMonitor)) review.ShowDialog(this); });
             SessionRecovery.Changed += SessionChanged;
             Shown += Dashboard_Shown;
             FormClosed += Dashboard_FormClosed;

@@ -63,7 +63,7 @@ namespace ValreDex.Hardware
             grid.BorderStyle = BorderStyle.None; grid.GridColor = Color.FromArgb(226, 233, 243); grid.EnableHeadersVisualStyles = false; grid.ColumnHeadersHeight = 42;
             grid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells; grid.RowTemplate.MinimumHeight = 58;
             grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(232, 240, 252), ForeColor = LightTheme.Ink, Font = new Font("Segoe UI", 10, FontStyle.Bold), Padding = new Padding(8) };
-            grid.DefaultCellStyle = new DataGridViewCellStyle { ForeColor = LightTheme.Ink, BackColor = Color.White, SelectionBackColor = Color.FromArgb(220, 234, 255), SelectionForeColor = LightTheme.Ink, Padding = new Padding(8), WrapMode = DataGridViewTriState.True };
+            grid.DefaultCellStyle = new DataGridViewCellStyle { Font = Font, ForeColor = LightTheme.Ink, BackColor = Color.White, SelectionBackColor = Color.FromArgb(220, 234, 255), SelectionForeColor = LightTheme.Ink, Padding = new Padding(8), WrapMode = DataGridViewTriState.True };
             Column("Vehicle", 160, 120); Column("Lane", 60, 55); Column("Camera time · IST", 160, 115); Column("Audit result", 210, 150); Column("Booking", 95, 75);
             grid.Columns[0].DefaultCellStyle.Font = new Font("Segoe UI", 14, FontStyle.Bold);
             w.Controls.Add(grid, 0, 4);
