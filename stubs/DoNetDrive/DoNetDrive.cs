@@ -63,7 +63,21 @@ namespace DoNetDrive.Protocol.Door.Door8800
     }
 }
 
-namespace DoNetDrive.Protocol.Door.Door8800.Door { internal static class NamespaceMarker { } }
+namespace DoNetDrive.Protocol.Door.Door8800.Door
+{
+    using DoNetDrive.Core.Command;
+
+    public class OpenDoor_Parameter
+    {
+        public OpenDoor_Parameter(DoorDetail<bool> doors) => throw new NotSupportedException("The door controller SDK is not available yet.");
+    }
+
+    public class OpenDoor : INCommand
+    {
+        public OpenDoor(INCommandDetail detail, OpenDoor_Parameter parameter) => throw new NotSupportedException("The door controller SDK is not available yet.");
+        public INCommandDetail Detail => throw new NotSupportedException("The door controller SDK is not available yet.");
+    }
+}
 
 namespace DoNetDrive.Protocol.Door.Door8800.SystemParameter.SearchControltor
 {
