@@ -301,6 +301,12 @@ namespace ValreDex.Hardware
                 var profile = zktStore.LoadBarriers();
                 add(new Label { Text = "IN → Main / Lock relay 1\nOUT → AUX OUT 1\nOpening pulse: 1 second", ForeColor = System.Drawing.Color.FromArgb(24, 70, 150) }, 85);
                 add(new Label { Text = profile.Ready ? "Independent outputs physically verified. IN opens after entry is saved. OUT opens after the server confirms vehicle OUT, including FASTag awaiting settlement." : "Opening is OFF. Independent IN/Main and OUT/AUX pulses must be physically verified first.", ForeColor = System.Drawing.Color.FromArgb(60, 75, 95) }, 75);
+                if (!profile.Ready)
+                {
+                    var verify = new Button { Name = "ZktCommissioning", Text = "Verify IN / OUT relays · pulse each once", FlatStyle = FlatStyle.Flat };
+                    verify.Click += (s, e) => { using (var check = new ZktCommissioning(zktStore, profile.Identity)) if (check.ShowDialog(this) == DialogResult.OK) Close(); };
+                    add(verify, 42);
+                }
                 // Automatic opening can be switched on or saved only after the profile reports
                 // both outputs as Ready.
                 var automatic = new CheckBox { Name = "EnableZktAutomatic", Text = "Automatically open IN / OUT after confirmation", Checked = profile.Automatic, Enabled = profile.Ready };
