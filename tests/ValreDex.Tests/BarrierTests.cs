@@ -39,7 +39,8 @@ namespace ValreDex.Tests
             {
                 Assert.Null(dashboard.BarrierTarget());
                 // Boom barrier settings → Door59 / FC controller → Door Setup at 192.168.77.2:8000.
-                var settings = await Open<BarrierSettings>(() => Tool(dashboard, "Boom barrier settings"));
+                var page = Find<UC_VehicleIn>(dashboard);
+                var settings = await BoomBarrierSettings(page);
                 var setup = await Open<Door59Setup>(() => Find<Button>(settings, "LaneControllerConnection").PerformClick());
                 Find<TextBox>(setup, "DoorAddress").Text = "192.168.77.2";
                 Find<TextBox>(setup, "DoorPort").Text = "8000";
@@ -51,11 +52,11 @@ namespace ValreDex.Tests
                 Find<CheckBox>(settings, "EnableAutoBarriers").Checked = true;
                 Find<Button>(settings, "SaveBarrierSettings").PerformClick();
                 await Until(() => settings.IsDisposed);
+                await CloseAutomaticParking();
                 Assert.Equal(target, BarrierControl.Store.Load(BarrierControl.Scope).Target);
 
                 // A saved Vehicle IN pulses relay 1 once; its booking is never pulsed again, and
                 // Open barrier during the cooldown sends nothing.
-                var page = Find<UC_VehicleIn>(dashboard);
                 Assert.Equal(Acknowledged, await BarrierControl.AfterSave(page, BarrierControl.Scope, "IN", "501", true));
                 Assert.Equal("IN barrier · " + BarrierPulseGate.BusyMessage, await OpenBarrier(page));
                 await Task.Delay(5200);
@@ -86,17 +87,18 @@ namespace ValreDex.Tests
         {
             var dashboard = SignedInMainWindow();
             var page = Find<UC_VehicleIn>(dashboard);
-            var settings = await Open<BarrierSettings>(() => Tool(dashboard, "Boom barrier settings"));
+            var settings = await BoomBarrierSettings(page);
             var setup = await Open<ZktControllerSetup>(() => Find<Button>(settings, "ZktControllerSetup").PerformClick());
             Find<TextBox>(setup, "ZktAddress").Text = "192.168.77.20";
             Find<Button>(setup, "CheckZktConnection").PerformClick();
             await Until(() => Find<Button>(setup, "SaveZktSetup").Enabled);
             Find<Button>(setup, "SaveZktSetup").PerformClick();
             await Until(() => settings.IsDisposed);
+            await CloseAutomaticParking();
             Assert.Equal("ZKT barrier held · independent relay verification pending", await OpenBarrier(page));
 
             // The installer pulses Main and AUX once each and confirms both booms.
-            settings = await Open<BarrierSettings>(() => Tool(dashboard, "Boom barrier settings"));
+            settings = await BoomBarrierSettings(page);
             var check = await Open<ZktCommissioning>(() => Find<Button>(settings, "ZktCommissioning").PerformClick());
             Find<Button>(check, "PulseZktMain").PerformClick();
             await Until(() => Find<Button>(check, "PulseZktMain").Enabled);
@@ -106,6 +108,7 @@ namespace ValreDex.Tests
             Find<CheckBox>(check, "ConfirmZktRelays").Checked = true;
             Find<Button>(check, "RecordZktCommissioning").PerformClick();
             await Until(() => settings.IsDisposed);
+            await CloseAutomaticParking();
 
             Assert.Equal(Acknowledged, await OpenBarrier(page));
             Assert.Equal(new[] { "192.168.77.20 lock 1 1s", "192.168.77.20 aux 1 1s", "192.168.77.20 lock 1 1s" },
@@ -126,9 +129,19 @@ namespace ValreDex.Tests
             return dashboard;
         }
 
-        static void Tool(Dashboard dashboard, string text) =>
-            ((ContextMenuStrip)typeof(Dashboard).GetField("toolsMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dashboard))
-                .Items.Cast<ToolStripItem>().Single(item => item.Text == text).PerformClick();
+        /// <summary>IN page → Auto IN / OUT settings → Boom barrier settings.</summary>
+        static async Task<BarrierSettings> BoomBarrierSettings(UC_VehicleIn page)
+        {
+            var automatic = await Open<AutoParkingSettings>(() => Find<Button>(page, "AutomaticParkingSettings").PerformClick());
+            return await Open<BarrierSettings>(() => Find<Button>(automatic, "BarrierSettings").PerformClick());
+        }
+
+        static async Task CloseAutomaticParking()
+        {
+            var automatic = Application.OpenForms.OfType<AutoParkingSettings>().Single();
+            automatic.Close();
+            await Until(() => automatic.IsDisposed);
+        }
 
         /// <summary>The IN page's Open barrier and the message it shows.</summary>
         static async Task<string> OpenBarrier(UC_VehicleIn page)

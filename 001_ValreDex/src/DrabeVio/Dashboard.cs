@@ -51,11 +51,6 @@ namespace DrabeVio
             ShowPage(btnDashboard);
             // Tools menu: the forms that nothing else opens.
             AddTool("Camera settings", () => { using (var settings = new CameraSettingsForm()) settings.ShowDialog(this); });
-            AddTool("Boom barrier settings", () =>
-            {
-                try { using (var settings = new BarrierSettings(this, BarrierControl.Store, BarrierControl.Scope)) settings.ShowDialog(this); }
-                catch (Exception ex) { MessageBox.Show(this, ex.Message, "Boom barriers"); }
-            });
             SessionRecovery.Changed += SessionChanged;
             Shown += Dashboard_Shown;
             FormClosed += Dashboard_FormClosed;
