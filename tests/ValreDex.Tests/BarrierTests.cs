@@ -238,6 +238,8 @@ namespace ValreDex.Tests
         {
             Exception failure = null;
             var done = new ManualResetEventSlim();
+            // An exception escaping a window's handler fails the flow.
+            Application.ThreadException += (s, e) => failure = failure ?? e.Exception;
             var ui = new Thread(() =>
             {
                 var start = new Control();
