@@ -60,6 +60,9 @@ namespace DrabeVio
             AddTool("Camera live", () => { using (var live = new CameraLiveForm()) live.ShowDialog(this); });
             AddTool("Camera audit", () => { using (var audit = new CameraAuditForm(auditMonitor)) audit.ShowDialog(this); });
             AddTool("Camera review", () => { using (var review = new CameraReviewForm(auditMonitor)) review.ShowDialog(this); });
+            AddTool("Customer display", () => CustomerDisplay.Configure(this));
+            AddTool("Customer TV", () => CustomerTv.Configure(this));
+            AddTool("LED boards", () => { using (var settings = new TrafficLedSettings()) settings.ShowDialog(this); });
             SessionRecovery.Changed += SessionChanged;
             Shown += Dashboard_Shown;
             FormClosed += Dashboard_FormClosed;
