@@ -71,12 +71,13 @@ namespace DrabeVio.Screens
             }
         }
 
-        private static Label Count(string name, int left)
+        private static Label Count(string name)
         {
             return new Label
             {
                 Name = name,
-                Bounds = new Rectangle(left, 16, 170, 72),
+                Size = new Size(150, 72),
+                Margin = new Padding(0, 0, 12, 0),
                 BorderStyle = BorderStyle.FixedSingle,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font("Segoe UI", 12F, FontStyle.Bold),
@@ -101,18 +102,22 @@ namespace DrabeVio.Screens
 
         private void InitializeComponent()
         {
-            this.lblToday = Count("lblToday", 16);
-            this.lblParkedIn = Count("lblParkedIn", 196);
-            this.lblParkedOut = Count("lblParkedOut", 376);
-            this.lblTotal = Count("lblTotal", 556);
-            this.lblPasses = Count("lblPasses", 736);
-            this.btnRefresh = new Button { Name = "btnRefresh", Text = "Refresh", Bounds = new Rectangle(16, 100, 110, 32) };
+            this.lblToday = Count("lblToday");
+            this.lblParkedIn = Count("lblParkedIn");
+            this.lblParkedOut = Count("lblParkedOut");
+            this.lblTotal = Count("lblTotal");
+            this.lblPasses = Count("lblPasses");
+            var counts = new FlowLayoutPanel { Name = "panelCounts", Dock = DockStyle.Top, Height = 88, Padding = new Padding(16, 12, 0, 0), WrapContents = false };
+            counts.Controls.AddRange(new Control[] { this.lblToday, this.lblParkedIn, this.lblParkedOut, this.lblTotal, this.lblPasses });
+            this.btnRefresh = new Button { Name = "btnRefresh", Text = "Refresh", Bounds = new Rectangle(16, 6, 110, 32) };
             this.btnRefresh.Click += async (s, e) => await LoadCounts();
-            this.lblMessage = new Label { Name = "lblMessage", Bounds = new Rectangle(140, 100, 600, 32), TextAlign = ContentAlignment.MiddleLeft };
+            this.lblMessage = new Label { Name = "lblMessage", Bounds = new Rectangle(140, 6, 600, 32), TextAlign = ContentAlignment.MiddleLeft };
+            var actions = new Panel { Name = "panelActions", Dock = DockStyle.Top, Height = 44 };
+            actions.Controls.AddRange(new Control[] { this.btnRefresh, this.lblMessage });
             this.dgRecentIn = Grid("dgRecentIn");
             this.dgRecentOut = Grid("dgRecentOut");
             this.dgPayments = Grid("dgPayments");
-            var lists = new TableLayoutPanel { Name = "panelLists", ColumnCount = 3, RowCount = 2, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, Bounds = new Rectangle(16, 144, 880, 400) };
+            var lists = new TableLayoutPanel { Name = "panelLists", ColumnCount = 3, RowCount = 2, Dock = DockStyle.Fill, Padding = new Padding(12, 0, 12, 12) };
             for (int i = 0; i < 3; i++) lists.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.3F));
             lists.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
             lists.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -122,7 +127,9 @@ namespace DrabeVio.Screens
             lists.Controls.Add(this.dgRecentIn, 0, 1);
             lists.Controls.Add(this.dgRecentOut, 1, 1);
             lists.Controls.Add(this.dgPayments, 2, 1);
-            this.Controls.AddRange(new Control[] { this.lblToday, this.lblParkedIn, this.lblParkedOut, this.lblTotal, this.lblPasses, this.btnRefresh, this.lblMessage, lists });
+            this.Controls.Add(lists);
+            this.Controls.Add(actions);
+            this.Controls.Add(counts);
             this.Name = "UC_Dashboard";
             this.Size = new Size(912, 560);
         }
