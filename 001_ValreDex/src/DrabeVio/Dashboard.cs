@@ -56,6 +56,10 @@ namespace DrabeVio
             // Tools menu: the forms that nothing else opens.
             AddTool("Camera settings", () => { using (var settings = new CameraSettingsForm()) settings.ShowDialog(this); });
             AddTool("Hardware settings", () => { using (var settings = new LaneWorkstationSettings(this)) settings.ShowDialog(this); });
+            AddTool("ANPR setup", () => { try { using (var setup = new LocalAnprSettings()) setup.ShowDialog(this); } catch (InvalidOperationException error) { MessageBox.Show(this, error.Message, "ANPR setup"); } });
+            AddTool("Camera live", () => { using (var live = new CameraLiveForm()) live.ShowDialog(this); });
+            AddTool("Camera audit", () => { using (var audit = new CameraAuditForm(auditMonitor)) audit.ShowDialog(this); });
+            AddTool("Camera review", () => { using (var review = new CameraReviewForm(auditMonitor)) review.ShowDialog(this); });
             AddTool("Customer display", () => CustomerDisplay.Configure(this));
             AddTool("Customer TV", () => CustomerTv.Configure(this));
             AddTool("LED boards", () => { using (var settings = new TrafficLedSettings()) settings.ShowDialog(this); });
