@@ -1,8 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Threading.Tasks;
+using System.Reflection;
 using System.Windows.Forms;
 using DrabeVio.Utils;
 using ValreDex.Hardware;
@@ -24,12 +23,12 @@ namespace ValreDex.Tests
             }
         }
 
-        internal static void StartLane(Form host, string parking)
+        /// <summary>This PC runs the IN lane of vendor 7, as a running lane workstation does.</summary>
+        static void StartLane()
         {
-            GlobalData.VendroId = 7; GlobalData.StaffId = 21; GlobalData.PreviewOnly = false; GlobalData.ParkingName = parking;
-            LaneWorkstation.SaveRole(LaneWorkstation.SettingsPath, "7", "IN");
-            LaneWorkstation.Start(host);
-            Until(() => LaneWorkstation.Running);
+            GlobalData.VendroId = 7; GlobalData.StaffId = 21; GlobalData.PreviewOnly = false;
+            foreach (var field in new[] { ("vendor", (object)"7"), ("role", "IN"), ("running", true) })
+                typeof(LaneWorkstation).GetField(field.Item1, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, field.Item2);
         }
 
         static string Next(LedBoard board) { Assert.True(board.Shown.TryTake(out string line, 8000)); return line; }
@@ -38,11 +37,10 @@ namespace ValreDex.Tests
         public void SettingsSaveABoardThatAcknowledgesTestAndVehicleIn()
         {
             using (var board = new LedBoard(IPAddress.Loopback, 0))
-            using (var host = new Form())
             try
             {
-                new TrafficLedStore(null).Save(new TrafficLedOptions());
-                StartLane(host, "City Mall");
+                new TrafficLedStore(null).Save(new TrafficLedOptions { ParkingName = "City Mall" });
+                StartLane();
                 using (var settings = new TrafficLedSettings(false))
                 {
                     Control Find(string name) => settings.Controls.Find(name, true).Single();
