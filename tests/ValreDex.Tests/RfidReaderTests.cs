@@ -10,6 +10,7 @@ using Xunit;
 namespace ValreDex.Tests
 {
     /// <summary>The reader child processes as the program starts them: ValreDex.exe itself, run by Mono.</summary>
+    [Collection("GlobalData")]
     public class RfidReaderTests
     {
         const string Tag = "34161FA820328E4000000002", Tid = "E2801160600002054A31B2C1", Signature = "0011223344556677";
