@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using DrabeVio;
+using DrabeVio.Screens;
 using DrabeVio.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -37,115 +39,100 @@ namespace ValreDex.Tests
         }
 
         [Fact]
-        public void StudioReadSavesAVehicleInWithItsPhotoAfterTheCountdownAndCancelStopsTheNext()
+        public void StudioReadSavesAVehicleInWithItsPhotoAfterTheCountdownAndCancelStopsTheNext() => UiThread.Run(async () =>
         {
-            CameraRig.SignIn();
+            await CameraRig.SignIn();
             rig.StartCamera(rig.Link());
             AutoParkingController.DefaultStore().Save(AutoParkingController.Scope(), new AutoParkingOptions { Enabled = true, DelaySeconds = 2 });
-            using (CameraRig.Ui())
-            using (var page = new Form())
+            string captures = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValreDex", "Desktop", "Captures");
+            string[] before = Directory.Exists(captures) ? Directory.GetFiles(captures, "*.jpg") : new string[0];
+            using (var host = new Form())
             {
-                var camera = new ParkingCameraPanel("in") { Dock = DockStyle.Right, Width = 420 };
-                var number = new TextBox();
-                page.Controls.Add(camera);
-                page.Controls.Add(number);
-                var detection = new VehicleDetection(page, () => false, () => number.Text, plate => number.Text = plate);
-                var bookings = new List<string>();
-                string photo = null;
-                new AutoParkingController(page, () => new AutoParkingSnapshot {
-                    Lane = "IN", SourceLane = detection.LocalReadLane, Plate = number.Text, ReadKey = detection.LocalReadKey, ReadUtc = detection.LocalReadUtc,
-                    LocalConfirmed = detection.LocalReadKey != null, Visible = page.Visible, VehicleType = "car", TypeChosen = true, BookingTypeAllowed = true,
-                    PaymentScreen = GlobalData.PayScreen, CashSelected = true, Amount = "" }, async () =>
-                {
-                    photo = await OptionalVehiclePhoto.Capture(camera.CaptureAsync);
-                    string plate = number.Text, booking = await Task.Run(() => VehicleIn(plate));
-                    bookings.Add(booking);
-                    PhotoQueue.Save(photo, booking, "in");
-                    return true;
-                });
-                page.Show();
-                CameraRig.Until(() => CameraRig.Text(camera).Contains("Local ANPR live · forwarding on"), "Studio preview");
+                UC_VehicleIn page = await VehicleInTests.Open(host);
+                var camera = ParkingCameraPanel.Find(page);
+                await UiThread.Until(() => CameraRig.Text(camera).Contains("Local ANPR live · forwarding on"), "Studio preview");
 
+                Label saved = UiThread.Find<Label>(page, "LastSavedEntry");
                 string first = CameraRig.Plate("KA");
                 rig.Feed(first);
-                CameraRig.Until(() => bookings.Count == 1, "automatic Vehicle IN");
-                Assert.Equal(first, number.Text);
+                await UiThread.Until(() => saved.Text.Contains(first), "automatic Vehicle IN");
                 Assert.Contains("Vehicle IN saved", CameraRig.Text(camera));
-                Assert.NotNull(photo);
-                CameraRig.Until(() => !File.Exists(Path.Combine(PhotoQueue.Folder, Path.GetFileNameWithoutExtension(photo) + ".json")), "photo upload");
-                using (var photos = new BookingPhotosForm(bookings[0], first))
+                string booking = Regex.Match(saved.Text, @"Booking: (\d+)").Groups[1].Value;
+                string photo = Directory.GetFiles(captures, "*.jpg").Except(before).Single();
+                await UiThread.Until(() => !File.Exists(Path.Combine(PhotoQueue.Folder, Path.GetFileNameWithoutExtension(photo) + ".json")), "photo upload");
+                using (var photos = new BookingPhotosForm(booking, first))
                 {
                     photos.Show();
-                    CameraRig.Until(() => CameraRig.Text(photos).Contains("Saved on server · Booking " + bookings[0]), "IN photo from the server");
+                    await UiThread.Until(() => CameraRig.Text(photos).Contains("Saved on server · Booking " + booking), "IN photo from the server");
                     Assert.Contains(CameraRig.All(photos).OfType<PictureBox>(), p => p.Image != null);
                 }
 
-                number.Text = "";
-                detection.Reset();
                 rig.Feed(CameraRig.Plate("TN"));
-                CameraRig.Until(() => CameraRig.Text(camera).Contains("Auto-IN in"), "countdown");
-                CameraRig.All(camera).OfType<Button>().Single(b => b.Name == "CancelAutomaticParking").PerformClick();
-                var wait = DateTime.UtcNow.AddSeconds(4);
-                CameraRig.Until(() => DateTime.UtcNow > wait, "pause");
-                Assert.Single(bookings);
+                await UiThread.Until(() => CameraRig.Text(camera).Contains("Auto-IN in"), "countdown");
+                UiThread.Find<Button>(camera, "CancelAutomaticParking").PerformClick();
+                await Task.Delay(4000);
+                Assert.Contains(first, saved.Text);
                 Assert.Contains("Automatic action cancelled", CameraRig.Text(camera));
             }
-        }
+        });
 
         [Fact]
-        public void AuditListsASightingWithItsDailyCsvAndReviewMatchesTheCorrectedPlate()
+        public void AuditListsASightingWithItsDailyCsvAndReviewMatchesTheCorrectedPlate() => UiThread.Run(async () =>
         {
-            CameraRig.SignIn();
+            await CameraRig.SignIn();
             var connection = rig.Link();
             rig.StartCamera(connection);
             string booked = CameraRig.Plate("MH"), misread = CameraRig.Plate("GJ");
             VehicleIn(booked);
             rig.Feed(misread);
-            CameraRig.Until(() => LocalAnprConnection.Request(connection, "/api/events?after=0")["events"].Any(e => (string)e["plate"] == misread), "Studio sighting");
-            using (CameraRig.Ui())
+            await UiThread.Until(() => LocalAnprConnection.Request(connection, "/api/events?after=0")["events"].Any(e => (string)e["plate"] == misread), "Studio sighting");
             using (var monitor = new CameraAuditMonitor())
             {
                 string day = AuditRules.Day(AuditRules.Now);
-                CameraRig.Until(() => monitor.CloudStatus.StartsWith("Vendor panel synced") && monitor.Store.Read(day).Any(r => r.Plate == misread), "audit import and sync");
+                await UiThread.Until(() => monitor.CloudStatus.StartsWith("Vendor panel synced") && monitor.Store.Read(day).Any(r => r.Plate == misread), "audit import and sync");
                 string csv = Path.Combine(monitor.Store.Folder, day + "-daily-audit.csv");
-                CameraRig.Until(() => File.Exists(csv) && File.ReadAllText(csv).Contains(misread), "daily audit CSV");
+                await UiThread.Until(() => File.Exists(csv) && File.ReadAllText(csv).Contains(misread), "daily audit CSV");
+                // The operator picks the audit day (India time), whatever this PC's time zone.
+                var picked = DateTime.ParseExact(day, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                 using (var audit = new CameraAuditForm(monitor))
                 {
+                    CameraRig.All(audit).OfType<DateTimePicker>().Single().Value = picked;
                     audit.Show();
                     var grid = CameraRig.All(audit).OfType<DataGridView>().Single();
-                    CameraRig.Until(() => grid.Rows.Cast<DataGridViewRow>().Any(r => (string)r.Cells[0].Value == misread), "audit row");
+                    await UiThread.Until(() => grid.Rows.Cast<DataGridViewRow>().Any(r => (string)r.Cells[0].Value == misread), "audit row");
                 }
                 using (var review = new CameraReviewForm(monitor))
                 {
+                    CameraRig.All(review).OfType<DateTimePicker>().Single().Value = picked;
                     review.Show();
                     var grid = CameraRig.All(review).OfType<DataGridView>().Single();
+                    var save = CameraRig.All(review).OfType<Button>().Single(b => b.Text == "Save correction & match");
                     DataGridViewRow row = null;
-                    CameraRig.Until(() => (row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells[0].Value == misread)) != null, "review row");
+                    await UiThread.Until(() => (row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells[0].Value == misread)) != null && save.Enabled, "review row");
                     grid.CurrentCell = row.Cells[0];
                     var boxes = CameraRig.All(review).OfType<TextBox>().ToList();
                     boxes.Single(b => b.MaxLength == 12).Text = booked;
                     boxes.Single(b => b.MaxLength == 240).Text = "Plate misread, photo checked";
                     CameraRig.All(review).OfType<CheckBox>().Single().Checked = true;
-                    CameraRig.All(review).OfType<Button>().Single(b => b.Text == "Save correction & match").PerformClick();
-                    CameraRig.Until(() => CameraRig.Text(review).Contains("Saved. Booking matched and removed from review."), "matched correction");
+                    save.PerformClick();
+                    await UiThread.Until(() => CameraRig.Text(review).Contains("Saved. Booking matched and removed from review."), "matched correction");
                 }
             }
-        }
+        });
 
         [Fact]
-        public void CameraLiveShowsTheStudiosCameraWithLiveFrames()
+        public void CameraLiveShowsTheStudiosCameraWithLiveFrames() => UiThread.Run(async () =>
         {
-            CameraRig.SignIn();
+            await CameraRig.SignIn();
             rig.Link();
-            using (CameraRig.Ui())
             using (var live = new CameraLiveForm())
             {
                 live.Show();
-                CameraRig.Until(() => CameraRig.Text(live).Contains("LAN scan is off in this ANPR Studio."), "camera catalog");
+                await UiThread.Until(() => CameraRig.Text(live).Contains("LAN scan is off in this ANPR Studio."), "camera catalog");
                 Assert.Contains("IN gate", CameraRig.Text(live));
-                CameraRig.Until(() => CameraRig.Text(live).Contains("● LIVE") && CameraRig.All(live).OfType<PictureBox>().Any(p => p.Image != null), "live frame");
+                await UiThread.Until(() => CameraRig.Text(live).Contains("● LIVE") && CameraRig.All(live).OfType<PictureBox>().Any(p => p.Image != null), "live frame");
                 live.Close();
             }
-        }
+        });
     }
 }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using DrabeVio;
 using DrabeVio.Utils;
@@ -48,7 +49,9 @@ namespace ValreDex.Tests
             var process = Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = folder ?? "", UseShellExecute = false, RedirectStandardOutput = true });
             started.Add(process);
             var line = process.StandardOutput.ReadLineAsync();
-            Assert.True(line.Wait(10000) && line.Result.StartsWith(ready), program + " " + arguments + " did not start");
+            if (line.Wait(10000) && line.Result != null && line.Result.StartsWith(ready)) return;
+            Dispose();
+            Assert.Fail(program + " " + arguments + " did not start");
         }
 
         private static int FreePort()
@@ -91,9 +94,9 @@ namespace ValreDex.Tests
         }
 
         /// <summary>Signs in the seed staff and makes this PC the IN lane, as a running lane workstation does.</summary>
-        internal static void SignIn()
+        internal static async Task SignIn()
         {
-            Login.Apply(new SessionSignInClient().Authenticate("asha", "asha-pass-21", 0, 0, CancellationToken.None).GetAwaiter().GetResult());
+            Login.Apply(await new SessionSignInClient().Authenticate("asha", "asha-pass-21", 0, 0, CancellationToken.None));
             var fields = typeof(LaneWorkstation);
             fields.GetField("vendor", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, LaneWorkstation.Vendor);
             fields.GetField("role", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, "IN");
@@ -102,40 +105,16 @@ namespace ValreDex.Tests
 
         internal static string Plate(string prefix) => prefix + new Random().Next(10, 99) + "ZQ" + new Random().Next(1000, 9999);
 
-        /// <summary>Runs the WinForms message loop until the condition holds.</summary>
-        internal static void Until(Func<bool> done, string what, int seconds = 20)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < end, "Timed out: " + what);
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-        }
-
         internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         internal static string Text(Control root) => string.Join("\n", All(root).OfType<Label>().Select(l => l.Text));
 
-        /// <summary>Async continuations of the forms run on this thread's message loop while a test waits.</summary>
-        internal static IDisposable Ui()
-        {
-            var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            return new Restore(() => SynchronizationContext.SetSynchronizationContext(previous));
-        }
-
-        private sealed class Restore : IDisposable
-        {
-            private readonly Action undo;
-            internal Restore(Action action) { undo = action; }
-            public void Dispose() => undo();
-        }
-
         public void Dispose()
         {
             foreach (var process in started) { try { process.Kill(); } catch { } process.Dispose(); }
+            started.Clear();
+            // Pages opened by later tests connect no camera.
+            typeof(LaneWorkstation).GetField("running", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
         }
     }
 }

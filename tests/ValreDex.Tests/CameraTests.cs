@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using DrabeVio.Screens;
 using Newtonsoft.Json.Linq;
 using ValreDex.Hardware;
 using Xunit;
@@ -16,40 +17,38 @@ namespace ValreDex.Tests
         [Fact]
         public void InCameraShowsPreviewTakesSnapshotFillsAFedPlateAndExplainsAWrongPassword()
         {
-            CameraRig.SignIn();
-            using (CameraRig.Ui())
-            using (var rig = new CameraRig("gate-pass"))
-            using (var page = new Form())
+            using (var rig = new CameraRig("gate-pass")) UiThread.Run(async () =>
             {
+                await CameraRig.SignIn();
                 rig.Link();
                 Settings1.Default.camera_ipaddress = "127.0.0.1";
                 Settings1.Default.camera_port = rig.CameraPort.ToString();
                 Settings1.Default.camera_username = "admin";
                 Settings1.Default.camera_password = "wrong";
-                var camera = new ParkingCameraPanel("in") { Dock = DockStyle.Right, Width = 420 };
-                var number = new TextBox();
-                page.Controls.Add(camera);
-                page.Controls.Add(number);
-                using (new VehicleDetection(page, () => false, () => number.Text, plate => number.Text = plate))
+                using (var host = new Form())
                 {
-                    page.Show();
-                    CameraRig.Until(() => CameraRig.Text(camera).Contains(CameraConnection.Failure("Camera login", 1)), "wrong password advice");
+                    UC_VehicleIn page = await VehicleInTests.Open(host);
+                    var camera = ParkingCameraPanel.Find(page);
+                    await UiThread.Until(() => CameraRig.Text(camera).Contains(CameraConnection.Failure("Camera login", 1)), "wrong password advice");
 
                     Settings1.Default.camera_password = "gate-pass";
                     CameraRig.All(camera).OfType<Button>().Single(b => b.Text == "Reconnect camera").PerformClick();
                     Control live = camera.Controls["CameraLiveView"];
-                    CameraRig.Until(() => CameraRig.Text(camera).Contains("Live · ANPR ready") && live.BackgroundImage != null, "camera preview");
+                    await UiThread.Until(() => CameraRig.Text(camera).Contains("Live · ANPR ready") && live.BackgroundImage != null, "camera preview");
 
-                    string photo = camera.CaptureAsync().Result;
-                    Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValreDex", "Desktop", "Captures"), Path.GetDirectoryName(photo));
+                    string captures = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValreDex", "Desktop", "Captures");
+                    string[] before = Directory.Exists(captures) ? Directory.GetFiles(captures) : new string[0];
+                    UiThread.Find<Button>(page, "btnImageCapture").PerformClick();
+                    await UiThread.Until(() => UiThread.Find<Label>(page, "lblMessage").Text.StartsWith("Snapshot saved on this PC."), "snapshot");
+                    string photo = Directory.GetFiles(captures).Except(before).Single();
+                    Assert.Equal(".jpg", Path.GetExtension(photo));
                     Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(photo).Take(2));
-                    Assert.False(File.Exists(photo + ".bmp"));
 
                     string plate = CameraRig.Plate("KA");
                     rig.Feed(plate);
-                    CameraRig.Until(() => number.Text == plate, "fed plate in the number field");
+                    await UiThread.Until(() => UiThread.Find<TextBox>(page, "txtVehicleNumber").Text == plate, "fed plate in the number field");
                 }
-            }
+            });
         }
 
         [Fact]

@@ -28,8 +28,12 @@ namespace ValreDex.Tests
                 try
                 {
                     Assert.Equal("Connected - waiting for tag", (string)JObject.Parse(worker.StandardOutput.ReadLine())["Status"]);
-                    reader.Feed(Tag, Tid, Signature);
-                    JObject line = JObject.Parse(worker.StandardOutput.ReadLine());
+                    // The worker clears the reader's buffer just after it reports Connected, so the
+                    // tag stays in front of the reader (fed again) until the worker reports it.
+                    var next = worker.StandardOutput.ReadLineAsync();
+                    for (int i = 0; i < 20 && !next.IsCompleted; i++) { reader.Feed(Tag, Tid, Signature); next.Wait(500); }
+                    Assert.True(next.IsCompleted, "no tag line from the worker");
+                    JObject line = JObject.Parse(next.Result);
                     Assert.Equal(new[] { Tag, tid, signature, null }, new[] { "EPC", "TID", "Signature", "Status" }.Select(x => (string)line[x]));
                 }
                 finally { worker.Kill(); }

@@ -44,6 +44,7 @@ namespace ValreDex.Tests
         [Fact]
         public void SignInFormFillsTheSignedInStaff() => UiThread.Run(async () =>
         {
+            DesktopSession.Clear();
             using (var login = new Login())
             {
                 login.Show();

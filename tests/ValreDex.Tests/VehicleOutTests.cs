@@ -22,8 +22,6 @@ namespace ValreDex.Tests
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "vdx-out-" + Guid.NewGuid().ToString("N"));
         Form host;
-        SynchronizationContext runner;
-        ThisThread resume;
         UC_VehicleOut page;
 
         public VehicleOutTests()
@@ -36,9 +34,8 @@ namespace ValreDex.Tests
 
         public void Dispose()
         {
-            host?.Dispose(); resume?.Stop(); Login.Clear();
-            WindowsFormsSynchronizationContext.AutoInstall = true;
-            if (resume != null) SynchronizationContext.SetSynchronizationContext(runner);
+            if (host != null) UiThread.Run(() => { host.Dispose(); return Task.CompletedTask; });
+            Login.Clear();
         }
 
         static string Server(string url, object request) =>
@@ -55,51 +52,22 @@ namespace ValreDex.Tests
             return (JObject)reply["response"];
         }
 
-        /// <summary>
-        /// The page's awaits resume on the test thread, run by a timer of this thread so they also
-        /// run inside dialogs' modal loops. Mono's WinForms context would post them to the first
-        /// UI thread of the process (maybe another test's), and every new Control installs it
-        /// unless AutoInstall is off.
-        /// </summary>
-        sealed class ThisThread : SynchronizationContext
-        {
-            readonly System.Collections.Concurrent.ConcurrentQueue<Action> posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
-            readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 10 };
-            internal ThisThread()
-            {
-                SetSynchronizationContext(this);
-                timer.Tick += delegate { while (posted.TryDequeue(out Action next)) next(); };
-                timer.Start();
-            }
-            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue(() => d(state));
-            internal void Stop() => timer.Dispose();
-        }
-
         static string Plate() => "TS" + new Random().Next(10, 99) + "OUT" + new Random().Next(1000, 9999);
 
         T Find<T>(string name) where T : Control => (T)page.Controls.Find(name, true).Single();
 
-        static void Pump(Func<bool> done, int seconds = 30)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < until;) { Application.DoEvents(); Thread.Sleep(15); }
-            Assert.True(done());
-        }
-
         /// <summary>Opens the page in a window, searches the text and waits for the booking or the server's message.</summary>
-        string Search(string text)
+        async Task<string> Search(string text)
         {
             if (page == null)
             {
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                runner = SynchronizationContext.Current;
                 host = new Form { Width = 1200, Height = 800 };
                 host.Controls.Add(page = new UC_VehicleOut { Dock = DockStyle.Fill });
                 host.Show();
-                resume = new ThisThread();
             }
             Find<TextBox>("txtVehicleNumber1").Text = text;
             Find<Button>("btnOutDetails").PerformClick();
-            Pump(() => Find<Control>("lblMessage").Text != "");
+            await UiThread.Until(() => Find<Control>("lblMessage").Text != "", "the search");
             return Find<Control>("lblMessage").Text;
         }
 
@@ -112,27 +80,27 @@ namespace ValreDex.Tests
             return timer;
         }
 
-        string ConfirmOut(string payment, Action duringDialog = null)
+        async Task<string> ConfirmOut(string payment, Action duringDialog = null)
         {
             Find<RadioButton>(payment).Checked = true;
             using (duringDialog == null ? null : OnDialog(duringDialog))
             {
                 Find<Button>("btnVehicleOut").PerformClick();
-                Pump(() => Find<Button>("btnVehicleOut").Enabled, 60);
+                await UiThread.Until(() => Find<Button>("btnVehicleOut").Enabled, "the OUT");
             }
             return Find<Control>("lblMessage").Text;
         }
 
         [Fact]
-        public void CashAsksTheCashQuestionNoKeepsTheVehicleInYesClosesItAndPrints()
+        public void CashAsksTheCashQuestionNoKeepsTheVehicleInYesClosesItAndPrints() => UiThread.Run(async () =>
         {
             string plate = Plate();
             Park(plate, "car");
-            Assert.Equal("Vehicle found.", Search(plate.ToLowerInvariant()));
+            Assert.Equal("Vehicle found.", await Search(plate.ToLowerInvariant()));
             // Under an hour on the car bands: the 0-2 h base fare.
             Assert.Equal("40", Find<TextBox>("txtDueParkingAmount").Text);
             string asked = null;
-            Assert.Equal("Cash not collected · vehicle stays IN.", ConfirmOut("rBtnCash", () =>
+            Assert.Equal("Cash not collected · vehicle stays IN.", await ConfirmOut("rBtnCash", () =>
             {
                 var dialog = Application.OpenForms.OfType<CashCollectionDialog>().FirstOrDefault();
                 if (dialog == null) return;
@@ -140,23 +108,23 @@ namespace ValreDex.Tests
                 ((Button)dialog.Controls.Find("btnCashNotReceived", true)[0]).PerformClick();
             }));
             Assert.Contains("Vehicle: " + plate + "|Cash to collect: ₹40", asked);
-            Assert.Equal("Vehicle found.", Search(plate));
-            string done = ConfirmOut("rBtnCash", () => Application.OpenForms.OfType<CashCollectionDialog>().FirstOrDefault()?.Controls.Find("btnCashReceived", true).Cast<Button>().Single().PerformClick());
+            Assert.Equal("Vehicle found.", await Search(plate));
+            string done = await ConfirmOut("rBtnCash", () => Application.OpenForms.OfType<CashCollectionDialog>().FirstOrDefault()?.Controls.Find("btnCashReceived", true).Cast<Button>().Single().PerformClick());
             Assert.StartsWith("Vehicle Out Successfully", done);
             Assert.Contains(" Slip ", done);
             Assert.DoesNotContain("server time", done);
-            Assert.Equal("Vehicle is not in parking.", Search(plate));
-        }
+            Assert.Equal("Vehicle is not in parking.", await Search(plate));
+        });
 
         [Fact]
-        public void UpiStaysPendingWhileUnpaidAndCheckPaymentCompletesOutOncePaid()
+        public void UpiStaysPendingWhileUnpaidAndCheckPaymentCompletesOutOncePaid() => UiThread.Run(async () =>
         {
             string plate = Plate();
             Park(plate, "car");
-            Search(plate);
+            await Search(plate);
             string pending = null, shown = null;
             bool keptWhileUnpaid = false;
-            string done = ConfirmOut("rBtnUPI", () =>
+            string done = await ConfirmOut("rBtnUPI", () =>
             {
                 var checkout = Application.OpenForms.OfType<UpiPaymentForm>().FirstOrDefault();
                 var texts = checkout?.Controls.Find("PaymentQrCard", true).Single().Parent.Controls.OfType<Label>().Select(l => l.Text);
@@ -177,30 +145,30 @@ namespace ValreDex.Tests
             Assert.Contains("QR unavailable", shown);
             Assert.StartsWith("Vehicle Out Successfully", done);
             Assert.False(PendingPayments.HasVehicle(plate));
-        }
+        });
 
         [Fact]
-        public void FastagVehicleCompletesOutThroughTheBanksStatusReply()
+        public void FastagVehicleCompletesOutThroughTheBanksStatusReply() => UiThread.Run(async () =>
         {
             const string plate = "KA05MX4321", tag = "34161FA820328E4000000002";
             string booking = (string)Park(plate, "bike", tag)["booking_id"];
-            Search(plate);
+            await Search(plate);
             Assert.Equal(tag, Find<TextBox>("txtTagId").Text);
             Assert.True(Find<RadioButton>("rBtnFastTag").Checked);
-            Assert.StartsWith("Vehicle Out Successfully", ConfirmOut("rBtnFastTag"));
+            Assert.StartsWith("Vehicle Out Successfully", await ConfirmOut("rBtnFastTag"));
             FastagEntry entry = FastagJournal.Read(booking);
             Assert.Equal("accepted", entry.State);
             Assert.False(string.IsNullOrEmpty(entry.MessageId));
-        }
+        });
 
         [Fact]
-        public void TicketSerialFindsTheBookingAndPassClosesIt()
+        public void TicketSerialFindsTheBookingAndPassClosesIt() => UiThread.Run(async () =>
         {
             string plate = Plate();
-            Assert.Equal("Vehicle found.", Search((string)Park(plate, "car")["serial_number"]));
+            Assert.Equal("Vehicle found.", await Search((string)Park(plate, "car")["serial_number"]));
             Assert.Equal(plate, Find<TextBox>("txtVehicleNumber").Text);
-            Assert.StartsWith("Vehicle Out Successfully", ConfirmOut("rBtnStaff"));
-        }
+            Assert.StartsWith("Vehicle Out Successfully", await ConfirmOut("rBtnStaff"));
+        });
     }
 
     /// <summary>Rules the OUT payment paths rest on.</summary>
