@@ -161,9 +161,9 @@ static class ParkingRoutes
     /// <summary>
     /// resource "desktop_history". Date range choice: both ends are INCLUSIVE calendar days of
     /// the site's time zone (seed utc_offset_minutes). UC_History sends end_date = To when the
-    /// From and To pickers differ (a user picking 1st..3rd means to see the 3rd), and To + 1 day
-    /// only when the two picker values are identical; inclusive never hides the chosen To day,
-    /// at the cost of also listing the following day in that identical-picker case.
+    /// From and To dates differ (a user picking 1st..3rd means to see the 3rd), and To + 1 day
+    /// when both pickers show the same date; inclusive never hides the chosen To day, at the
+    /// cost of also listing the following day in that one-day case.
     /// </summary>
     static Task<IResult> History(HttpContext c)
     {
@@ -193,7 +193,7 @@ static class ParkingRoutes
             id = b.Id.ToString(), customer_id = "", staff_name = b.StaffName,
             parking_name = Seed.Vendor.ParkingName, parking_address = Seed.Vendor.Address,
             vehicle_status = b.Open ? "In" : "Out", vehicle_number = b.Plate, vehicle_type = b.VehicleType,
-            qr_type = b.ParkingType == "Pass" ? "Pass" : "", staff_vehicle_type = b.InPaymentType == "Staff" ? "yes" : "no",
+            qr_type = b.ParkingType == "Pass" ? "Pass" : null, staff_vehicle_type = b.InPaymentType == "Staff" ? "yes" : "no",
             vehicle_in_date_time = Text(b.InEpoch), vehicle_out_date_time = Text(b.OutEpoch),
             vehicle_in_diff = $"{(int)span.TotalHours}:{span.Minutes:00}",
             time_in_days = span.Days, time_in_hours = span.Hours, time_in_minutes = span.Minutes,

@@ -63,6 +63,7 @@ namespace DrabeVio
             AddTool("Customer display", () => CustomerDisplay.Configure(this));
             AddTool("Customer TV", () => CustomerTv.Configure(this));
             AddTool("LED boards", () => { using (var settings = new TrafficLedSettings()) settings.ShowDialog(this); });
+            AddTool("Shared hardware", () => HubNetwork.Show(this));
             SessionRecovery.Changed += SessionChanged;
             Shown += Dashboard_Shown;
             FormClosed += Dashboard_FormClosed;

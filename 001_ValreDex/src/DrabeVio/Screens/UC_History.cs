@@ -99,7 +99,7 @@ namespace DrabeVio.Screens
                     staff_id = Convert.ToString(GlobalData.StaffId),
                     vendor_id = Convert.ToString(GlobalData.VendroId),
                     start_date = dtpicker_from.Value.ToString("yyyy-MM-dd"),
-                    end_date = dtpicker_from.Value == dtpicker_to.Value ? dtpicker_to.Value.AddDays(1).ToString("yyyy-MM-dd") : dtpicker_to.Value.ToString("yyyy-MM-dd")
+                    end_date = dtpicker_from.Value.Date == dtpicker_to.Value.Date ? dtpicker_to.Value.AddDays(1).ToString("yyyy-MM-dd") : dtpicker_to.Value.ToString("yyyy-MM-dd")
                 };
                 var payload = JObject.FromObject(request);
                 payload["resource"] = "desktop_history";
@@ -139,7 +139,7 @@ namespace DrabeVio.Screens
                         base_fare_amount = a.base_fare_amount,
                         staff_name = a.staff_name,
                         vehicle_status = a.vehicle_status,
-                        qr_type = a.staff_vehicle_type == "yes" ? "Staff/Free Vehicle" : (a.qr_type != "" ? "Vehicle Pass (Pass)" : "Direct")
+                        qr_type = a.staff_vehicle_type == "yes" ? "Staff/Free Vehicle" : (!string.IsNullOrEmpty(a.qr_type) ? "Vehicle Pass (Pass)" : "Direct")
                     });
                     dgView.DataSource = list.ToList();
                     Page?.Ready();
