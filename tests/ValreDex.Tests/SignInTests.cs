@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -68,21 +69,30 @@ namespace ValreDex.Tests
         });
 
         [Fact]
-        public void RejectedSessionAsksForSignInUntilStaffSignInAgain() => UiThread.Run(async () =>
+        public void RejectedSessionShowsTheMainWindowsSignInUntilStaffSignInAgain() => UiThread.Run(async () =>
         {
             await SignIn("ravi", "ravi-pass-22");
             string rejected = GlobalData.AuthToken;
-            await RememberedGate.SignOut(rejected);
-            Assert.False(await AppAccess.Refresh());
-            Assert.True(SessionRecovery.Required);
-
-            using (var restore = new SessionSignInForm())
+            using (var dashboard = new Dashboard())
             {
-                restore.Show();
+                // The hardware and camera duties of the Shown handler belong to other tests.
+                dashboard.Shown -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), dashboard, typeof(Dashboard).GetMethod("Dashboard_Shown", BindingFlags.NonPublic | BindingFlags.Instance));
+                dashboard.Show();
+                await RememberedGate.SignOut(rejected);
+                Assert.False(await AppAccess.Refresh());
+                Assert.True(SessionRecovery.Required);
+                var banner = UiThread.Find<Panel>(dashboard, "panelSession");
+                await UiThread.Until(() => banner.Visible, "the session banner");
+                var signIn = UiThread.Find<Button>(banner, "btnSessionSignIn");
+                Assert.True(banner.ClientRectangle.Contains(signIn.Bounds));
+
+                dashboard.BeginInvoke((Action)(() => signIn.PerformClick()));
+                await UiThread.Until(() => Application.OpenForms.OfType<SessionSignInForm>().Any(f => f.Visible), "the sign-in dialog");
+                var restore = Application.OpenForms.OfType<SessionSignInForm>().Single();
                 UiThread.Find<TextBox>(restore, "StaffLogin").Text = "ravi";
                 UiThread.Find<TextBox>(restore, "StaffPassword").Text = "ravi-pass-22";
                 restore.Controls.OfType<Button>().Single().PerformClick();
-                await UiThread.Until(() => restore.DialogResult == DialogResult.OK, "the restored session");
+                await UiThread.Until(() => !banner.Visible, "the banner to close");
             }
             Assert.False(SessionRecovery.Required);
             Assert.NotEqual(rejected, GlobalData.AuthToken);

@@ -207,7 +207,7 @@ namespace DrabeVio
             this.btnLogout.Click += new EventHandler(this.btnLogout_Click);
             this.panelHeader.Controls.AddRange(new Control[] { this.avatar, this.lblParkingName, this.lblStaffName, this.btnScanQr, this.btnTools, this.btnLogout });
             this.panelSession.Dock = DockStyle.Top;
-            this.panelSession.Height = 44;
+            this.panelSession.Size = new Size(1100, 44); // as the header: the Sign in button keeps its place
             this.panelSession.Name = "panelSession";
             this.panelSession.Visible = false;
             this.panelSession.BackColor = Color.FromArgb(253, 236, 200);
