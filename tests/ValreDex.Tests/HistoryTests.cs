@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -17,18 +16,11 @@ namespace ValreDex.Tests
     [Collection("GlobalData")]
     public class HistoryTests
     {
-        static readonly ConcurrentQueue<Uri> Sent = new ConcurrentQueue<Uri>();
+        static HistoryTests() => WebRequest.RegisterPrefix("https://www.vendor-host.example/", new VehicleInTests.Recorder());
 
-        /// <summary>Records every history request the page sends, then sends it as usual.</summary>
-        sealed class Recorder : IWebRequestCreate
-        {
-            public WebRequest Create(Uri uri) { Sent.Enqueue(uri); return WebRequest.CreateDefault(uri); }
-        }
+        static JObject LastSent() => VehicleInTests.LastSent("app_access.php");
 
-        static HistoryTests() => WebRequest.RegisterPrefix("https://www.vendor-host.example/", new Recorder());
-
-        static JObject LastSent() =>
-            JObject.Parse(Uri.UnescapeDataString(Sent.Last().Query.Substring("?request=".Length)));
+        static int Sent => VehicleInTests.Sent.Count(x => x.Host == "www.vendor-host.example");
 
         /// <summary>Picks the range and selects View records; returns the page's feedback line.</summary>
         static async Task<string> View(UC_History page, DateTime from, DateTime to)
@@ -70,9 +62,9 @@ namespace ValreDex.Tests
                 Assert.Equal(new[] { today.AddDays(-2).ToString("yyyy-MM-dd"), today.ToString("yyyy-MM-dd") },
                     new[] { (string)LastSent()["start_date"], (string)LastSent()["end_date"] });
 
-                int sent = Sent.Count;
+                int sent = Sent;
                 Assert.Equal("From date must be on or before To date.", await View(page, today, today.AddDays(-1)));
-                Assert.Equal(sent, Sent.Count);
+                Assert.Equal(sent, Sent);
             }
         });
 
@@ -85,10 +77,10 @@ namespace ValreDex.Tests
                 var page = new UC_History { Dock = DockStyle.Fill };
                 host.Controls.Add(page);
                 host.Show();
-                int sent = Sent.Count;
+                int sent = Sent;
                 Assert.Equal("Your parking administrator has not enabled Parking History for your staff account.",
                     await View(page, DateTime.Today, DateTime.Today));
-                Assert.Equal(sent, Sent.Count);
+                Assert.Equal(sent, Sent);
             }
         });
     }

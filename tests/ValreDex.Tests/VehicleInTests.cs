@@ -22,10 +22,10 @@ namespace ValreDex.Tests
     [Collection("GlobalData")]
     public class VehicleInTests
     {
-        static readonly ConcurrentQueue<Uri> Sent = new ConcurrentQueue<Uri>();
+        internal static readonly ConcurrentQueue<Uri> Sent = new ConcurrentQueue<Uri>();
 
         /// <summary>Records every request the page sends to the IN hosts, then sends it as usual.</summary>
-        sealed class Recorder : IWebRequestCreate
+        internal sealed class Recorder : IWebRequestCreate
         {
             public WebRequest Create(Uri uri) { Sent.Enqueue(uri); return WebRequest.CreateDefault(uri); }
         }
@@ -37,7 +37,7 @@ namespace ValreDex.Tests
         }
 
         /// <summary>The request JSON of the last call to the route.</summary>
-        static JObject LastSent(string route)
+        internal static JObject LastSent(string route)
         {
             Uri uri = Sent.LastOrDefault(x => x.AbsolutePath.EndsWith(route));
             return uri == null ? null : JObject.Parse(Uri.UnescapeDataString(uri.Query.Substring("?request=".Length)));
