@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -18,13 +17,8 @@ namespace ValreDex.Hardware
         /// <summary>Largest packet Read accepts when its caller passes 0.</summary>
         const int DefaultLimit = 16 << 20;
 
-        /// <summary>A dotted IPv4 address on a private LAN (10/8, 172.16/12, 192.168/16).</summary>
-        internal static bool Local(string ip)
-        {
-            if (ip == null || !Regex.IsMatch(ip, @"^\d{1,3}(\.\d{1,3}){3}$") || !IPAddress.TryParse(ip, out IPAddress address)) return false;
-            byte[] a = address.GetAddressBytes();
-            return a[0] == 10 || (a[0] == 192 && a[1] == 168) || (a[0] == 172 && a[1] >= 16 && a[1] <= 31);
-        }
+        /// <summary>A dotted IPv4 address on a private LAN, by the same rule as the TV link's.</summary>
+        internal static bool Local(string ip) => Payments.TvLanWire.LocalAddress(ip);
 
         /// <summary>Lowercase hex SHA-256 of the data.</summary>
         internal static string Hash(byte[] data)
