@@ -91,6 +91,24 @@ namespace ValreDex.Tests
             return Find<Control>("lblMessage").Text;
         }
 
+        const string SlipQueue = "/var/spool/valredex-slips";
+
+        static string[] Slips() => Directory.Exists(SlipQueue) ? Directory.GetFiles(SlipQueue, "job-*.ps") : new string[0];
+
+        /// <summary>Waits for a new job at the stand-in printer (stubs/setup-printer) whose text, read by ps2ascii, holds the plate.</summary>
+        static async Task<string> PrintedSlip(string[] before, string plate)
+        {
+            for (int i = 0; i < 100; i++, await Task.Delay(100))
+                foreach (string job in Slips().Except(before))
+                {
+                    var reader = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ps2ascii", "\"" + job + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+                    string text = reader.StandardOutput.ReadToEnd();
+                    reader.WaitForExit();
+                    if (text.Contains(plate)) return text;
+                }
+            throw new TimeoutException("No slip with " + plate + " reached " + SlipQueue + ".");
+        }
+
         [Fact]
         public void CashAsksTheCashQuestionNoKeepsTheVehicleInYesClosesItAndPrints() => UiThread.Run(async () =>
         {
@@ -109,9 +127,23 @@ namespace ValreDex.Tests
             }));
             Assert.Contains("Vehicle: " + plate + "|Cash to collect: ₹40", asked);
             Assert.Equal("Vehicle found.", await Search(plate));
-            string done = await ConfirmOut("rBtnCash", () => Application.OpenForms.OfType<CashCollectionDialog>().FirstOrDefault()?.Controls.Find("btnCashReceived", true).Cast<Button>().Single().PerformClick());
+            CustomerTv.State.Idle(GlobalData.ParkingName);
+            string screen = null;
+            string[] jobs = Slips();
+            string done = await ConfirmOut("rBtnCash", () =>
+            {
+                var dialog = Application.OpenForms.OfType<CashCollectionDialog>().FirstOrDefault();
+                if (dialog == null) return;
+                // What the customer sees while the cashier is asked about the cash.
+                screen = (string)JObject.Parse(CustomerTv.State.Snapshot(out _))["method"];
+                dialog.Controls.Find("btnCashReceived", true).Cast<Button>().Single().PerformClick();
+            });
+            Assert.Equal("SMART PARKING", screen);
             Assert.StartsWith("Vehicle Out Successfully", done);
-            Assert.Contains(" Slip ", done);
+            Assert.Contains(" Slip sent to ", done);
+            // The exit slip as the printer stand-in received it, read back as text.
+            string slip = await PrintedSlip(jobs, plate);
+            Assert.Matches(@"Cash +INR 40\.00", slip);
             Assert.DoesNotContain("server time", done);
             Assert.Equal("Vehicle is not in parking.", await Search(plate));
         });

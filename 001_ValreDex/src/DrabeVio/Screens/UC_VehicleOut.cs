@@ -213,8 +213,8 @@ namespace DrabeVio.Screens
                 ParkingCameraPanel camera = ParkingCameraPanel.Find(this);
                 photo = await OptionalVehiclePhoto.Capture(camera == null ? null : new Func<Task<string>>(camera.CaptureAsync));
                 if (payType == "Upi") { await UpiOut(due); return; }
-                if ((payType == "Cash" || payType == "Fastag") && detail.due_parking_price > 0)
-                    CustomerDisplay.Begin(customer = Guid.NewGuid().ToString("N"), payType.ToLowerInvariant(), detail.vehicle_number, due);
+                if (payType == "Fastag" && detail.due_parking_price > 0)
+                    CustomerDisplay.Begin(customer = Guid.NewGuid().ToString("N"), "fastag", detail.vehicle_number, due);
                 if (payType == "Fastag") saved = await FastagOut(due);
                 else if (CashCollection.Confirm(this, detail.vehicle_number, payType, due)) saved = await CompleteOut(payType, payType == "Staff" ? "0" : due, null, true);
                 else lblMessage.Text = "Cash not collected · vehicle stays IN.";

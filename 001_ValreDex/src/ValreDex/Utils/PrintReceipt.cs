@@ -60,7 +60,7 @@ namespace ValreDex.Utils
                 float height;
                 // Measures the slip once without drawing so the page height can match the content;
                 // the extra 3 mm leaves room below the last line.
-                using (var probe = MeasurementGraphics(pdoc)) { probe.PageUnit = GraphicsUnit.Millimeter; height = Render(probe, _printData, ContentArea(width, pdoc.DefaultPageSettings.PrintableArea), false) + 3; }
+                using (var probe = MeasurementGraphics(pdoc)) { Millimetres(probe); height = Render(probe, _printData, ContentArea(width, pdoc.DefaultPageSettings.PrintableArea), false) + 3; }
                 // Height in hundredths of an inch, rounded up: 120 mm of content gives 120 / 0.254
                 // = 472.4, so 473.
                 pdoc.DefaultPageSettings.PaperSize = new PaperSize("ValreDex thermal", width, (int)Math.Ceiling(height / Mm));
@@ -75,6 +75,13 @@ namespace ValreDex.Utils
             try { return pdoc.PrinterSettings.CreateMeasurementGraphics(pdoc.DefaultPageSettings); }
             catch (NotImplementedException) { return Graphics.FromImage(new Bitmap(1, 1)); }
         }
+
+        /// <summary>
+        /// Millimetre coordinates as points scaled by 72 / 25.4, read with the world-unit fonts of
+        /// Layout.Arial: GDI+ takes them as GraphicsUnit.Millimeter, and Mono's libgdiplus, which
+        /// places and sizes text in its surface's own units, then draws the text in millimetres too.
+        /// </summary>
+        static void Millimetres(Graphics g) { g.PageUnit = GraphicsUnit.Point; g.ScaleTransform(72f / 25.4f, 72f / 25.4f); }
 
         internal static string Failure(Exception error)
         {
@@ -214,7 +221,7 @@ namespace ValreDex.Utils
             var saved = e.Graphics.Save();
             try
             {
-                e.Graphics.PageUnit = GraphicsUnit.Millimeter;
+                Millimetres(e.Graphics);
                 // A null sender takes the page bounds as the printable area and skips the length
                 // check and the hard margin shift.
                 RectangleF printable = sender == null ? new RectangleF(0,0,e.PageBounds.Width,e.PageBounds.Height) : e.PageSettings.PrintableArea;
@@ -237,7 +244,9 @@ namespace ValreDex.Utils
             /// <summary>
             /// Content under 60 mm wide, a 58 mm roll, gets smaller fonts.
             /// </summary>
-            internal Layout(Graphics graphics, RectangleF area, bool paint) { g=graphics; draw=paint; x=area.X; w=area.Width; Y=area.Y; float bodySize = w < 60 ? 7.5f : 8.25f; body=new Font("Arial",bodySize,FontStyle.Bold); small=new Font("Arial",bodySize-.75f,FontStyle.Bold); bold=new Font("Arial",bodySize,FontStyle.Bold); heading=new Font("Arial",w < 60 ? 12 : 15,FontStyle.Bold); }
+            internal Layout(Graphics graphics, RectangleF area, bool paint) { g=graphics; draw=paint; x=area.X; w=area.Width; Y=area.Y; float bodySize = w < 60 ? 7.5f : 8.25f; body=Arial(bodySize); small=Arial(bodySize-.75f); bold=Arial(bodySize); heading=Arial(w < 60 ? 12 : 15); }
+            /// <summary>Bold Arial of the given points, sized in world units (millimetres).</summary>
+            static Font Arial(float points) => new Font("Arial", points * 25.4f / 72f, FontStyle.Bold, GraphicsUnit.World);
             /// <summary>
             /// Returns the height rounded up to 0.1 mm plus 0.2 mm. Blank text takes no space and
             /// is never drawn.
@@ -256,7 +265,7 @@ namespace ValreDex.Utils
             /// Draws a box around the title and phase line, with extra inner lines for passes. The
             /// box height is only known once Y has moved past the content.
             /// </summary>
-            internal void Identity(IDictionary<string,string> data) { string title=PrintReceipt.SlipTitle(data); if(title.Length==0)return; bool pass=title.StartsWith("VEHICLE PASS",StringComparison.Ordinal); float titleTop=Y; Y+=1.5f; using(var font=new Font("Arial",title.Length>20?(w<60?9:13):(w<60?12:15),FontStyle.Bold)) Y+=Text(title,font,x+.5f,Y,w-1f,StringAlignment.Center)+.4f; Line(PrintReceipt.SlipPhase(data)+(pass && PrintReceipt.PassNumber(data).Length>0?" · Pass #"+PrintReceipt.PassNumber(data):""),false,true,true); Y+=1; if(draw)using(var pen=new Pen(Color.Black,pass?.4f:.2f)){g.DrawRectangle(pen,x,titleTop,w,Y-titleTop); if(pass){g.DrawLine(pen,x,titleTop+.7f,x+w,titleTop+.7f);g.DrawLine(pen,x,Y-.7f,x+w,Y-.7f);}} Y+=1; }
+            internal void Identity(IDictionary<string,string> data) { string title=PrintReceipt.SlipTitle(data); if(title.Length==0)return; bool pass=title.StartsWith("VEHICLE PASS",StringComparison.Ordinal); float titleTop=Y; Y+=1.5f; using(var font=Arial(title.Length>20?(w<60?9:13):(w<60?12:15))) Y+=Text(title,font,x+.5f,Y,w-1f,StringAlignment.Center)+.4f; Line(PrintReceipt.SlipPhase(data)+(pass && PrintReceipt.PassNumber(data).Length>0?" · Pass #"+PrintReceipt.PassNumber(data):""),false,true,true); Y+=1; if(draw)using(var pen=new Pen(Color.Black,pass?.4f:.2f)){g.DrawRectangle(pen,x,titleTop,w,Y-titleTop); if(pass){g.DrawLine(pen,x,titleTop+.7f,x+w,titleTop+.7f);g.DrawLine(pen,x,Y-.7f,x+w,Y-.7f);}} Y+=1; }
             /// <summary>
             /// Nearest neighbour scaling keeps the QR modules sharp. The white square leaves a 2.5
             /// mm quiet zone, and the original mode is restored afterwards.
