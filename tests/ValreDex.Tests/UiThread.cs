@@ -15,7 +15,9 @@ namespace ValreDex.Tests
     /// <summary>
     /// Mono posts every WinForms continuation to the thread that made the first control of the
     /// process. The module initializer makes that this always-pumping thread, before any test
-    /// runs; Run executes a test body on it.
+    /// runs; Run executes a test body on it. Mono completes socket waits on pool workers and
+    /// adds a worker only every half second or more once its few minimum ones block, so the
+    /// minimum is raised for the blocking device calls the tests drive.
     /// </summary>
     internal static class UiThread
     {
@@ -24,6 +26,7 @@ namespace ValreDex.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Start()
         {
+            ThreadPool.SetMinThreads(32, 32);
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
