@@ -103,12 +103,18 @@ namespace ValreDex.Tests
                 }
                 using (var review = new CameraReviewForm(monitor))
                 {
-                    CameraRig.All(review).OfType<DateTimePicker>().Single().Value = picked;
+                    var picker = CameraRig.All(review).OfType<DateTimePicker>().Single();
+                    picker.Value = picked;
                     review.Show();
                     var grid = CameraRig.All(review).OfType<DataGridView>().Single();
                     var save = CameraRig.All(review).OfType<Button>().Single(b => b.Text == "Save correction & match");
                     DataGridViewRow row = null;
                     await UiThread.Until(() => (row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells[0].Value == misread)) != null && save.Enabled, "review row");
+                    // While a load runs, the day cannot change without a load of its own.
+                    var refresh = CameraRig.All(review).OfType<Button>().Single(b => b.Text == "Refresh");
+                    refresh.PerformClick();
+                    Assert.False(picker.Enabled);
+                    await UiThread.Until(() => refresh.Enabled && picker.Enabled && (row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells[0].Value == misread)) != null && save.Enabled, "reloaded review row");
                     grid.CurrentCell = row.Cells[0];
                     var boxes = CameraRig.All(review).OfType<TextBox>().ToList();
                     boxes.Single(b => b.MaxLength == 12).Text = booked;
@@ -121,10 +127,57 @@ namespace ValreDex.Tests
         });
 
         [Fact]
+        public void RepeatGuardKeepsASavedReadingWhateverTheCulture()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
+            try
+            {
+                var store = new AutoParkingStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+                var options = new AutoParkingOptions { DelaySeconds = 2, CooldownSeconds = 600 };
+                var at = new DateTime(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
+                var first = new AutoParkingSnapshot { Scope = "7|21", Lane = "IN", Plate = "KA01AB1234", ReadKey = "read-1" };
+                Assert.True(store.Reserve(first, options, at));
+                store.Complete(first, true);
+                // Another plate's reservation prunes only saved records older than a day.
+                Assert.True(store.Reserve(new AutoParkingSnapshot { Scope = "7|21", Lane = "IN", Plate = "KA02CD5678", ReadKey = "read-2" }, options, at.AddSeconds(10)));
+                first.ReadKey = "read-3";
+                Assert.False(store.Reserve(first, options, at.AddSeconds(20)));
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
+        public void StartupSaveOfALaneKeepsItsOwnLinkWhileTheRootLinkIsOff()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "connection.json"), studio = "C:\\ValreDex\\ANPR";
+            var lane = new JObject { ["enabled"] = true, ["lane"] = "IN", ["studio_folder"] = Path.GetFullPath(studio), ["auto_start"] = true };
+            LocalAnprConnection.Write(path, new JObject { ["enabled"] = false, ["dual_camera"] = true, ["lanes"] = new JObject { ["IN"] = lane } });
+            LocalAnprConnection.SaveStartup(path, studio, null, false, false, "IN");
+            var saved = LocalAnprConnection.ReadFile(path);
+            Assert.Equal(new bool?[] { true, false }, new[] { (bool?)saved["lanes"]["IN"]["enabled"], (bool?)saved["lanes"]["IN"]["auto_start"] });
+        }
+
+        [Fact]
         public void CameraLiveShowsTheStudiosCameraWithLiveFrames() => UiThread.Run(async () =>
         {
             await CameraRig.SignIn();
             rig.Link();
+            // With no Studio answering, Camera Live says so and keeps its camera buttons off.
+            string handshake = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ANPR", "runtime", "IN", "desktop-connection.json");
+            File.Move(handshake, handshake + ".off");
+            try
+            {
+                using (var live = new CameraLiveForm())
+                {
+                    live.Show();
+                    await UiThread.Until(() => CameraRig.Text(live).Contains("Start ANPR Studio on this PC to use Camera Live."), "no Studio");
+                    await Task.Delay(500);
+                    Assert.Contains("Start ANPR Studio on this PC to use Camera Live.", CameraRig.Text(live));
+                    Assert.False(CameraRig.All(live).OfType<Button>().Single(b => b.Text == "Scan LAN").Enabled);
+                }
+            }
+            finally { File.Move(handshake + ".off", handshake); }
             using (var live = new CameraLiveForm())
             {
                 live.Show();

@@ -97,6 +97,9 @@ namespace ValreDex.Tests
             Assert.False(SessionRecovery.Required);
             Assert.NotEqual(rejected, GlobalData.AuthToken);
             Assert.True(await AppAccess.Refresh());
+            // Rejected again by another request: a renewal that cannot be made yet (503) loads no access.
+            SessionRecovery.Reject(GlobalData.AuthToken);
+            Assert.False(await AppAccess.Refresh());
         });
     }
 }

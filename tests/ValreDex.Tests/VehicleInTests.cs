@@ -183,6 +183,16 @@ namespace ValreDex.Tests
         }
 
         [Fact]
+        public void FastagAmountIsTheInScreensBaseFareWhenSetElseTheAdvance()
+        {
+            Assert.Equal("40", FastagEntryAmount.Resolve("In", "40.00", "50"));
+            Assert.Equal("50", FastagEntryAmount.Resolve("In", "", "50"));
+            Assert.Equal("50", FastagEntryAmount.Resolve("Out", "40", "50"));
+            Assert.Throws<InvalidOperationException>(() => FastagEntryAmount.Resolve("In", "abc", "50"));
+            Assert.Throws<InvalidOperationException>(() => FastagEntryAmount.Resolve("Out", "", "2000.01"));
+        }
+
+        [Fact]
         public void BookingTypesFromTheServerAndFailedReplies()
         {
             var catalogue = BookingTypeCatalog.Parse("{\"response\":{\"error_code\":200,\"booking_types\":[\"Normal\",\"VIP\"],\"default\":\"Gold\"}}");

@@ -119,11 +119,11 @@ namespace IPCamera_DevSdkByCS
         public ushort wStartTime;
         public ushort wEndTime;
         /// <summary>
-        /// The attribute asks for five one-byte elements but is placed on a single ushort field, so
-        /// this field's marshalled size does not follow from SizeConst.
+        /// Five reserved words, so the content type lands at byte 31 of this 32-byte layout, as in
+        /// the other period layouts and PlaceHolder.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5, ArraySubType = UnmanagedType.U1)]
-        public ushort wReserve;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5, ArraySubType = UnmanagedType.U2)]
+        public ushort[] wReserve;
         public byte byMode;
         public byte byContentType;
     }

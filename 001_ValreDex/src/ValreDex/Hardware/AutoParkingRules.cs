@@ -259,7 +259,7 @@ namespace ValreDex.Hardware
                 }
                 // Prune only saved records on modification; pending/review records stay visible.
                 foreach (var item in data.Properties().Where(p => (string)p.Value["state"] == "saved" &&
-                         DateTime.TryParse((string)p.Value["at"], out var old) && now - old.ToUniversalTime() > TimeSpan.FromDays(1)).ToArray()) item.Remove();
+                         DateTime.TryParse((string)p.Value["at"], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var old) && now - old > TimeSpan.FromDays(1)).ToArray()) item.Remove();
                 // With 1000 records and a new key, processing stops until the operator clears
                 // reviewed entries.
                 if (data.Count >= 1000 && data[digest] == null) throw new IOException("Review automatic parking attempts before continuing.");

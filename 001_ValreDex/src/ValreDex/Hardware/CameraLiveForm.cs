@@ -224,7 +224,8 @@ namespace ValreDex.Hardware
                 devices = (JArray)initialized["cameras"];
                 render.Start();
             }
-            catch (Exception error) { summary.Text = error.Message; }
+            // A failed init drops the bridge, so the buttons stay off and its error stays shown.
+            catch (Exception error) { bridge?.Dispose(); bridge = null; summary.Text = error.Message; }
             finally { if (!IsDisposed) { busy = false; ControlsState(); } }
 
             // Draw stored cameras before any discovery cycle.

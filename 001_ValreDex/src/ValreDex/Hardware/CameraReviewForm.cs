@@ -60,7 +60,7 @@ namespace ValreDex.Hardware
             // FormClosed bumps both counters so any request still awaiting sees a version mismatch
             // and leaves the disposed controls alone. The timer starts only after the first load,
             // so a tick can never race the initial fill.
-            Shown += async (s, e) => { await LoadQueue(); timer.Start(); }; FormClosed += (s, e) => { generation++; selection++; timer.Dispose(); photo.Image?.Dispose(); }; save.Enabled = false;
+            Shown += async (s, e) => { await LoadQueue(); if (!IsDisposed) timer.Start(); }; FormClosed += (s, e) => { generation++; selection++; timer.Dispose(); photo.Image?.Dispose(); }; save.Enabled = false;
         }
         private static Label L(string text, float size) => new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(35, 54, 78), Font = new Font("Segoe UI", size, size > 15F ? FontStyle.Bold : FontStyle.Regular) };
         private static Button B(string text, int width) => new Button { Text = text, UseMnemonic = false, Width = width, Height = 36, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(224, 238, 255), ForeColor = Color.FromArgb(26, 80, 151), Font = new Font("Segoe UI", 10F, FontStyle.Bold), FlatAppearance = { BorderSize = 0 } };
@@ -69,8 +69,9 @@ namespace ValreDex.Hardware
         {
             // A second call while one load is running returns at once without loading. The version
             // taken here lets a slower, older response see that a newer load or the closing form
-            // has moved generation on, and drop its result.
-            if (busy || IsDisposed) return; busy = true; var version = ++generation; save.Enabled = false; refresh.Enabled = false;
+            // has moved generation on, and drop its result. The day and paging stay locked
+            // until it ends, so no page or day can change without its load.
+            if (busy || IsDisposed) return; busy = true; var version = ++generation; save.Enabled = false; refresh.Enabled = day.Enabled = previous.Enabled = next.Enabled = false;
             try
             {
                 var date = day.Value.ToString("yyyy-MM-dd");
@@ -103,7 +104,7 @@ namespace ValreDex.Hardware
                     detail.Text = "Queue unavailable. Refresh to load verified entries.";
                 }
             }
-            finally { drawing = false; busy = false; if (!IsDisposed) { refresh.Enabled = true; save.Enabled = Selected != null && api.Current; } }
+            finally { drawing = false; busy = false; if (!IsDisposed) { refresh.Enabled = day.Enabled = true; save.Enabled = Selected != null && api.Current; } }
         }
         private async Task SelectRow()
         {

@@ -95,7 +95,9 @@ namespace ValreDex.Hardware
             r.Headers[HttpRequestHeader.Authorization]="Bearer "+auth;r.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
             byte[] body=Encoding.UTF8.GetBytes(request.ToString(Formatting.None));r.ContentLength=body.Length;
             using(var stream=r.GetRequestStream())stream.Write(body,0,body.Length);
-            using(var response=(HttpWebResponse)r.GetResponse())using(var reader=new StreamReader(response.GetResponseStream()))
+            // An error status's response is disposed too, so its connection is released.
+            HttpWebResponse response;try{response=(HttpWebResponse)r.GetResponse();}catch(WebException error){error.Response?.Dispose();throw;}
+            using(response)using(var reader=new StreamReader(response.GetResponseStream()))
             {
                 // One char more than 32768 is read so a response of exactly the limit can be told
                 // apart from a larger one, which is rejected.

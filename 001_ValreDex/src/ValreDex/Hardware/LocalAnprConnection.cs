@@ -126,7 +126,9 @@ namespace ValreDex.Hardware {
             if (enabled && ((bool?)c["enabled"] != true || !System.Text.RegularExpressions.Regex.IsMatch(profile ?? "", @"^[a-f0-9]{32}$"))) throw new InvalidDataException("Enable the desktop link and select a saved camera.");
             c["auto_start"] = enabled;
             if (enabled) { c["auto_start_profile"] = profile; c["auto_start_forward"] = forward; } else { c.Remove("auto_start_profile"); c.Remove("auto_start_forward"); }
-            if (lane != null) { root["lanes"][lane] = c; Write(path, root); } else Write(path, c);
+            // A lane entry goes back with its own stored enabled flag, not the clone's root
+            // override; single-camera settings are the root itself.
+            if (c != root) { c["enabled"] = root["lanes"][lane]["enabled"]; root["lanes"][lane] = c; Write(path, root); } else Write(path, c);
         }
         internal static void Write(string path, JObject data) {
             Directory.CreateDirectory(Path.GetDirectoryName(path));

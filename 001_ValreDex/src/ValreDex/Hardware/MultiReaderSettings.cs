@@ -186,7 +186,8 @@ namespace ValreDex.Hardware
                             readers.Clear();
                             foreach (var item in loaded) readers.Add(item);
                         }
-                        catch { }
+                        // A failed read is tried again on the next tick.
+                        catch { sharedGeneration = -1; }
                     }
                     if (managed) message.Text = HardwareHub.Status + " · settings sync automatically";
                     // Refreshes each row's live connection status once a second.
@@ -270,7 +271,7 @@ namespace ValreDex.Hardware
                     {
                         var prompt = new Label { Text = "Verified reader " + endpoint + "\nChoose the lane this reader serves.", Location = new Point(20, 20), Size = new Size(380, 50) };
                         var direction = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(20, 80), Width = 160 };
-                        direction.Items.AddRange(new object[] { "IN", "OUT" });
+                        direction.Items.AddRange(LaneWorkstation.Enabled ? new object[] { LaneWorkstation.Role ?? "IN" } : new object[] { "IN", "OUT" });
                         var ok = new Button { Text = "Save & connect", Location = new Point(200, 80), Width = 180, Height = 36, Enabled = false, DialogResult = DialogResult.OK };
                         direction.SelectedIndexChanged += (s, e) => ok.Enabled = direction.SelectedIndex >= 0;
                         lane.Controls.AddRange(new Control[] { prompt, direction, ok });
@@ -285,11 +286,15 @@ namespace ValreDex.Hardware
                     added++;
                 }
             }
-            // Save and start run only when at least one reader was added.
+            // Save and start run only when at least one reader was added. On a lane workstation
+            // the stored readers of other lanes are kept, as Save & connect does.
             if (added > 0)
             {
-                RfidReaders.Save(readers.ToList());
-                RfidReaders.Start(readers.ToList());
+                var save = LaneWorkstation.Enabled
+                    ? RfidReaders.Load().Where(x => x.Lane != LaneWorkstation.Role).Concat(readers).ToList()
+                    : readers.ToList();
+                RfidReaders.Save(save);
+                RfidReaders.Start(save);
             }
             message.Text = added > 0 ? added + " verified reader(s) saved. They will connect and reconnect automatically when ValreDex opens." : "No new supported reader found. Saved readers keep their settings. Check power/LAN or use manual setup for a custom port.";
         }

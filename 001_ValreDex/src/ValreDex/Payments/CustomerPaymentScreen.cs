@@ -68,7 +68,6 @@ namespace ValreDex.Payments
             clientLogo = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
             tariff = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom };
             icici = new PictureBox { Image = CustomerBranding.Resource("Icici.png"), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
-            icici = new PictureBox { Image = CustomerBranding.Resource("Icici.png"), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
             npci = new PictureBox { Image = CustomerBranding.Resource("Npci.png"), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
             ihmcl = new PictureBox { Image = CustomerBranding.Resource("Ihmcl.jpg"), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
             netc = new PictureBox { Image = CustomerBranding.Resource("NetcFastag.png"), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };

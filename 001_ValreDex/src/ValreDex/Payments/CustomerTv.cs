@@ -425,7 +425,10 @@ namespace ValreDex.Payments
                         // A closed controller is replaced, and a failed start discards it so the
                         // next search begins fresh.
                         if (controller != null && controller.Closed) { controller.Dispose(); controller = null; }
-                        if (controller == null) { controller = new TvCastController(State); controller.Changed += update; }
+                        // This dialog's handler is attached to a controller kept from an earlier
+                        // dialog as well, once.
+                        if (controller == null) controller = new TvCastController(State);
+                        controller.Changed -= update; controller.Changed += update;
                         await controller.Start(); update();
                     } catch (Exception ex) { if (!dialog.IsDisposed) status.Text = ex.Message; controller?.Dispose(); controller = null; }
                     finally { if (!dialog.IsDisposed) scan.Enabled = true; }

@@ -91,10 +91,12 @@ namespace ValreDex.Payments
             {
                 try {
                     var client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
+                    // A peer that is already gone is dropped alone; the server keeps listening.
+                    IPAddress peer; try { peer = ((IPEndPoint)client.Client.RemoteEndPoint).Address; } catch { client.Dispose(); continue; }
                     // The stopped check, the 16-connection cap, the peer check and the
                     // registration all happen under one lock, so Dispose cannot miss a client that
                     // is being added.
-                    bool accepted; lock (gate) { accepted = !stopped && connections.Count < 16 && LocalPeer(((IPEndPoint)client.Client.RemoteEndPoint).Address); if (accepted) connections.Add(client); }
+                    bool accepted; lock (gate) { accepted = !stopped && connections.Count < 16 && LocalPeer(peer); if (accepted) connections.Add(client); }
                     if (!accepted) { client.Dispose(); continue; }
                     Task.Run(() => Serve(client));
                 } catch { if (!stopped) Dispose(); }

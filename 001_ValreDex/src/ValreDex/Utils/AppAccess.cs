@@ -94,10 +94,12 @@ namespace ValreDex.Utils
                     SessionRecovery.Reject(token);
                     throw new InvalidOperationException("Sign in required.");
                 }
-                // A status of 204 or 503 leaves an earlier rejection in place; only a successful
-                // renewal clears it.
+                // A status of 204 or 503 leaves an earlier rejection in place and loads no
+                // permissions; only a successful renewal clears it.
                 if (wasRejected && sessionStatus == 200)
                     SessionRecovery.Reset();
+                else if (wasRejected)
+                    throw new InvalidOperationException("Sign in required.");
 
                 client = new RestClient(
                     "https://api.vehicledesk.example/staff/api/app_access.php",

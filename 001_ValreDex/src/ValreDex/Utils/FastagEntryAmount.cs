@@ -13,10 +13,10 @@ namespace ValreDex.Utils
         public static string Resolve(string payScreen, string baseFare, string advance)
         {
             string amount = advance;
-            // Base fare applies only on the "In" screen (trimmed, any case) and when nonzero; an
-            // invalid base fare throws even if an advance is present.
+            // Base fare applies only on the "In" screen (trimmed, any case) and when set and
+            // nonzero; an invalid base fare throws even if an advance is present.
             if (string.Equals((payScreen ?? "").Trim(), "In", StringComparison.OrdinalIgnoreCase)
-                && Parse(baseFare) != 0m)
+                && !string.IsNullOrWhiteSpace(baseFare) && Parse(baseFare) != 0m)
             {
                 amount = baseFare;
             }

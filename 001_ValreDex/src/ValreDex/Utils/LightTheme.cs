@@ -17,6 +17,8 @@ namespace ValreDex.Utils
         private static readonly HashSet<Form> Styled = new HashSet<Form>();
         private static readonly Dictionary<Button, Bitmap> NavigationIcons = new Dictionary<Button, Bitmap>();
         private static readonly Dictionary<RadioButton, Bitmap> PaymentIcons = new Dictionary<RadioButton, Bitmap>();
+        // One font each for active and other menu buttons, shared by every Navigation call.
+        private static readonly Font NavigationFont = new Font("Segoe UI", 10F, FontStyle.Regular), NavigationActiveFont = new Font("Segoe UI", 10F, FontStyle.Bold);
         /// <summary>
         /// Logos and the icon are loaded once from embedded resources, when the class is first
         /// used; a missing resource makes this type fail to initialise.
@@ -84,8 +86,8 @@ namespace ValreDex.Utils
             if (owner != null)
             {
                 // Forms styled directly are recorded so the idle pass does not style them a second
-                // time.
-                Styled.Add(owner);
+                // time, and dropped again on close, as the idle pass does.
+                if (Styled.Add(owner)) owner.FormClosed += (sender, args) => Styled.Remove(owner);
                 owner.Icon = BrandIcon;
             }
             // Controls tagged "modern-ui" and picture boxes keep their own look, and so do their
@@ -185,7 +187,7 @@ namespace ValreDex.Utils
             // (234,241,252).
             button.BackColor = active ? Tint(MenuColor(button.Name), .91F) : Color.White;
             button.ForeColor = Ink;
-            button.Font = new Font("Segoe UI", 10F, active ? FontStyle.Bold : FontStyle.Regular);
+            button.Font = active ? NavigationActiveFont : NavigationFont;
             button.FlatAppearance.BorderSize = 0;
             button.FlatAppearance.MouseOverBackColor = Tint(MenuColor(button.Name), .94F);
             button.FlatAppearance.MouseDownBackColor = Pressed;

@@ -111,7 +111,7 @@ namespace ValreDex.Utils
                 if(name!="txtInTime")
                 {
                     bool plate=name=="txtVehicleNumber"||name=="txtVehicleNumber1";
-                    var surface=new ParkingFieldSurface{Name=name+"Surface",Dock=DockStyle.Fill,Margin=new Padding(0,0,0,6),Fill=plate?LightTheme.Tint(exit?LightTheme.MenuColor("vehicleout"):LightTheme.MenuColor("vehiclein"),.96f):LightTheme.Canvas,Edge=plate?LightTheme.Tint(exit?LightTheme.MenuColor("vehicleout"):LightTheme.MenuColor("vehiclein"),.65f):LightTheme.Border};
+                    var surface=new ParkingFieldSurface{Name=name+"Surface",Dock=DockStyle.Fill,Margin=new Padding(0,0,0,6),Fill=plate?LightTheme.Tint(exit?LightTheme.MenuColor("vehicleout"):LightTheme.MenuColor("vehiclein"),.96f):name=="txtDueParkingAmount"?input.BackColor:LightTheme.Canvas,Edge=plate?LightTheme.Tint(exit?LightTheme.MenuColor("vehicleout"):LightTheme.MenuColor("vehiclein"),.65f):LightTheme.Border};
                     cell.Controls.Remove(input);surface.Controls.Add(input);cell.Controls.Add(surface,0,1);
                     // The background must equal the surface fill, or the input shows as a
                     // rectangle inside the rounded box.
@@ -358,9 +358,10 @@ namespace ValreDex.Utils
                     {
                         fields.RowStyles[fields.RowCount-1].Height=needed;
                         // The page minimum grows by exactly the extra badge height over the base
-                        // 550 (exit) or 510 (entry). With needed=89 on exit this is 567, and the
-                        // host scroll size follows so the page scrolls instead of squashing.
-                        int minimum=(exit?550:510)+needed-72;
+                        // 550 (exit) or 510 (entry), never below the initial 550. With needed=89
+                        // on exit this is 567, and the host scroll size follows so the page
+                        // scrolls instead of squashing.
+                        int minimum=Math.Max(550,(exit?550:510)+needed-72);
                         page.MinimumSize=new Size(0,minimum);
                         if(root is ScrollableControl host)host.AutoScrollMinSize=new Size(0,minimum);
                     }

@@ -260,7 +260,7 @@ namespace ValreDex.Utils
             internal void Rule(){Y+=.7f;if(draw)using(var pen=new Pen(Color.Black,.15f){DashStyle=System.Drawing.Drawing2D.DashStyle.Dash})g.DrawLine(pen,x,Y,x+w,Y);Y+=.9f;}
             internal void Ids(string booking,string serial) { float colw=(w-2f)/2f,h; h=Math.Max(Text("Booking",small,x,Y,colw,StringAlignment.Near),Text("Serial no.",small,x+colw+2f,Y,colw,StringAlignment.Far)); Y+=h; h=Math.Max(Text(booking,body,x,Y,colw,StringAlignment.Near),Text(serial,body,x+colw+2f,Y,colw,StringAlignment.Far)); Y+=h+.6f; }
             internal void Total(string label,string value) { Rule(); float labelWidth=w*.53f,h=Math.Max(Text(label,bold,x,Y,labelWidth,StringAlignment.Near),Text(value,bold,x+labelWidth,Y,w-labelWidth,StringAlignment.Far)); Y+=h+.3f; }
-            internal void Logo(bool compact=false) {Bitmap logo=ValreDex.Properties.Resources.logo_small;float size=compact?22:(w<60?23:29),height=size*logo.Height/logo.Width;if(draw)g.DrawImage(logo,x+(w-size)/2,Y,size,height);Y+=height+1;}
+            internal void Logo(bool compact=false) {using(Bitmap logo=ValreDex.Properties.Resources.logo_small){float size=compact?22:(w<60?23:29),height=size*logo.Height/logo.Width;if(draw)g.DrawImage(logo,x+(w-size)/2,Y,size,height);Y+=height+1;}}
             /// <summary>
             /// Draws a box around the title and phase line, with extra inner lines for passes. The
             /// box height is only known once Y has moved past the content.
