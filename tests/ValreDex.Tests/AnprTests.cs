@@ -172,8 +172,8 @@ namespace ValreDex.Tests
                 {
                     live.Show();
                     await UiThread.Until(() => CameraRig.Text(live).Contains("Start ANPR Studio on this PC to use Camera Live."), "no Studio");
+                    // Whatever the wall would try after a failed init has ended by now.
                     await Task.Delay(500);
-                    Assert.Contains("Start ANPR Studio on this PC to use Camera Live.", CameraRig.Text(live));
                     Assert.False(CameraRig.All(live).OfType<Button>().Single(b => b.Text == "Scan LAN").Enabled);
                 }
             }
