@@ -109,12 +109,13 @@ namespace ValreDex.Tests
                     var grid = CameraRig.All(review).OfType<DataGridView>().Single();
                     var save = CameraRig.All(review).OfType<Button>().Single(b => b.Text == "Save correction & match");
                     DataGridViewRow row = null;
-                    await UiThread.Until(() => (row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells[0].Value == misread)) != null && save.Enabled, "review row");
+                    bool Listed() => (row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells[0].Value == misread)) != null;
+                    await UiThread.Until(() => Listed() && save.Enabled, "review row");
                     // While a load runs, the day cannot change without a load of its own.
                     var refresh = CameraRig.All(review).OfType<Button>().Single(b => b.Text == "Refresh");
                     refresh.PerformClick();
                     Assert.False(picker.Enabled);
-                    await UiThread.Until(() => refresh.Enabled && picker.Enabled && (row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells[0].Value == misread)) != null && save.Enabled, "reloaded review row");
+                    await UiThread.Until(() => refresh.Enabled && picker.Enabled && Listed() && save.Enabled, "reloaded review row");
                     grid.CurrentCell = row.Cells[0];
                     var boxes = CameraRig.All(review).OfType<TextBox>().ToList();
                     boxes.Single(b => b.MaxLength == 12).Text = booked;
