@@ -1,13 +1,4 @@
 using System;
-using System.IO.Ports;
-using System.Net.NetworkInformation;
-using System.Windows.Forms;
-using DoNetDrive.Core.Devices;
-using DoNetDrive.Protocol.Door;
-using DoNetDrive.Protocol.Door.Parameters;
-using ValreDex.Payments;
-using ValreDex.Properties;
-using ValreDex.Utils;
 
 namespace ValreDex.Hardware
 {
