@@ -139,7 +139,7 @@ namespace ValreDex.Hardware
             }
             // A named handler is kept so Dispose can detach it; hiding the page cancels any
             // pending countdown.
-            page.VisibleChanged += new EventHandler(VisibilityChanged);
+            page.VisibleChanged += VisibilityChanged;
             page.Disposed += delegate { Dispose(); };
             timer.Tick += async delegate { await Tick(); };
             timer.Start();
@@ -340,7 +340,7 @@ namespace ValreDex.Hardware
             if (disposed) return;
             // Bumping generation makes any tick still awaiting drop its result after disposal.
             disposed = true; generation++; timer.Stop(); timer.Dispose();
-            page.VisibleChanged -= new EventHandler(VisibilityChanged);
+            page.VisibleChanged -= VisibilityChanged;
         }
     }
 }
