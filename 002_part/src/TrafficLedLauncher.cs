@@ -12,6 +12,6 @@ internal class TrafficLedLauncher
     {
         Assembly assembly = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValreDex.exe"));
         // Assumes the entry point takes string[]; a parameterless Main would throw here.
-        assembly.EntryPoint.Invoke(null, new object[1] { new string[1] { "--led-setup" } });
+        assembly.EntryPoint.Invoke(null, new object[] { new[] { "--led-setup" } });
     }
 }
