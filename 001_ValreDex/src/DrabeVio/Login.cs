@@ -16,9 +16,9 @@ namespace DrabeVio
     {
         private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
         private bool signingIn;
-        private Label label1;
-        private Label label2;
-        private Label label9;
+        private Label lblUsername;
+        private Label lblPassword;
+        private Label lblVersion;
         private TextBox txtUsername;
         private TextBox txtPassword;
         private Button btnLogin;
@@ -133,27 +133,27 @@ namespace DrabeVio
 
         private void InitializeComponent()
         {
-            this.label1 = new Label();
-            this.label2 = new Label();
-            this.label9 = new Label();
+            this.lblUsername = new Label();
+            this.lblPassword = new Label();
+            this.lblVersion = new Label();
             this.txtUsername = new TextBox();
             this.txtPassword = new TextBox();
             this.btnLogin = new Button();
             this.imgLoader = new PictureBox();
             ((System.ComponentModel.ISupportInitialize)(this.imgLoader)).BeginInit();
             this.SuspendLayout();
-            this.label1.Location = new System.Drawing.Point(40, 40);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(200, 20);
-            this.label1.Text = "Username";
+            this.lblUsername.Location = new System.Drawing.Point(40, 40);
+            this.lblUsername.Name = "label1";
+            this.lblUsername.Size = new System.Drawing.Size(200, 20);
+            this.lblUsername.Text = "Username";
             this.txtUsername.Location = new System.Drawing.Point(40, 62);
             this.txtUsername.MaxLength = 150;
             this.txtUsername.Name = "txtUsername";
             this.txtUsername.Size = new System.Drawing.Size(300, 22);
-            this.label2.Location = new System.Drawing.Point(40, 96);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(200, 20);
-            this.label2.Text = "Password";
+            this.lblPassword.Location = new System.Drawing.Point(40, 96);
+            this.lblPassword.Name = "label2";
+            this.lblPassword.Size = new System.Drawing.Size(200, 20);
+            this.lblPassword.Text = "Password";
             this.txtPassword.Location = new System.Drawing.Point(40, 118);
             this.txtPassword.MaxLength = 256;
             this.txtPassword.Name = "txtPassword";
@@ -170,17 +170,17 @@ namespace DrabeVio
             this.imgLoader.Size = new System.Drawing.Size(24, 24);
             this.imgLoader.SizeMode = PictureBoxSizeMode.Zoom;
             this.imgLoader.Visible = false;
-            this.label9.Location = new System.Drawing.Point(40, 200);
-            this.label9.Name = "label9";
-            this.label9.Size = new System.Drawing.Size(300, 20);
+            this.lblVersion.Location = new System.Drawing.Point(40, 200);
+            this.lblVersion.Name = "label9";
+            this.lblVersion.Size = new System.Drawing.Size(300, 20);
             this.ClientSize = new System.Drawing.Size(400, 240);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.lblUsername);
             this.Controls.Add(this.txtUsername);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.lblPassword);
             this.Controls.Add(this.txtPassword);
             this.Controls.Add(this.btnLogin);
             this.Controls.Add(this.imgLoader);
-            this.Controls.Add(this.label9);
+            this.Controls.Add(this.lblVersion);
             this.Name = "Login";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "ValreDex · Sign in";

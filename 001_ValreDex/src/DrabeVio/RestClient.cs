@@ -149,10 +149,10 @@ namespace DrabeVio
                         return "{\"response\":{\"error_code\":409," +
                             "\"message\":\"Check the saved UPI status for this vehicle before collecting again.\"}}";
                 }
-                request.Method = this.Method.ToString();
+                request.Method = Method.ToString();
                 // No body unless this is a POST with PostData.
                 request.ContentLength = 0;
-                request.ContentType = this.ContentType;
+                request.ContentType = ContentType;
                 if (!string.IsNullOrEmpty(PostData) && Method == HttpVerb.POST)
                 {
                     var bytes = Encoding.UTF8.GetBytes(PostData);

@@ -18,14 +18,14 @@ namespace DrabeVio.Screens
     public class UC_History : UserControl
     {
         private IContainer components;
-        private Panel panel1;
+        private Panel panelMain;
         private DataGridView dgView;
         private Button btnSubmit;
         private DateTimePicker dtpicker_to;
         private DateTimePicker dtpicker_from;
         private Button btnCSV;
         private Button btnPDF;
-        private PictureBox pictureBox1;
+        private PictureBox imgLoader;
 
         public UC_History()
         {
@@ -92,8 +92,8 @@ namespace DrabeVio.Screens
                 // The token is captured before the request so the result can be matched against
                 // the session that made it.
                 var token = GlobalData.AuthToken;
-                pictureBox1.Visible = true;
-                pictureBox1.BringToFront();
+                imgLoader.Visible = true;
+                imgLoader.BringToFront();
                 var request = new RequestModals.RM_History
                 {
                     staff_id = Convert.ToString(GlobalData.StaffId),
@@ -109,37 +109,37 @@ namespace DrabeVio.Screens
                 string param = "?request=" + json;
                 string url = "https://www.vendor-host.example/app/staff/api/app_access.php";
                 var client = new RestClient(url, HttpVerb.GET);
-                string json1 = "";
-                // The blocking call runs on a worker thread so the UI stays responsive. json1 is
+                string replyJson = "";
+                // The blocking call runs on a worker thread so the UI stays responsive. replyJson is
                 // read only after the await completes.
-                await Task.Run(() => json1 = client.MakeRequest(param));
+                await Task.Run(() => replyJson = client.MakeRequest(param));
                 // The await may outlast the control, a sign-out or token change, or a revoked
                 // permission. A stale response is dropped here before it can fill the grid, and
                 // finally still restores the button and spinner.
                 if (IsDisposed || token != GlobalData.AuthToken || !AppAccess.Allows("vehicle_history")) return;
-                HistoryModal.HistoryResponse res = JsonConvert.DeserializeObject<HistoryModal.HistoryResponse>(json1);
-                pictureBox1.Visible = false;
+                HistoryModal.HistoryResponse reply = JsonConvert.DeserializeObject<HistoryModal.HistoryResponse>(replyJson);
+                imgLoader.Visible = false;
                 // Success means error_code 200 inside the body, not the HTTP status. A null body
                 // or null response is treated as a failure.
-                if (res != null && res.response != null && res.response.error_code == 200)
+                if (reply != null && reply.response != null && reply.response.error_code == 200)
                 {
                     // A missing vehicle_history list yields an empty grid, not an error. Each zero
                     // part of Duration is left out, so 0 days, 2 hours and 5 minutes gives "2 Hrs
                     // 5 Mins ", and all zeros gives an empty string. A staff vehicle is shown as
                     // Staff/Free whatever its qr_type. Otherwise any non-empty qr_type counts as a
                     // pass.
-                    var list = (res.response.vehicle_history ?? new List<HistoryModal.VehicleHistory>()).Select(a => new HistoryModal.VehicleHistoryModal()
+                    var list = (reply.response.vehicle_history ?? new List<HistoryModal.VehicleHistory>()).Select(entry => new HistoryModal.VehicleHistoryModal()
                     {
-                        id = a.id,
-                        vehicle_number = a.vehicle_number + " (" + a.vehicle_type + ")" + (a.staff_vehicle_type == "yes" ? " (Staff)" : ""),
-                        customer = a.customer_details != null ? a.customer_details.first_name + " " + a.customer_details.mobile_number : "",
-                        vehicle_in_date_time = a.vehicle_in_date_time,
-                        vehicle_out_date_time = a.vehicle_out_date_time,
-                        Duration = (a.time_in_days != 0 ? a.time_in_days.ToString() + " Days " : "") + (a.time_in_hours != 0 ? a.time_in_hours.ToString() + " Hrs " : "") + (a.time_in_minutes != 0 ? a.time_in_minutes.ToString() + " Mins " : ""),
-                        base_fare_amount = a.base_fare_amount,
-                        staff_name = a.staff_name,
-                        vehicle_status = a.vehicle_status,
-                        qr_type = a.staff_vehicle_type == "yes" ? "Staff/Free Vehicle" : (!string.IsNullOrEmpty(a.qr_type) ? "Vehicle Pass (Pass)" : "Direct")
+                        id = entry.id,
+                        vehicle_number = entry.vehicle_number + " (" + entry.vehicle_type + ")" + (entry.staff_vehicle_type == "yes" ? " (Staff)" : ""),
+                        customer = entry.customer_details != null ? entry.customer_details.first_name + " " + entry.customer_details.mobile_number : "",
+                        vehicle_in_date_time = entry.vehicle_in_date_time,
+                        vehicle_out_date_time = entry.vehicle_out_date_time,
+                        Duration = (entry.time_in_days != 0 ? entry.time_in_days.ToString() + " Days " : "") + (entry.time_in_hours != 0 ? entry.time_in_hours.ToString() + " Hrs " : "") + (entry.time_in_minutes != 0 ? entry.time_in_minutes.ToString() + " Mins " : ""),
+                        base_fare_amount = entry.base_fare_amount,
+                        staff_name = entry.staff_name,
+                        vehicle_status = entry.vehicle_status,
+                        qr_type = entry.staff_vehicle_type == "yes" ? "Staff/Free Vehicle" : (!string.IsNullOrEmpty(entry.qr_type) ? "Vehicle Pass (Pass)" : "Direct")
                     });
                     dgView.DataSource = list.ToList();
                     Page?.Ready();
@@ -147,7 +147,7 @@ namespace DrabeVio.Screens
                 else
                 {
                     dgView.DataSource = null;
-                    Page?.Error(res?.response?.message ?? "Records could not be loaded. Please try again.");
+                    Page?.Error(reply?.response?.message ?? "Records could not be loaded. Please try again.");
                 }
             }
             catch (Exception)
@@ -158,7 +158,7 @@ namespace DrabeVio.Screens
             {
                 // This runs on every exit path, including early returns, so the button is
                 // re-enabled even when access is refused.
-                loading = false; btnSubmit.Enabled = true; pictureBox1.Visible = false;
+                loading = false; btnSubmit.Enabled = true; imgLoader.Visible = false;
             }
         }
 
@@ -318,7 +318,7 @@ namespace DrabeVio.Screens
             MessageBox.Show("Coming soon");
         }
 
-        private void panel1_Paint(object sender, PaintEventArgs e)
+        private void panelMain_Paint(object sender, PaintEventArgs e)
         {
             Customization.ColorBorder(sender, e);
         }
@@ -334,34 +334,34 @@ namespace DrabeVio.Screens
 
         private void InitializeComponent()
         {
-            panel1 = new Panel();
+            panelMain = new Panel();
             dgView = new DataGridView();
             btnCSV = new Button();
             btnPDF = new Button();
             btnSubmit = new Button();
             dtpicker_to = new DateTimePicker();
             dtpicker_from = new DateTimePicker();
-            pictureBox1 = new PictureBox();
-            panel1.SuspendLayout();
+            imgLoader = new PictureBox();
+            panelMain.SuspendLayout();
             ((ISupportInitialize)dgView).BeginInit();
-            ((ISupportInitialize)pictureBox1).BeginInit();
+            ((ISupportInitialize)imgLoader).BeginInit();
             SuspendLayout();
             // 
-            // panel1
+            // panelMain
             // 
-            panel1.Controls.Add(pictureBox1);
-            panel1.Controls.Add(dgView);
-            panel1.Controls.Add(btnCSV);
-            panel1.Controls.Add(btnPDF);
-            panel1.Controls.Add(btnSubmit);
-            panel1.Controls.Add(dtpicker_to);
-            panel1.Controls.Add(dtpicker_from);
-            panel1.Dock = DockStyle.Fill;
-            panel1.Location = new Point(0, 0);
-            panel1.Name = "panel1";
-            panel1.Size = new Size(741, 535);
-            panel1.TabIndex = 0;
-            panel1.Paint += panel1_Paint;
+            panelMain.Controls.Add(imgLoader);
+            panelMain.Controls.Add(dgView);
+            panelMain.Controls.Add(btnCSV);
+            panelMain.Controls.Add(btnPDF);
+            panelMain.Controls.Add(btnSubmit);
+            panelMain.Controls.Add(dtpicker_to);
+            panelMain.Controls.Add(dtpicker_from);
+            panelMain.Dock = DockStyle.Fill;
+            panelMain.Location = new Point(0, 0);
+            panelMain.Name = "panel1";
+            panelMain.Size = new Size(741, 535);
+            panelMain.TabIndex = 0;
+            panelMain.Paint += panelMain_Paint;
             // 
             // dgView
             // 
@@ -429,27 +429,27 @@ namespace DrabeVio.Screens
             dtpicker_from.Size = new Size(200, 20);
             dtpicker_from.TabIndex = 1;
             // 
-            // pictureBox1
+            // imgLoader
             // 
-            pictureBox1.Image = ValreDex.Properties.Resources.loading_gif;
-            pictureBox1.Location = new Point(298, 178);
-            pictureBox1.Name = "pictureBox1";
-            pictureBox1.Size = new Size(150, 150);
-            pictureBox1.SizeMode = PictureBoxSizeMode.StretchImage;
-            pictureBox1.TabIndex = 7;
-            pictureBox1.TabStop = false;
-            pictureBox1.Visible = false;
+            imgLoader.Image = ValreDex.Properties.Resources.loading_gif;
+            imgLoader.Location = new Point(298, 178);
+            imgLoader.Name = "pictureBox1";
+            imgLoader.Size = new Size(150, 150);
+            imgLoader.SizeMode = PictureBoxSizeMode.StretchImage;
+            imgLoader.TabIndex = 7;
+            imgLoader.TabStop = false;
+            imgLoader.Visible = false;
             // 
             // UC_History
             // 
             AutoScaleDimensions = new SizeF(6f, 13f);
             AutoScaleMode = AutoScaleMode.Font;
-            Controls.Add(panel1);
+            Controls.Add(panelMain);
             Name = "UC_History";
             Size = new Size(741, 535);
-            panel1.ResumeLayout(false);
+            panelMain.ResumeLayout(false);
             ((ISupportInitialize)dgView).EndInit();
-            ((ISupportInitialize)pictureBox1).EndInit();
+            ((ISupportInitialize)imgLoader).EndInit();
             ResumeLayout(false);
         }
     }

@@ -41,27 +41,27 @@ namespace DrabeVio.Screens
         string bankConfirmedMessage;
         bool inRequestBusy;
         private IContainer components;
-        private Panel panel1;
+        private Panel panelMain;
         private TextBox txtMobileNumber;
-        private Label label2;
+        private Label lblMobileNumber;
         private TextBox txtVehicleNumber;
-        private Label label1;
+        private Label lblVehicleNumber;
         private PictureBox imgVehicle;
         private Button btnImageCapture;
         private Button btnVehicleIn;
         private RadioButton rBtnUPI;
         private RadioButton rBtnCash;
         private TextBox txtAmount;
-        private Label label6;
-        private Label label3;
-        private Label label5;
-        private Label label4;
-        private Panel panel3;
+        private Label lblAmountCollect;
+        private Label lblVehicleType;
+        private Label lblBaseFare;
+        private Label lblAmount;
+        private Panel panelPayment;
         private CheckBox chkBaseFare;
         private PictureBox imgLoader;
         private Button btnGetDetail;
         private TextBox txtTagId;
-        private Label label7;
+        private Label lblTagId;
         private PictureBox picBoxSignal;
         private RadioButton rBtnFastTag;
         private Label lblTagStatus;
@@ -127,10 +127,10 @@ namespace DrabeVio.Screens
             {
                 foreach (string name in new[] { "ParkingFields", "PaymentChoices", "btnVehicleIn", "btnImageCapture" })
                 {
-                    Control button = Controls.Find(name, true).FirstOrDefault();
-                    if (button == null) continue;
-                    entryControlStates[button] = button.Enabled;
-                    button.Enabled = false;
+                    Control control = Controls.Find(name, true).FirstOrDefault();
+                    if (control == null) continue;
+                    entryControlStates[control] = control.Enabled;
+                    control.Enabled = false;
                 }
                 return;
             }
@@ -300,11 +300,11 @@ namespace DrabeVio.Screens
             await Task.Yield();
             try
             {
-                string params1 = JsonConvert.SerializeObject(new { vendor_id = vendor, staff_id = staff });
-                string endpoint1 = "https://api.backend-one.example/staff/api/booking_types.php";
-                RestClient restClient1 = new RestClient(endpoint1, HttpVerb.GET);
-                params1 = "?request=" + params1;
-                string json = await Task.Run(() => restClient1.MakeRequest(params1));
+                string parameters = JsonConvert.SerializeObject(new { vendor_id = vendor, staff_id = staff });
+                string endpoint = "https://api.backend-one.example/staff/api/booking_types.php";
+                RestClient restClient = new RestClient(endpoint, HttpVerb.GET);
+                parameters = "?request=" + parameters;
+                string json = await Task.Run(() => restClient.MakeRequest(parameters));
                 // The result is dropped if the control is disposed or the login changed during the
                 // request.
                 if (IsDisposed || staff != GlobalData.StaffId || vendor != GlobalData.VendroId) return;
@@ -376,8 +376,8 @@ namespace DrabeVio.Screens
                 if((cmbVehicleType.SelectedItem as FareComboItem)?.Fare==null)throw new InvalidOperationException("Select a vehicle type with a configured parking rate.");
                 fare_amount = (cmbVehicleType.SelectedItem as FareComboItem)?.Fare?.amount;
                 payType = rBtnCash.Checked ? "Cash" : rBtnUPI.Checked ? "Upi" : rBtnFastTag.Checked ? "Fastag" : rBtnStaff.Checked ? "Staff" : "";
-                string typ = bookingTypes?.Match(ddnType.SelectedItem as string);
-                if (typ == null) throw new InvalidOperationException("Select a booking type allowed by the server before Vehicle In.");
+                string bookingType = bookingTypes?.Match(ddnType.SelectedItem as string);
+                if (bookingType == null) throw new InvalidOperationException("Select a booking type allowed by the server before Vehicle In.");
                 // The fare rows are captured before the request so the receipt shows the rates
                 // that applied when the entry was made.
                 string receiptFare = EntryTicket.CaptureFare(GlobalData.fare_info_price, (cmbVehicleType.SelectedItem as FareComboItem).VehicleType);
@@ -396,7 +396,7 @@ namespace DrabeVio.Screens
                     rmVehicleIn.amount = FastagEntryAmount.Resolve(GlobalData.PayScreen, fare_amount, txtAmount.Text);
                 else
                     rmVehicleIn.amount = payType == "Staff" ? "0" : txtAmount.Text;
-                rmVehicleIn.parking_type = typ;
+                rmVehicleIn.parking_type = bookingType;
                 rmVehicleIn.payment_type = payType;
                 if (txtTagId.Text != "")
                 {
@@ -410,14 +410,14 @@ namespace DrabeVio.Screens
                     rmVehicleIn.tagSignature = TAGSignature;
                     rmVehicleIn.fastag_entry_msg_id = bankConfirmedMessage;
                 }
-                string params1 = JsonConvert.SerializeObject(rmVehicleIn);
+                string parameters = JsonConvert.SerializeObject(rmVehicleIn);
                 customerActivity = entryActivity = CustomerDisplay.Scan("IN", rmVehicleIn.vehicle_number, rmVehicleIn.vehicle_type, "saving", "Recording vehicle entry…",
                     lblTagStatus.Text, TAGSTATUS == "Active" ? "ok" : "warn");
-                params1 = "?request=" + params1;
+                parameters = "?request=" + parameters;
                 ParkingCameraPanel cameraForEntry = ParkingCameraPanel.Find(this);
                 string photo = await OptionalVehiclePhoto.Capture(cameraForEntry == null ? null : new Func<Task<string>>(cameraForEntry.CaptureAsync)); 
-                string endpoint1 = "https://api.backend-one.example/staff/api/vehicle_in.php";
-                RestClient restClient1 = new RestClient(endpoint1, HttpVerb.GET);
+                string endpoint = "https://api.backend-one.example/staff/api/vehicle_in.php";
+                RestClient restClient = new RestClient(endpoint, HttpVerb.GET);
                 string json = "";
                 // The customer payment session is only opened when the tag is charged at entry
                 // with a positive amount. For example, an amount of "0" or a pay screen of "Out"
@@ -427,11 +427,11 @@ namespace DrabeVio.Screens
                     customerEntrySession = Guid.NewGuid().ToString("N");
                     CustomerDisplay.Begin(customerEntrySession, "fastag", rmVehicleIn.vehicle_number, rmVehicleIn.amount);
                 }
-                await Task.Run(() => { json = restClient1.MakeRequest(params1); return json; });
+                await Task.Run(() => { json = restClient.MakeRequest(parameters); return json; });
                 imgLoader.Visible = false;
                 if (json == "")
                 {
-                    lblMessage.Text=restClient1.LastFailure ?? "Entry response unavailable · check History before retrying.";
+                    lblMessage.Text=restClient.LastFailure ?? "Entry response unavailable · check History before retrying.";
                 }
                 else
                 {
@@ -536,18 +536,18 @@ namespace DrabeVio.Screens
                 int TotalLen = ResultCount;
                 if (TotalLen == 0)
                     return;
-                string str;
+                string tagHex;
                 for (i = 0; i < TotalLen; i++)
                 {
                     int recordLen = buffer[j];
                     string log;
 
-                    string TT;
+                    string byteHex;
                     string EPCstring;
                     //get Type
                     log = "";
-                    TT = buffer[1 + j].ToString("X2");
-                    log = log + "Type:" + TT + " ";                   
+                    byteHex = buffer[1 + j].ToString("X2");
+                    log = log + "Type:" + byteHex + " ";                   
 
                     // When the high bit of the type byte is set, the last 7 bytes of the record
                     // fall outside the tag bytes. Otherwise only the last byte does.
@@ -556,23 +556,23 @@ namespace DrabeVio.Screens
                     else
                         nLen = recordLen - 1;
 
-                    TT = buffer[1 + j + 1].ToString("X2");
-                    log = log + "Ant:" + TT + " ";     
+                    byteHex = buffer[1 + j + 1].ToString("X2");
+                    log = log + "Ant:" + byteHex + " ";     
 
                     log = log + "Tag:";
 
                     EPCstring = "";
                     for (k = 2; k < nLen; k++)
                     {
-                        TT = buffer[1 + j + k].ToString("X2");
-                        EPCstring = EPCstring + TT + " ";
+                        byteHex = buffer[1 + j + k].ToString("X2");
+                        EPCstring = EPCstring + byteHex + " ";
                     }
                     log+=EPCstring;
 
                     // After the loop, k points one byte past the tag, which is where this code
                     // reads the RSSI byte.
-                    TT = buffer[1 + j + k].ToString("X2");
-                    log = log + "RSSI:" + TT + "\r\n";
+                    byteHex = buffer[1 + j + k].ToString("X2");
+                    log = log + "RSSI:" + byteHex + "\r\n";
                     
 
                     j = j + recordLen + 1;
@@ -580,35 +580,35 @@ namespace DrabeVio.Screens
                     // The prefix is stripped only when the text is exactly this type and antenna,
                     // and the spaces are then removed. The resulting string is hex, with two
                     // characters per byte.
-                    str = log.Replace("Type:01 Ant:01 Tag:", "");
-                    str = str.Replace(" ", "");
-                    if (str.Length >= 24)
+                    tagHex = log.Replace("Type:01 Ant:01 Tag:", "");
+                    tagHex = tagHex.Replace(" ", "");
+                    if (tagHex.Length >= 24)
                     {
                         // Reads longer than 48 hex characters carry both an ID and a signature.
                         // The first 24 characters are the ID. The signature starts at character 48
                         // and omits the last 9 characters; for an 80-character string, that gives
                         // 23 characters.
-                        if (str.Length > 48)
+                        if (tagHex.Length > 48)
                         {
-                            if (CompletedTagCoolingDown(str.Substring(0, 24))) continue;
-                            var item = code_time.Where(r=>r.Key==txtTagId.Text);
+                            if (CompletedTagCoolingDown(tagHex.Substring(0, 24))) continue;
+                            var matches = code_time.Where(r=>r.Key==txtTagId.Text);
                             // A new tag is only taken when no tag is being tracked. Once a tag is
                             // held, it is released only after 15 seconds have passed since it was
                             // first seen.
                             if (code_time.Count()==0)
                             {
-                                TAGSignature = str.Substring(48, str.Length - 57);
+                                TAGSignature = tagHex.Substring(48, tagHex.Length - 57);
                                 rBtnFastTag.Enabled = true;
                                 // The field is emptied first so that the same ID still raises
                                 // TextChanged and starts a lookup again.
                                 txtTagId.Text = "";
-                                txtTagId.Text = str.Substring(0, 24);
+                                txtTagId.Text = tagHex.Substring(0, 24);
                             }
                             else
                             {
-                                if (item != null && item.Count() > 0)
+                                if (matches != null && matches.Count() > 0)
                                 {
-                                    DateTime dateTime = item.ToList()[0].Value;
+                                    DateTime dateTime = matches.ToList()[0].Value;
                                     if(dateTime.AddSeconds(15)<=DateTime.Now)
                                     {
                                         txtTagId.Text = "";
@@ -687,7 +687,7 @@ namespace DrabeVio.Screens
         /// than 10 seconds ago, or still cooling down after a saved entry, are reported to
         /// detection as not found and not looked up again.
         /// </summary>
-        private async void textBox1_TextChanged(object sender, EventArgs e)
+        private async void txtTagId_TextChanged(object sender, EventArgs e)
         {
             if (entrySaveBusy || tagLookupBusy || !isClicked || txtTagId.Text.Trim().Length<20)
             {
@@ -792,10 +792,10 @@ namespace DrabeVio.Screens
             txtVehicleNumber.ReadOnly = true;
             try
             {
-                string param1 = JsonConvert.SerializeObject(new { vendor_id = vendor.ToString(), staff_id = staff.ToString(), tag_id = tag });
-                string endpoint1 = "https://api.backend-two.example/staff/api/vehicleInSync.php";
-                RestClient restClient1 = new RestClient(endpoint1, HttpVerb.GET);
-                string json = await Task.Run(() => restClient1.MakeRequest("?request=" + param1));
+                string parameters = JsonConvert.SerializeObject(new { vendor_id = vendor.ToString(), staff_id = staff.ToString(), tag_id = tag });
+                string endpoint = "https://api.backend-two.example/staff/api/vehicleInSync.php";
+                RestClient restClient = new RestClient(endpoint, HttpVerb.GET);
+                string json = await Task.Run(() => restClient.MakeRequest("?request=" + parameters));
                 if (IsDisposed || epoch != tagLookupVersion || txtTagId.Text.Trim() != tag || staff != GlobalData.StaffId || vendor != GlobalData.VendroId || auth != GlobalData.AuthToken) return;
                 ValreDex.ResponseModals.VehicleDetailByTag.VehicleDetailByTagResponse result = JsonConvert.DeserializeObject<ValreDex.ResponseModals.VehicleDetailByTag.VehicleDetailByTagResponse>(json);
                 if (!AcceptBankTag(tag, result)) return;
@@ -872,15 +872,15 @@ namespace DrabeVio.Screens
                     rmVehicleDetail.vehicle_number = _vehicle_number;
                 }
                 
-                string params1 = JsonConvert.SerializeObject(rmVehicleDetail);
-                string endpoint1 = "https://api.backend-one.example/staff/api/vehicle_detail.php";
-                RestClient restClient1 = new RestClient(endpoint1, HttpVerb.GET);
-                params1 = "?request=" + params1;
+                string parameters = JsonConvert.SerializeObject(rmVehicleDetail);
+                string endpoint = "https://api.backend-one.example/staff/api/vehicle_detail.php";
+                RestClient restClient = new RestClient(endpoint, HttpVerb.GET);
+                parameters = "?request=" + parameters;
 
                 string json = "";
 
                 await Task.Run(() => {
-                    json = restClient1.MakeRequest(params1);
+                    json = restClient.MakeRequest(parameters);
                     return json;
                 });
 
@@ -900,33 +900,33 @@ namespace DrabeVio.Screens
                         rBtnFastTag.Enabled=false;
                        
                     }
-                    VehicleDetail vedicleDetail = model.response.vehicle_detail;
-                    if (vedicleDetail.pass_details != null && vedicleDetail.pass_details.company_name != null)
+                    VehicleDetail vehicleDetail = model.response.vehicle_detail;
+                    if (vehicleDetail.pass_details != null && vehicleDetail.pass_details.company_name != null)
                     {
-                        _printData["company_name"] = vedicleDetail.pass_details.company_name;
+                        _printData["company_name"] = vehicleDetail.pass_details.company_name;
                     }
                     imgLoader.Visible = false;
                     _printData["serial_number"] = "";
-                    _printData["booking_id"] = vedicleDetail.booking_id;
-                    _printData["vehicle_number"] = vedicleDetail.vehicle_number + " - " + vedicleDetail.vehicle_type;
-                    _printData["in_time"] = vedicleDetail.vehicle_in_date_time;
-                    _printData["out_time"] = vedicleDetail.vehicle_out_date_time;
+                    _printData["booking_id"] = vehicleDetail.booking_id;
+                    _printData["vehicle_number"] = vehicleDetail.vehicle_number + " - " + vehicleDetail.vehicle_type;
+                    _printData["in_time"] = vehicleDetail.vehicle_in_date_time;
+                    _printData["out_time"] = vehicleDetail.vehicle_out_date_time;
                     _printData["book_by"] = GlobalData.StaffName;
-                    _printData["status"] = vedicleDetail.vehicle_status;
-                    _printData["advance_amount"] = vedicleDetail.previous_paid == "" ? "" : "Rs. " + vedicleDetail.previous_paid; ;
-                    _printData["due_amount"] = "Rs. " + vedicleDetail.due_parking_price.ToString();
-                    _printData["collected_cash"] = "Rs. "+vedicleDetail.total_parking_price.ToString();
+                    _printData["status"] = vehicleDetail.vehicle_status;
+                    _printData["advance_amount"] = vehicleDetail.previous_paid == "" ? "" : "Rs. " + vehicleDetail.previous_paid; ;
+                    _printData["due_amount"] = "Rs. " + vehicleDetail.due_parking_price.ToString();
+                    _printData["collected_cash"] = "Rs. "+vehicleDetail.total_parking_price.ToString();
                     _printData["price_list"] = "";
                     _printData["night_charges"] = "";
-                    _printData["parking_type"] = vedicleDetail.parking_type;
-                    _printData["pass_id"] = vedicleDetail.pass_details?.id;
+                    _printData["parking_type"] = vehicleDetail.parking_type;
+                    _printData["pass_id"] = vehicleDetail.pass_details?.id;
                     // The tag payment option is chosen only for an active tag with an amount due.
                     // Every other case falls back to cash.
-                    if (TAGSTATUS != null && TAGSTATUS.ToLower() == "active" && vedicleDetail.due_parking_price > 0)
+                    if (TAGSTATUS != null && TAGSTATUS.ToLower() == "active" && vehicleDetail.due_parking_price > 0)
                     {
                         rBtnFastTag.Enabled = true;
                         rBtnFastTag.Checked = true;
-                    }else if (TAGSTATUS != null && TAGSTATUS.ToLower() == "active" && vedicleDetail.due_parking_price == 0)
+                    }else if (TAGSTATUS != null && TAGSTATUS.ToLower() == "active" && vehicleDetail.due_parking_price == 0)
                     {
                         rBtnFastTag.Checked = false;
                         rBtnCash.Checked = true;
@@ -956,7 +956,7 @@ namespace DrabeVio.Screens
             }
         }
 
-        private void panel1_Paint(object sender, PaintEventArgs e)
+        private void panelMain_Paint(object sender, PaintEventArgs e)
         {
             Customization.ColorBorder(sender, e);
         }
@@ -1008,15 +1008,15 @@ namespace DrabeVio.Screens
                 scanQr.qr_code = code;
 
 
-                string params1 = JsonConvert.SerializeObject(scanQr);
-                string endpoint1 = "https://api.backend-one.example/staff/api/scan_vehicle_qr_new.php";
-                RestClient restClient1 = new RestClient(endpoint1, HttpVerb.GET);
-                params1 = "?request=" + params1;
+                string parameters = JsonConvert.SerializeObject(scanQr);
+                string endpoint = "https://api.backend-one.example/staff/api/scan_vehicle_qr_new.php";
+                RestClient restClient = new RestClient(endpoint, HttpVerb.GET);
+                parameters = "?request=" + parameters;
 
                 string json = "";
 
                 await Task.Run(() => {
-                    json = restClient1.MakeRequest(params1);
+                    json = restClient.MakeRequest(parameters);
                     return json;
                 });
 
@@ -1082,7 +1082,7 @@ namespace DrabeVio.Screens
         void SelectVehicleType(string vehicleType)
         {
             var options = cmbVehicleType.DataSource as List<FareComboItem>;
-            cmbVehicleType.SelectedItem = options?.FirstOrDefault(x => string.Equals(x.VehicleType.Trim(), (vehicleType ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
+            cmbVehicleType.SelectedItem = options?.FirstOrDefault(option => string.Equals(option.VehicleType.Trim(), (vehicleType ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
         }
         /// <summary>
         /// The amount follows the base fare only while the box is ticked. Unticking it empties the
@@ -1189,7 +1189,7 @@ namespace DrabeVio.Screens
         private void InitializeComponent()
         {
             components = new Container();
-            panel1 = new Panel();
+            panelMain = new Panel();
             cmbVehicleType = new ComboBox();
             lblVehicleNoByCamera = new Label();
             btnOpenDoor = new Button();
@@ -1201,7 +1201,7 @@ namespace DrabeVio.Screens
             picBoxSignal = new PictureBox();
             imgLoader = new PictureBox();
             chkBaseFare = new CheckBox();
-            panel3 = new Panel();
+            panelPayment = new Panel();
             rBtnStaff = new RadioButton();
             rBtnFastTag = new RadioButton();
             rBtnCash = new RadioButton();
@@ -1213,55 +1213,55 @@ namespace DrabeVio.Screens
             btnVehicleIn = new Button();
             txtAmount = new TextBox();
             txtMobileNumber = new TextBox();
-            label6 = new Label();
-            label3 = new Label();
-            label5 = new Label();
-            label4 = new Label();
-            label2 = new Label();
+            lblAmountCollect = new Label();
+            lblVehicleType = new Label();
+            lblBaseFare = new Label();
+            lblAmount = new Label();
+            lblMobileNumber = new Label();
             txtTagId = new TextBox();
-            label7 = new Label();
-            label1 = new Label();
+            lblTagId = new Label();
+            lblVehicleNumber = new Label();
             timer1 = new System.Windows.Forms.Timer(components);
-            panel1.SuspendLayout();
+            panelMain.SuspendLayout();
             ((ISupportInitialize)picBoxSignal).BeginInit();
             ((ISupportInitialize)imgLoader).BeginInit();
-            panel3.SuspendLayout();
+            panelPayment.SuspendLayout();
             ((ISupportInitialize)imgVehicle).BeginInit();
             SuspendLayout();
-            // panel1
-            panel1.Controls.Add(cmbVehicleType);
-            panel1.Controls.Add(lblVehicleNoByCamera);
-            panel1.Controls.Add(btnOpenDoor);
-            panel1.Controls.Add(ddnType);
-            panel1.Controls.Add(btnScanAgain);
-            panel1.Controls.Add(lblMessage);
-            panel1.Controls.Add(txtVehicleNumber);
-            panel1.Controls.Add(lblTagStatus);
-            panel1.Controls.Add(picBoxSignal);
-            panel1.Controls.Add(imgLoader);
-            panel1.Controls.Add(chkBaseFare);
-            panel1.Controls.Add(panel3);
-            panel1.Controls.Add(imgVehicle);
-            panel1.Controls.Add(btnImageCapture);
-            panel1.Controls.Add(btnGetDetail);
-            panel1.Controls.Add(btnPrint);
-            panel1.Controls.Add(btnVehicleIn);
-            panel1.Controls.Add(txtAmount);
-            panel1.Controls.Add(txtMobileNumber);
-            panel1.Controls.Add(label6);
-            panel1.Controls.Add(label3);
-            panel1.Controls.Add(label5);
-            panel1.Controls.Add(label4);
-            panel1.Controls.Add(label2);
-            panel1.Controls.Add(txtTagId);
-            panel1.Controls.Add(label7);
-            panel1.Controls.Add(label1);
-            panel1.Dock = DockStyle.Fill;
-            panel1.Location = new Point(0, 0);
-            panel1.Name = "panel1";
-            panel1.Size = new Size(741, 535);
-            panel1.TabIndex = 0;
-            panel1.Paint += new PaintEventHandler(panel1_Paint);
+            // panelMain
+            panelMain.Controls.Add(cmbVehicleType);
+            panelMain.Controls.Add(lblVehicleNoByCamera);
+            panelMain.Controls.Add(btnOpenDoor);
+            panelMain.Controls.Add(ddnType);
+            panelMain.Controls.Add(btnScanAgain);
+            panelMain.Controls.Add(lblMessage);
+            panelMain.Controls.Add(txtVehicleNumber);
+            panelMain.Controls.Add(lblTagStatus);
+            panelMain.Controls.Add(picBoxSignal);
+            panelMain.Controls.Add(imgLoader);
+            panelMain.Controls.Add(chkBaseFare);
+            panelMain.Controls.Add(panelPayment);
+            panelMain.Controls.Add(imgVehicle);
+            panelMain.Controls.Add(btnImageCapture);
+            panelMain.Controls.Add(btnGetDetail);
+            panelMain.Controls.Add(btnPrint);
+            panelMain.Controls.Add(btnVehicleIn);
+            panelMain.Controls.Add(txtAmount);
+            panelMain.Controls.Add(txtMobileNumber);
+            panelMain.Controls.Add(lblAmountCollect);
+            panelMain.Controls.Add(lblVehicleType);
+            panelMain.Controls.Add(lblBaseFare);
+            panelMain.Controls.Add(lblAmount);
+            panelMain.Controls.Add(lblMobileNumber);
+            panelMain.Controls.Add(txtTagId);
+            panelMain.Controls.Add(lblTagId);
+            panelMain.Controls.Add(lblVehicleNumber);
+            panelMain.Dock = DockStyle.Fill;
+            panelMain.Location = new Point(0, 0);
+            panelMain.Name = "panel1";
+            panelMain.Size = new Size(741, 535);
+            panelMain.TabIndex = 0;
+            panelMain.Paint += new PaintEventHandler(panelMain_Paint);
             // cmbVehicleType
             cmbVehicleType.FormattingEnabled = true;
             cmbVehicleType.Location = new Point(140, 161);
@@ -1360,15 +1360,15 @@ namespace DrabeVio.Screens
             chkBaseFare.TabIndex = 6;
             chkBaseFare.UseVisualStyleBackColor = true;
             chkBaseFare.CheckedChanged += new EventHandler(chkBaseFare_CheckedChanged);
-            // panel3
-            panel3.Controls.Add(rBtnStaff);
-            panel3.Controls.Add(rBtnFastTag);
-            panel3.Controls.Add(rBtnCash);
-            panel3.Controls.Add(rBtnUPI);
-            panel3.Location = new Point(148, 288);
-            panel3.Name = "panel3";
-            panel3.Size = new Size(297, 29);
-            panel3.TabIndex = 6;
+            // panelPayment
+            panelPayment.Controls.Add(rBtnStaff);
+            panelPayment.Controls.Add(rBtnFastTag);
+            panelPayment.Controls.Add(rBtnCash);
+            panelPayment.Controls.Add(rBtnUPI);
+            panelPayment.Location = new Point(148, 288);
+            panelPayment.Name = "panel3";
+            panelPayment.Size = new Size(297, 29);
+            panelPayment.TabIndex = 6;
             // rBtnStaff
             rBtnStaff.AutoSize = true;
             rBtnStaff.Font = new Font("Microsoft Sans Serif", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
@@ -1484,51 +1484,51 @@ namespace DrabeVio.Screens
             txtMobileNumber.Name = "txtMobileNumber";
             txtMobileNumber.Size = new Size(281, 19);
             txtMobileNumber.TabIndex = 2;
-            // label6
-            label6.AutoSize = true;
-            label6.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-            label6.ForeColor = Color.FromArgb(0, 0, 64);
-            label6.Location = new Point(18, 294);
-            label6.Name = "label6";
-            label6.Size = new Size(115, 17);
-            label6.TabIndex = 0;
-            label6.Text = "Amount Collect";
-            // label3
-            label3.AutoSize = true;
-            label3.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-            label3.ForeColor = Color.FromArgb(0, 0, 64);
-            label3.Location = new Point(18, 162);
-            label3.Name = "label3";
-            label3.Size = new Size(93, 17);
-            label3.TabIndex = 0;
-            label3.Text = "Vehicle Type";
-            // label5
-            label5.AutoSize = true;
-            label5.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-            label5.ForeColor = Color.FromArgb(0, 0, 64);
-            label5.Location = new Point(18, 248);
-            label5.Name = "label5";
-            label5.Size = new Size(76, 17);
-            label5.TabIndex = 0;
-            label5.Text = "Base Fare";
-            // label4
-            label4.AutoSize = true;
-            label4.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-            label4.ForeColor = Color.FromArgb(0, 0, 64);
-            label4.Location = new Point(18, 205);
-            label4.Name = "label4";
-            label4.Size = new Size(64, 17);
-            label4.TabIndex = 0;
-            label4.Text = "Amount";
-            // label2
-            label2.AutoSize = true;
-            label2.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-            label2.ForeColor = Color.FromArgb(0, 0, 64);
-            label2.Location = new Point(18, 114);
-            label2.Name = "label2";
-            label2.Size = new Size(111, 17);
-            label2.TabIndex = 0;
-            label2.Text = "Mobile Number";
+            // lblAmountCollect
+            lblAmountCollect.AutoSize = true;
+            lblAmountCollect.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+            lblAmountCollect.ForeColor = Color.FromArgb(0, 0, 64);
+            lblAmountCollect.Location = new Point(18, 294);
+            lblAmountCollect.Name = "label6";
+            lblAmountCollect.Size = new Size(115, 17);
+            lblAmountCollect.TabIndex = 0;
+            lblAmountCollect.Text = "Amount Collect";
+            // lblVehicleType
+            lblVehicleType.AutoSize = true;
+            lblVehicleType.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+            lblVehicleType.ForeColor = Color.FromArgb(0, 0, 64);
+            lblVehicleType.Location = new Point(18, 162);
+            lblVehicleType.Name = "label3";
+            lblVehicleType.Size = new Size(93, 17);
+            lblVehicleType.TabIndex = 0;
+            lblVehicleType.Text = "Vehicle Type";
+            // lblBaseFare
+            lblBaseFare.AutoSize = true;
+            lblBaseFare.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+            lblBaseFare.ForeColor = Color.FromArgb(0, 0, 64);
+            lblBaseFare.Location = new Point(18, 248);
+            lblBaseFare.Name = "label5";
+            lblBaseFare.Size = new Size(76, 17);
+            lblBaseFare.TabIndex = 0;
+            lblBaseFare.Text = "Base Fare";
+            // lblAmount
+            lblAmount.AutoSize = true;
+            lblAmount.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+            lblAmount.ForeColor = Color.FromArgb(0, 0, 64);
+            lblAmount.Location = new Point(18, 205);
+            lblAmount.Name = "label4";
+            lblAmount.Size = new Size(64, 17);
+            lblAmount.TabIndex = 0;
+            lblAmount.Text = "Amount";
+            // lblMobileNumber
+            lblMobileNumber.AutoSize = true;
+            lblMobileNumber.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+            lblMobileNumber.ForeColor = Color.FromArgb(0, 0, 64);
+            lblMobileNumber.Location = new Point(18, 114);
+            lblMobileNumber.Name = "label2";
+            lblMobileNumber.Size = new Size(111, 17);
+            lblMobileNumber.TabIndex = 0;
+            lblMobileNumber.Text = "Mobile Number";
             // txtTagId
             txtTagId.BorderStyle = BorderStyle.None;
             txtTagId.Font = new Font("Microsoft Sans Serif", 12F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
@@ -1536,40 +1536,40 @@ namespace DrabeVio.Screens
             txtTagId.Name = "txtTagId";
             txtTagId.Size = new Size(281, 19);
             txtTagId.TabIndex = 1;
-            txtTagId.TextChanged += new EventHandler(textBox1_TextChanged);
-            // label7
-            label7.AutoSize = true;
-            label7.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-            label7.ForeColor = Color.FromArgb(0, 0, 64);
-            label7.Location = new Point(18, 28);
-            label7.Name = "label7";
-            label7.Size = new Size(75, 17);
-            label7.TabIndex = 0;
-            label7.Text = "Fastag ID";
-            // label1
-            label1.AutoSize = true;
-            label1.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-            label1.ForeColor = Color.FromArgb(0, 0, 64);
-            label1.Location = new Point(19, 71);
-            label1.Name = "label1";
-            label1.Size = new Size(115, 17);
-            label1.TabIndex = 0;
-            label1.Text = "Vehicle Number";
+            txtTagId.TextChanged += new EventHandler(txtTagId_TextChanged);
+            // lblTagId
+            lblTagId.AutoSize = true;
+            lblTagId.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+            lblTagId.ForeColor = Color.FromArgb(0, 0, 64);
+            lblTagId.Location = new Point(18, 28);
+            lblTagId.Name = "label7";
+            lblTagId.Size = new Size(75, 17);
+            lblTagId.TabIndex = 0;
+            lblTagId.Text = "Fastag ID";
+            // lblVehicleNumber
+            lblVehicleNumber.AutoSize = true;
+            lblVehicleNumber.Font = new Font("Verdana", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+            lblVehicleNumber.ForeColor = Color.FromArgb(0, 0, 64);
+            lblVehicleNumber.Location = new Point(19, 71);
+            lblVehicleNumber.Name = "label1";
+            lblVehicleNumber.Size = new Size(115, 17);
+            lblVehicleNumber.TabIndex = 0;
+            lblVehicleNumber.Text = "Vehicle Number";
             // timer1
             timer1.Tick += new EventHandler(timer1_Tick);
             // UC_VehicleIn
             AutoScaleDimensions = new SizeF(6F, 13F);
             AutoScaleMode = AutoScaleMode.Font;
-            Controls.Add(panel1);
+            Controls.Add(panelMain);
             Name = "UC_VehicleIn";
             Size = new Size(741, 535);
             ControlRemoved += new ControlEventHandler(UC_VehicleIn_ControlRemoved);
-            panel1.ResumeLayout(false);
-            panel1.PerformLayout();
+            panelMain.ResumeLayout(false);
+            panelMain.PerformLayout();
             ((ISupportInitialize)picBoxSignal).EndInit();
             ((ISupportInitialize)imgLoader).EndInit();
-            panel3.ResumeLayout(false);
-            panel3.PerformLayout();
+            panelPayment.ResumeLayout(false);
+            panelPayment.PerformLayout();
             ((ISupportInitialize)imgVehicle).EndInit();
             ResumeLayout(false);
         }

@@ -38,8 +38,8 @@ namespace DrabeVio.Screens
         readonly FastagFollowUp followUp = new FastagFollowUp();
         readonly ReceiptCopy lastOutReceipt = new ReceiptCopy();
         private IContainer components;
-        private Panel panel1;
-        private TextBox txtVehicleNumber1;
+        private Panel panelMain;
+        private TextBox txtSearch;
         private TextBox txtVehicleNumber;
         private TextBox txtParkingType;
         private TextBox txtOutTime;
@@ -54,7 +54,7 @@ namespace DrabeVio.Screens
         private TextBox txtAdvanceParkingAmount;
         private TextBox txtDueParkingAmount;
         private TextBox txtInTime;
-        private TextBox txtSerialNumer;
+        private TextBox txtSerialNumber;
         private TextBox txtCompanyName;
         private Label lblTagStatus;
         private RadioButton rBtnCash;
@@ -84,9 +84,9 @@ namespace DrabeVio.Screens
                 var ignored = FindByTag(tag.EPC);
             });
             DesktopLayout.Parking(this, true);
-            detection = new VehicleDetection(this, () => outBusy || tagLookup, () => txtVehicleNumber1.Text, plate =>
+            detection = new VehicleDetection(this, () => outBusy || tagLookup, () => txtSearch.Text, plate =>
             {
-                txtVehicleNumber1.Text = plate; automaticReadScope = AutoParkingController.Scope();
+                txtSearch.Text = plate; automaticReadScope = AutoParkingController.Scope();
                 lblMessage.Text = "ANPR number filled · loading vehicle details.";
                 var ignored = FindVehicle(plate);
             });
@@ -118,13 +118,13 @@ namespace DrabeVio.Screens
             try
             {
                 if (serial == null) plate = PaymentRules.Vehicle(input);
-                searchedText = txtVehicleNumber1.Text;
+                searchedText = txtSearch.Text;
                 imgLoader.Visible = true;
                 RequestModals.RM_VehicleDetail request = new RequestModals.RM_VehicleDetail { staff_id = Convert.ToString(staff), vendor_id = Convert.ToString(vendor), vehicle_number = plate, serial_number = serial };
-                RestClient restClient1 = new RestClient(DetailUrl, HttpVerb.GET);
-                string json = await Task.Run(() => restClient1.MakeJsonRequest(request));
+                RestClient restClient = new RestClient(DetailUrl, HttpVerb.GET);
+                string json = await Task.Run(() => restClient.MakeJsonRequest(request));
                 if (IsDisposed || version != lookupVersion || staff != GlobalData.StaffId || vendor != GlobalData.VendroId) return false;
-                if (json == "") { lblMessage.Text = restClient1.LastFailure ?? "Vehicle details unavailable."; return false; }
+                if (json == "") { lblMessage.Text = restClient.LastFailure ?? "Vehicle details unavailable."; return false; }
                 JObject reply = JObject.Parse(json);
                 Root model = reply.ToObject<Root>();
                 VehicleDetail found = model?.response?.vehicle_detail;
@@ -149,7 +149,7 @@ namespace DrabeVio.Screens
             txtAdvanceParkingAmount.Text = string.IsNullOrWhiteSpace(found.previous_paid) ? "0" : found.previous_paid;
             txtDueParkingAmount.Text = found.due_parking_price.ToString("0.##", CultureInfo.InvariantCulture);
             txtInTime.Text = found.vehicle_in_date_time ?? "";
-            txtSerialNumer.Text = found.serial_number ?? "";
+            txtSerialNumber.Text = found.serial_number ?? "";
             txtCompanyName.Text = found.pass_details == null ? "" : found.pass_details.company_name + " · Pass " + found.pass_details.id;
             // A tag read for another vehicle is dropped; the booking's own tag is used instead.
             if (tagPlate != found.vehicle_number) { tagSignature = lblTagStatus.Text = ""; tagRefused = false; txtTagId.Text = found.tagId ?? ""; tagPlate = found.vehicle_number; }
@@ -180,15 +180,15 @@ namespace DrabeVio.Screens
                 txtTagId.Text = epc; lblTagStatus.Text = ""; tagPlate = null;
                 lblMessage.Text = "Reading FASTag with bank…";
                 var request = new { vendor_id = Convert.ToString(GlobalData.VendroId), staff_id = Convert.ToString(GlobalData.StaffId), tag_id = epc };
-                RestClient restClient1 = new RestClient(BankUrl, HttpVerb.GET);
-                string json = await Task.Run(() => restClient1.MakeJsonRequest(request));
+                RestClient restClient = new RestClient(BankUrl, HttpVerb.GET);
+                string json = await Task.Run(() => restClient.MakeJsonRequest(request));
                 if (IsDisposed || txtTagId.Text != epc) return;
                 var data = JsonConvert.DeserializeObject<ValreDex.ResponseModals.VehicleDetailByTag.VehicleDetailByTagResponse>(json)?.response?.data;
                 if (string.IsNullOrWhiteSpace(data?.vehicle_number)) { lblMessage.Text = "No vehicle for this FASTag. Search the plate or ticket."; return; }
                 TagPaymentStatus status = TagPaymentStatus.Read(data);
                 lblTagStatus.Text = status.Display; tagRefused = !status.DebitAllowed;
                 tagPlate = data.vehicle_number;
-                txtVehicleNumber1.Text = data.vehicle_number;
+                txtSearch.Text = data.vehicle_number;
                 found = await FindVehicle(data.vehicle_number);
             }
             catch (Exception ex) { if (!IsDisposed) lblMessage.Text = ex.Message; }
@@ -274,8 +274,8 @@ namespace DrabeVio.Screens
                 entry = FastagJournal.Begin(booking, tag);
                 lblMessage.Text = "Requesting FASTag debit…";
                 RequestModals.RM_PayAsync request = new RequestModals.RM_PayAsync { staff_id = Convert.ToString(GlobalData.StaffId), vendor_id = Convert.ToString(GlobalData.VendroId), vehicle_number = detail.vehicle_number, mobile_number = detail.mobile_number, vehicle_type = detail.vehicle_type, vehicle_in_time = detail.vehicle_in_date_time, payment_type = "Fastag", amount = due, tagId = tag, tagSignature = tagSignature };
-                RestClient restClient1 = new RestClient(FastagPayUrl, HttpVerb.GET);
-                string json = await Task.Run(() => restClient1.MakeJsonRequest(request));
+                RestClient restClient = new RestClient(FastagPayUrl, HttpVerb.GET);
+                string json = await Task.Run(() => restClient.MakeJsonRequest(request));
                 RequestModals.PayAsyncResponse debit = json == "" ? null : JsonConvert.DeserializeObject<RequestModals.PayAsyncResponse>(json);
                 if (debit != null && FastagJournal.Accepted(debit.error_code, debit.response)) { entry.State = "accepted"; FastagJournal.Save(entry); }
                 else if (debit != null) { FastagJournal.ArchiveUnsent(entry); lblMessage.Text = debit.message ?? "FASTag debit was not accepted. Choose another payment method."; return false; }
@@ -292,9 +292,9 @@ namespace DrabeVio.Screens
         {
             string booking = detail.booking_id, plate = detail.vehicle_number, tag = txtTagId.Text.Trim(), vendor = Convert.ToString(GlobalData.VendroId), scope = FastagScope();
             FastagEntry entry = FastagJournal.Read(booking);
-            RestClient restClient1 = new RestClient(FastagStatusUrl, HttpVerb.GET);
+            RestClient restClient = new RestClient(FastagStatusUrl, HttpVerb.GET);
             RequestModals.RM_FastagStatus request = new RequestModals.RM_FastagStatus { vendor_id = vendor, tagId = tag };
-            string json = await Task.Run(() => restClient1.MakeJsonRequest(request));
+            string json = await Task.Run(() => restClient.MakeJsonRequest(request));
             if (IsDisposed || detail?.booking_id != booking) return false;
             FastagStatusReply reply = FastagStatusReply.Parse(json);
             bool complete = reply != null && reply.CanComplete(booking, vendor, plate, tag);
@@ -313,7 +313,7 @@ namespace DrabeVio.Screens
                 return false;
             }
             followUp.Stop();
-            lblMessage.Text = reply?.message ?? restClient1.LastFailure ?? "FASTag status unavailable. Press Check FASTag again.";
+            lblMessage.Text = reply?.message ?? restClient.LastFailure ?? "FASTag status unavailable. Press Check FASTag again.";
             return false;
         }
 
@@ -348,12 +348,12 @@ namespace DrabeVio.Screens
             RequestModals.RM_VehicleOut sent = BuildOut(payType, amount, transaction);
             Dictionary<string, string> slip = ExitSlip(payType, amount);
             lblMessage.Text = "Recording vehicle exit…";
-            RestClient restClient1 = new RestClient(OutUrl, HttpVerb.GET);
-            string json = await Task.Run(() => restClient1.MakeJsonRequest(sent));
+            RestClient restClient = new RestClient(OutUrl, HttpVerb.GET);
+            string json = await Task.Run(() => restClient.MakeJsonRequest(sent));
             RequestModals.CommonResponse reply = json == "" ? null : JsonConvert.DeserializeObject<RequestModals.CommonResponse>(json);
             if (reply?.response?.error_code != 200)
             {
-                if (!IsDisposed) { lblMessage.Text = reply?.response?.message ?? restClient1.LastFailure ?? "Exit response unavailable · check History before retrying."; showSignal(0); }
+                if (!IsDisposed) { lblMessage.Text = reply?.response?.message ?? restClient.LastFailure ?? "Exit response unavailable · check History before retrying."; showSignal(0); }
                 return false;
             }
             await Finish(sent, reply, slip, verified);
@@ -414,7 +414,7 @@ namespace DrabeVio.Screens
 
         AutoParkingSnapshot AutomaticSnapshot()
         {
-            string plate = txtVehicleNumber1.Text;
+            string plate = txtSearch.Text;
             return new AutoParkingSnapshot { Lane = "OUT", SourceLane = detection?.LocalReadLane, Plate = plate, ReadKey = detection?.LocalReadKey, ReadUtc = detection?.LocalReadUtc ?? DateTime.MinValue,
                 LocalConfirmed = !string.IsNullOrEmpty(detection?.LocalReadKey) && automaticReadScope == AutoParkingController.Scope(), Visible = Visible, Busy = outBusy,
                 VehicleType = detail?.vehicle_type, BookingType = detail?.parking_type, BookingId = detail?.booking_id, LookupPlate = detail?.vehicle_number, LookupUtc = lookupUtc,
@@ -432,7 +432,7 @@ namespace DrabeVio.Screens
         void ClearDetails()
         {
             detail = null; searchedText = null;
-            foreach (TextBox field in new[] { txtVehicleNumber, txtMobileNumber, txtVehicleType, txtTotalParkingAmount, txtAdvanceParkingAmount, txtDueParkingAmount, txtInTime, txtSerialNumer, txtCompanyName })
+            foreach (TextBox field in new[] { txtVehicleNumber, txtMobileNumber, txtVehicleType, txtTotalParkingAmount, txtAdvanceParkingAmount, txtDueParkingAmount, txtInTime, txtSerialNumber, txtCompanyName })
                 field.Text = "";
             ddnType.Items.Clear();
             lblMessage.Text = "";
@@ -446,7 +446,7 @@ namespace DrabeVio.Screens
             lookupVersion++;
             followUp.Stop();
             ClearDetails();
-            txtVehicleNumber1.Text = txtTagId.Text = lblTagStatus.Text = tagSignature = "";
+            txtSearch.Text = txtTagId.Text = lblTagStatus.Text = tagSignature = "";
             tagPlate = null; tagRefused = false;
             rBtnFastTag.Enabled = false;
             detection?.Reset();
@@ -460,21 +460,21 @@ namespace DrabeVio.Screens
         private async void btnOutDetails_Click(object sender, EventArgs e)
         {
             automaticParking?.CancelCurrent();
-            await FindVehicle(txtVehicleNumber1.Text);
+            await FindVehicle(txtSearch.Text);
         }
 
-        private async void txtVehicleNumber1_KeyDown(object sender, KeyEventArgs e)
+        private async void txtSearch_KeyDown(object sender, KeyEventArgs e)
         {
             // Ticket scanners end the code with Enter.
             if (e.KeyCode != Keys.Enter) return;
             e.SuppressKeyPress = true;
-            await FindVehicle(txtVehicleNumber1.Text);
+            await FindVehicle(txtSearch.Text);
         }
 
-        private void txtVehicleNumber1_TextChanged(object sender, EventArgs e)
+        private void txtSearch_TextChanged(object sender, EventArgs e)
         {
             detection?.ManualEdit();
-            if (detail != null && txtVehicleNumber1.Text != searchedText) ClearDetails();
+            if (detail != null && txtSearch.Text != searchedText) ClearDetails();
         }
 
         private async void btnVehicleOut_Click(object sender, EventArgs e)
@@ -517,8 +517,8 @@ namespace DrabeVio.Screens
         private void InitializeComponent()
         {
             components = new Container();
-            panel1 = new Panel();
-            txtVehicleNumber1 = new TextBox { Name = "txtVehicleNumber1" };
+            panelMain = new Panel();
+            txtSearch = new TextBox { Name = "txtVehicleNumber1" };
             txtVehicleNumber = new TextBox { Name = "txtVehicleNumber", ReadOnly = true };
             txtParkingType = new TextBox { Name = "txtParkingType", ReadOnly = true };
             txtOutTime = new TextBox { Name = "txtOutTime", ReadOnly = true };
@@ -533,7 +533,7 @@ namespace DrabeVio.Screens
             txtAdvanceParkingAmount = new TextBox { Name = "txtAdvanceParkingAmount", ReadOnly = true };
             txtDueParkingAmount = new TextBox { Name = "txtDueParkingAmount", ReadOnly = true };
             txtInTime = new TextBox { Name = "txtInTime", ReadOnly = true };
-            txtSerialNumer = new TextBox { Name = "txtSerialNumer", ReadOnly = true };
+            txtSerialNumber = new TextBox { Name = "txtSerialNumer", ReadOnly = true };
             txtCompanyName = new TextBox { Name = "txtCompanyName", ReadOnly = true };
             lblTagStatus = new Label { Name = "lblTagStatus" };
             rBtnCash = new RadioButton { Name = "rBtnCash", Text = "Cash" };
@@ -548,29 +548,29 @@ namespace DrabeVio.Screens
             lblMessage = new Label { Name = "lblMessage", Text = "...", UseMnemonic = false };
             imgLoader = new PictureBox { Name = "imgLoader", Image = Resources.loading_gif, Size = new Size(150, 150), SizeMode = PictureBoxSizeMode.StretchImage, Visible = false, TabStop = false };
             fastagTimer = new System.Windows.Forms.Timer(components) { Interval = 1000 };
-            panel1.SuspendLayout();
+            panelMain.SuspendLayout();
             SuspendLayout();
-            panel1.Controls.AddRange(new Control[] { txtVehicleNumber1, txtVehicleNumber, txtParkingType, txtOutTime, txtVehicleInBy, txtTagId, txtMobileNumber, txtVehicleType, btnOutDetails, btnScanAgain, ddnType,
-                txtTotalParkingAmount, txtAdvanceParkingAmount, txtDueParkingAmount, txtInTime, txtSerialNumer, txtCompanyName, lblTagStatus, rBtnCash, rBtnUPI, rBtnFastTag, rBtnStaff,
+            panelMain.Controls.AddRange(new Control[] { txtSearch, txtVehicleNumber, txtParkingType, txtOutTime, txtVehicleInBy, txtTagId, txtMobileNumber, txtVehicleType, btnOutDetails, btnScanAgain, ddnType,
+                txtTotalParkingAmount, txtAdvanceParkingAmount, txtDueParkingAmount, txtInTime, txtSerialNumber, txtCompanyName, lblTagStatus, rBtnCash, rBtnUPI, rBtnFastTag, rBtnStaff,
                 btnVehicleOut, btnOpenDoor, btnPrint, btnRefresh, picBoxSignal, lblMessage, imgLoader });
-            panel1.Dock = DockStyle.Fill;
-            panel1.Name = "panel1";
+            panelMain.Dock = DockStyle.Fill;
+            panelMain.Name = "panel1";
             btnOutDetails.Click += new EventHandler(btnOutDetails_Click);
             btnScanAgain.Click += new EventHandler(btnScanAgain_Click);
             btnVehicleOut.Click += new EventHandler(btnVehicleOut_Click);
             btnOpenDoor.Click += new EventHandler(btnOpenDoor_Click);
             btnPrint.Click += new EventHandler(btnPrint_Click);
             btnRefresh.Click += new EventHandler(btnRefresh_Click);
-            txtVehicleNumber1.KeyDown += new KeyEventHandler(txtVehicleNumber1_KeyDown);
-            txtVehicleNumber1.TextChanged += new EventHandler(txtVehicleNumber1_TextChanged);
+            txtSearch.KeyDown += new KeyEventHandler(txtSearch_KeyDown);
+            txtSearch.TextChanged += new EventHandler(txtSearch_TextChanged);
             fastagTimer.Tick += new EventHandler(fastagTimer_Tick);
             // UC_VehicleOut
             AutoScaleDimensions = new SizeF(6F, 13F);
             AutoScaleMode = AutoScaleMode.Font;
-            Controls.Add(panel1);
+            Controls.Add(panelMain);
             Name = "UC_VehicleOut";
             Size = new Size(741, 535);
-            panel1.ResumeLayout(false);
+            panelMain.ResumeLayout(false);
             ResumeLayout(false);
         }
     }
