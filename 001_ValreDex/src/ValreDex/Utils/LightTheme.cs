@@ -107,18 +107,18 @@ namespace ValreDex.Utils
                 control.BackColor = Color.Transparent;
                 control.ForeColor = control.Parent != null && Equals(control.Parent.Tag, "camera-live") ? Color.WhiteSmoke : Ink;
             }
-            Button b = control as Button;
-            if (b != null)
+            Button button = control as Button;
+            if (button != null)
             {
-                b.FlatStyle = FlatStyle.Flat;
-                b.FlatAppearance.BorderSize = 1;
-                b.FlatAppearance.BorderColor = Border;
-                b.BackColor = Color.White;
-                b.ForeColor = Ink;
-                b.FlatAppearance.MouseOverBackColor = Hover;
-                b.FlatAppearance.MouseDownBackColor = Pressed;
-                b.UseVisualStyleBackColor = false;
-                b.Cursor = Cursors.Hand;
+                button.FlatStyle = FlatStyle.Flat;
+                button.FlatAppearance.BorderSize = 1;
+                button.FlatAppearance.BorderColor = Border;
+                button.BackColor = Color.White;
+                button.ForeColor = Ink;
+                button.FlatAppearance.MouseOverBackColor = Hover;
+                button.FlatAppearance.MouseDownBackColor = Pressed;
+                button.UseVisualStyleBackColor = false;
+                button.Cursor = Cursors.Hand;
             }
             TextBox text = control as TextBox;
             if (text != null) { text.BorderStyle = BorderStyle.FixedSingle; text.BackColor = text.ReadOnly ? Canvas : Color.White; }

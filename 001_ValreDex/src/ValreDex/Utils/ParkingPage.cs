@@ -61,7 +61,7 @@ namespace ValreDex.Utils
             };
             page.SizeChanged+=delegate{fitHeight();};fitHeight();
             var fields=new TableLayoutPanel{Name="ParkingFields",Dock=DockStyle.Fill,ColumnCount=3,RowCount=exit?5:4,Margin=Padding.Empty};
-            foreach(float x in new[]{40,30,30})fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,x));
+            foreach(float percent in new[]{40,30,30})fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,percent));
             // Field rows share the height evenly, except the last fixed row, which holds the
             // FASTag badge. Exit has 4 rows of 25%, entry has 3 rows of about 33.3%.
             for(int y=0;y<fields.RowCount-1;y++)fields.RowStyles.Add(new RowStyle(SizeType.Percent,100f/(fields.RowCount-1)));
@@ -204,7 +204,7 @@ namespace ValreDex.Utils
             Action fitColumns=delegate{
                 // The camera column is 31% of the body, clamped to 270..420 px. For example, 1000
                 // gives 310, 800 gives 270 and 1500 gives 420. The form column takes the rest.
-                int cardWidth=body.ClientSize.Width,cameraWidth=Math.Max(270,Math.Min(420,(int)(cardWidth*0.31)));
+                int bodyWidth=body.ClientSize.Width,cameraWidth=Math.Max(270,Math.Min(420,(int)(bodyWidth*0.31)));
                 body.ColumnStyles[0].SizeType=SizeType.Percent;body.ColumnStyles[0].Width=100;
                 body.ColumnStyles[1].SizeType=SizeType.Absolute;body.ColumnStyles[1].Width=cameraWidth;};
             body.SizeChanged+=delegate{fitColumns();};fitColumns();
@@ -345,13 +345,13 @@ namespace ValreDex.Utils
                     // Measures the wrapped height of the shown text at the badge width, never
                     // narrower than 100 px. Long status messages then grow the row instead of
                     // being cut off.
-                    int textWidth=Math.Max(100,value.ClientSize.Width),lines=TextRenderer.MeasureText(
+                    int textWidth=Math.Max(100,value.ClientSize.Width),textHeight=TextRenderer.MeasureText(
                         shown,status.Font,new Size(textWidth,int.MaxValue),
                         TextFormatFlags.WordBreak|TextFormatFlags.NoPrefix).Height;
                     // Adds 39 px for the caption row and the card padding, with the default 72 px
                     // row as the floor. For example, a measured height of 32 gives 72, and 50
                     // gives 89.
-                    int needed=Math.Max(72,lines+39);
+                    int needed=Math.Max(72,textHeight+39);
                     // Only touches the row and minimum sizes on a real change, so layout passes
                     // that raise SizeChanged do not loop back through refresh.
                     if(Math.Abs(fields.RowStyles[fields.RowCount-1].Height-needed)>.1f)
@@ -376,51 +376,51 @@ namespace ValreDex.Utils
             refresh();
         }
 
-        static void StyleAction(Button b,Color tone,bool primary)
+        static void StyleAction(Button button,Color tone,bool primary)
         {
-            b.FlatStyle=FlatStyle.Flat;b.FlatAppearance.BorderSize=primary?0:1;
-            b.FlatAppearance.BorderColor=LightTheme.Tint(tone,.75f);
-            b.BackColor=primary?tone:LightTheme.Tint(tone,.95f);
-            b.ForeColor=primary?Color.White:tone;
+            button.FlatStyle=FlatStyle.Flat;button.FlatAppearance.BorderSize=primary?0:1;
+            button.FlatAppearance.BorderColor=LightTheme.Tint(tone,.75f);
+            button.BackColor=primary?tone:LightTheme.Tint(tone,.95f);
+            button.ForeColor=primary?Color.White:tone;
             // The primary hover and press colours are fixed blues, whatever the tone.
-            b.FlatAppearance.MouseOverBackColor=primary?Color.FromArgb(29,78,216):LightTheme.Tint(tone,.85f);
-            b.FlatAppearance.MouseDownBackColor=primary?Color.FromArgb(30,64,175):LightTheme.Tint(tone,.75f);
-            b.UseVisualStyleBackColor=false;b.Cursor=Cursors.Hand;
+            button.FlatAppearance.MouseOverBackColor=primary?Color.FromArgb(29,78,216):LightTheme.Tint(tone,.85f);
+            button.FlatAppearance.MouseDownBackColor=primary?Color.FromArgb(30,64,175):LightTheme.Tint(tone,.75f);
+            button.UseVisualStyleBackColor=false;button.Cursor=Cursors.Hand;
         }
 
-        static void RoundAction(Button b,Color tone,bool primary,string icon)
+        static void RoundAction(Button button,Color tone,bool primary,string icon)
         {
             // The border is drawn in Paint, so the flat border is turned off to avoid a doubled
             // edge.
-            b.FlatAppearance.BorderSize=0;
-            b.Paint+=delegate(object s,PaintEventArgs e){
+            button.FlatAppearance.BorderSize=0;
+            button.Paint+=delegate(object s,PaintEventArgs e){
                 // Below 20x16 the default painting is left as is, because the rounded shape would
                 // not fit.
-                var r=b.ClientRectangle;if(r.Width<20||r.Height<16)return;
+                var bounds=button.ClientRectangle;if(bounds.Width<20||bounds.Height<16)return;
                 // Anti-aliased rounded buttons keep the same border whether
                 // or not they have focus.
-                e.Graphics.Clear(b.Parent!=null?b.Parent.BackColor:Color.White);
+                e.Graphics.Clear(button.Parent!=null?button.Parent.BackColor:Color.White);
                 e.Graphics.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                Color fill=b.Enabled?(primary?tone:LightTheme.Tint(tone,.95f)):LightTheme.Canvas;
-                Color ink=b.Enabled?(primary?Color.White:tone):LightTheme.Muted;
+                Color fill=button.Enabled?(primary?tone:LightTheme.Tint(tone,.95f)):LightTheme.Canvas;
+                Color ink=button.Enabled?(primary?Color.White:tone):LightTheme.Muted;
                 // The 1 px inset and the reduced size keep a 2 px focus pen inside the client
                 // area.
-                using(var path=SurfaceCard.Shape(new Rectangle(1,1,r.Width-3,r.Height-3),8))
-                using(var brush=new SolidBrush(fill))using(var pen=new Pen(b.Focused?tone:LightTheme.Tint(tone,.75f),b.Focused?2:1))
+                using(var path=SurfaceCard.Shape(new Rectangle(1,1,bounds.Width-3,bounds.Height-3),8))
+                using(var brush=new SolidBrush(fill))using(var pen=new Pen(button.Focused?tone:LightTheme.Tint(tone,.75f),button.Focused?2:1))
                 { e.Graphics.FillPath(brush,path);e.Graphics.DrawPath(pen,path); }
-                var text=new Rectangle(8,0,r.Width-16,r.Height);
+                var text=new Rectangle(8,0,bounds.Width-16,bounds.Height);
                 // The icon is drawn only when wider than 125 px, and the text then starts after it
                 // at 34 px.
-                if(!string.IsNullOrEmpty(icon) && r.Width>125)
+                if(!string.IsNullOrEmpty(icon) && bounds.Width>125)
                 {
                     using(var glyph=LightTheme.Icon(icon,ink))
-                        e.Graphics.DrawImage(glyph,10,(r.Height-19)/2,19,19);
-                    text.X=34;text.Width=Math.Max(1,r.Width-42);
+                        e.Graphics.DrawImage(glyph,10,(bounds.Height-19)/2,19,19);
+                    text.X=34;text.Width=Math.Max(1,bounds.Width-42);
                 }
-                TextRenderer.DrawText(e.Graphics,b.Text,b.Font,text,ink,TextFormatFlags.NoPrefix|TextFormatFlags.EndEllipsis|TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(e.Graphics,button.Text,button.Font,text,ink,TextFormatFlags.NoPrefix|TextFormatFlags.EndEllipsis|TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
             };
             // Focus changes the border width and colour, so the button must repaint.
-            b.GotFocus+=delegate{b.Invalidate();};b.LostFocus+=delegate{b.Invalidate();};
+            button.GotFocus+=delegate{button.Invalidate();};button.LostFocus+=delegate{button.Invalidate();};
         }
     }
 }

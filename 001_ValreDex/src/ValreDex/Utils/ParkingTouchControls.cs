@@ -25,7 +25,7 @@ namespace ValreDex.Utils
         {
             // A "welcome" kind reuses the car picture. An unknown kind returns null, so callers
             // must handle that case.
-            return kind=="bike"?Bike.Value:kind=="car"||kind=="welcome"?Car.Value:(Image)null;
+            return kind=="bike"?Bike.Value:kind=="car"||kind=="welcome"?Car.Value:null;
         }
 
         internal static Image ForType(string type)
@@ -163,13 +163,13 @@ namespace ValreDex.Utils
             Controls.Add(item);return item;
         }
 
-        internal void Present(ParkingConfirmation r)
+        internal void Present(ParkingConfirmation receipt)
         {
-            title.Text="✓  "+r.Heading;plate.Text=r.Plate;amount.Text=r.Amount;method.Text=r.PaymentCaption;
-            status.Text=r.Status;reference.Text=r.ReferenceText;visit.Text=r.VisitText;
+            title.Text="✓  "+receipt.Heading;plate.Text=receipt.Plate;amount.Text=receipt.Amount;method.Text=receipt.PaymentCaption;
+            status.Text=receipt.Status;reference.Text=receipt.ReferenceText;visit.Text=receipt.VisitText;
             thanks.Text="Thank you!";
-            BackColor=r.Pending?Color.FromArgb(255,247,231):Color.FromArgb(235,249,244);
-            status.ForeColor=r.Pending?Color.FromArgb(151,91,16):Color.FromArgb(12,117,83);
+            BackColor=receipt.Pending?Color.FromArgb(255,247,231):Color.FromArgb(235,249,244);
+            status.ForeColor=receipt.Pending?Color.FromArgb(151,91,16):Color.FromArgb(12,117,83);
             // Restarting the timer gives each new receipt the full 18 seconds, even if an earlier
             // one was still showing.
             Visible=true;BringToFront();Fit();dismiss.Stop();dismiss.Start();

@@ -93,17 +93,17 @@ namespace ValreDex.Utils
             return " Slip not printed: " + summary + " Parking remains saved. Use Print to retry; do not repeat IN/OUT.";
         }
 
-        static string Value(IDictionary<string,string> data,string key) { string v; return data != null && data.TryGetValue(key,out v)?(v??"").Trim():""; }
+        static string Value(IDictionary<string,string> data,string key) { string value; return data != null && data.TryGetValue(key,out value)?(value??"").Trim():""; }
         /// <summary>
         /// Only a positive whole number of up to 19 digits without a leading zero counts as a pass
         /// number; anything else gives an empty string.
         /// </summary>
-        internal static string PassNumber(IDictionary<string,string> data) { string p=Value(data,"pass_id"); return Regex.IsMatch(p,"^[1-9][0-9]{0,18}$")?p:""; }
+        internal static string PassNumber(IDictionary<string,string> data) { string passId=Value(data,"pass_id"); return Regex.IsMatch(passId,"^[1-9][0-9]{0,18}$")?passId:""; }
         /// <summary>
         /// Returns an empty title for types outside the pass and visitor groups, and the exit
         /// header then skips the boxed identity block.
         /// </summary>
-        internal static string SlipTitle(IDictionary<string,string> data) { string t=DisplayType(data); if (string.Equals(t,"Vehicle Pass / Direct",StringComparison.OrdinalIgnoreCase)) return "VEHICLE PASS / DIRECT"; if (string.Equals(t,"Vehicle Pass",StringComparison.OrdinalIgnoreCase) || Value(data,"qr_type")=="monthly_pass" && PassNumber(data).Length>0) return "VEHICLE PASS"; return new[]{"Direct","Visitor","Visitor Parking"}.Any(x=>string.Equals(x,t,StringComparison.OrdinalIgnoreCase))?"VISITOR PARKING":"";}
+        internal static string SlipTitle(IDictionary<string,string> data) { string type=DisplayType(data); if (string.Equals(type,"Vehicle Pass / Direct",StringComparison.OrdinalIgnoreCase)) return "VEHICLE PASS / DIRECT"; if (string.Equals(type,"Vehicle Pass",StringComparison.OrdinalIgnoreCase) || Value(data,"qr_type")=="monthly_pass" && PassNumber(data).Length>0) return "VEHICLE PASS"; return new[]{"Direct","Visitor","Visitor Parking"}.Any(x=>string.Equals(x,type,StringComparison.OrdinalIgnoreCase))?"VISITOR PARKING":"";}
         internal static string DisplayType(IDictionary<string, string> data)
         {
             string type = Value(data, "parking_type");
@@ -138,7 +138,7 @@ namespace ValreDex.Utils
         /// Removes Rs., Rs, INR and ₹ and shows two decimals: "Rs. 50" becomes "INR 50.00". Text
         /// that does not parse is returned unchanged.
         /// </summary>
-        internal static string Money(string value) { decimal n; string c=(value??"").Replace("Rs.","").Replace("Rs","").Replace("INR","").Replace("₹","").Trim(); return decimal.TryParse(c,NumberStyles.Number,CultureInfo.InvariantCulture,out n)?"INR "+n.ToString("0.00",CultureInfo.InvariantCulture):value; }
+        internal static string Money(string value) { decimal amount; string cleaned=(value??"").Replace("Rs.","").Replace("Rs","").Replace("INR","").Replace("₹","").Trim(); return decimal.TryParse(cleaned,NumberStyles.Number,CultureInfo.InvariantCulture,out amount)?"INR "+amount.ToString("0.00",CultureInfo.InvariantCulture):value; }
         /// <summary>
         /// Fixed offset of 330 minutes, UTC+5:30. For example, epoch 0 gives 1970-01-01 05:30:00.
         /// The checked cast throws OverflowException for values outside the long range.
@@ -148,7 +148,7 @@ namespace ValreDex.Utils
         /// Normalises the accepted layouts to dd/MM/yyyy HH:mm:ss. Anything else is kept as given,
         /// so the date and time split below applies only to parsed values.
         /// </summary>
-        internal static string CompactTime(string value) { string[] f={"yyyy-MM-dd hh:mm tt","yyyy-MM-dd h:mm tt","yyyy-MM-dd HH:mm:ss","dd-MM-yyyy HH:mm:ss","dd/MM/yyyy HH:mm:ss","dd/MM/yyyy hh:mm tt","dd/MM/yyyy h:mm tt","dd-MM-yyyy hh:mm tt","dd-MM-yyyy h:mm tt","dd-MM-yyyy hh:mm:ss tt","dd/MM/yyyy hh:mm:ss tt"}; DateTime at; return DateTime.TryParseExact(value,f,CultureInfo.InvariantCulture,DateTimeStyles.AllowWhiteSpaces,out at)?at.ToString("dd/MM/yyyy HH:mm:ss",CultureInfo.InvariantCulture):value; }
+        internal static string CompactTime(string value) { string[] formats={"yyyy-MM-dd hh:mm tt","yyyy-MM-dd h:mm tt","yyyy-MM-dd HH:mm:ss","dd-MM-yyyy HH:mm:ss","dd/MM/yyyy HH:mm:ss","dd/MM/yyyy hh:mm tt","dd/MM/yyyy h:mm tt","dd-MM-yyyy hh:mm tt","dd-MM-yyyy h:mm tt","dd-MM-yyyy hh:mm:ss tt","dd/MM/yyyy hh:mm:ss tt"}; DateTime at; return DateTime.TryParseExact(value,formats,CultureInfo.InvariantCulture,DateTimeStyles.AllowWhiteSpaces,out at)?at.ToString("dd/MM/yyyy HH:mm:ss",CultureInfo.InvariantCulture):value; }
         internal static RectangleF ContentArea(int paperWidth, RectangleF printable)
         {
             // Keeps at least 2 mm from each paper edge and 1 mm inside the printable area; a zero
@@ -256,7 +256,7 @@ namespace ValreDex.Utils
             /// <summary>
             /// A pair with a blank value is skipped entirely, label included.
             /// </summary>
-            internal void Pair(string label,string value,bool strong=false,float labelFraction=.3f) { if (string.IsNullOrWhiteSpace(value)) return; float labelWidth=w*labelFraction; float h=Text(label,small,x,Y,labelWidth,StringAlignment.Near),v=Text(value,strong?bold:body,x+labelWidth+1f,Y,w-labelWidth-1f,StringAlignment.Far); Y += Math.Max(h,v)+.2f; }
+            internal void Pair(string label,string value,bool strong=false,float labelFraction=.3f) { if (string.IsNullOrWhiteSpace(value)) return; float labelWidth=w*labelFraction; float labelHeight=Text(label,small,x,Y,labelWidth,StringAlignment.Near),valueHeight=Text(value,strong?bold:body,x+labelWidth+1f,Y,w-labelWidth-1f,StringAlignment.Far); Y += Math.Max(labelHeight,valueHeight)+.2f; }
             internal void Rule(){Y+=.7f;if(draw)using(var pen=new Pen(Color.Black,.15f){DashStyle=System.Drawing.Drawing2D.DashStyle.Dash})g.DrawLine(pen,x,Y,x+w,Y);Y+=.9f;}
             internal void Ids(string booking,string serial) { float colw=(w-2f)/2f,h; h=Math.Max(Text("Booking",small,x,Y,colw,StringAlignment.Near),Text("Serial no.",small,x+colw+2f,Y,colw,StringAlignment.Far)); Y+=h; h=Math.Max(Text(booking,body,x,Y,colw,StringAlignment.Near),Text(serial,body,x+colw+2f,Y,colw,StringAlignment.Far)); Y+=h+.6f; }
             internal void Total(string label,string value) { Rule(); float labelWidth=w*.53f,h=Math.Max(Text(label,bold,x,Y,labelWidth,StringAlignment.Near),Text(value,bold,x+labelWidth,Y,w-labelWidth,StringAlignment.Far)); Y+=h+.3f; }
@@ -321,7 +321,7 @@ namespace ValreDex.Utils
     /// without a leading zero, a vehicle number and type, and a due amount no larger than the
     /// total, with both amounts non-negative.
     /// </summary>
-    internal static bool ActiveBooking(string serial,Newtonsoft.Json.Linq.JObject data)=>data!=null&&Matches(serial,(string)data["serial_number"])&&string.Equals((string)data["vehicle_status"],"In",StringComparison.OrdinalIgnoreCase)&&Regex.IsMatch((string)data["booking_id"]??"","^[1-9][0-9]{0,19}$")&&!string.IsNullOrWhiteSpace((string)data["vehicle_number"])&&!string.IsNullOrWhiteSpace((string)data["vehicle_type"])&&Number((string)data["total_parking_price"],out decimal t)&&Number((string)data["due_parking_price"],out decimal d)&&d<=t;
+    internal static bool ActiveBooking(string serial,Newtonsoft.Json.Linq.JObject data)=>data!=null&&Matches(serial,(string)data["serial_number"])&&string.Equals((string)data["vehicle_status"],"In",StringComparison.OrdinalIgnoreCase)&&Regex.IsMatch((string)data["booking_id"]??"","^[1-9][0-9]{0,19}$")&&!string.IsNullOrWhiteSpace((string)data["vehicle_number"])&&!string.IsNullOrWhiteSpace((string)data["vehicle_type"])&&Number((string)data["total_parking_price"],out decimal total)&&Number((string)data["due_parking_price"],out decimal due)&&due<=total;
     static bool Number(string value,out decimal number)=>decimal.TryParse(value,NumberStyles.Number,CultureInfo.InvariantCulture,out number)&&number>=0;
         internal sealed class FareRow{public string Label{get;set;} public string Amount{get;set;}}
         internal static string CaptureFare(Dictionary<string,List<FareInfo>> rates,string vehicleType)
@@ -330,10 +330,10 @@ namespace ValreDex.Utils
             var rows=new List<FareRow>();
             foreach(var rate in selectedRows)
             {
-                decimal amount,start,end;if(!Number(rate.amount,out amount))continue;string title=(rate.hr_status??"").Trim().ToLowerInvariant(),label;
+                decimal amount,start,end;if(!Number(rate.amount,out amount))continue;string kind=(rate.hr_status??"").Trim().ToLowerInvariant(),label;
                 // A zero max rate adds no row.
-                if(title=="max"){if(amount==0)continue;label="24-hour charge";}
-                else if((title=="bs_fare"||title=="per_hr")&&Number(rate.initial_hr,out start)&&Number(rate.ending_hr,out end)&&end>=start)label=start.ToString("0.##",CultureInfo.InvariantCulture)+"-"+end.ToString("0.##",CultureInfo.InvariantCulture)+" hours"+(title=="per_hr"?" / hour":" (base)");
+                if(kind=="max"){if(amount==0)continue;label="24-hour charge";}
+                else if((kind=="bs_fare"||kind=="per_hr")&&Number(rate.initial_hr,out start)&&Number(rate.ending_hr,out end)&&end>=start)label=start.ToString("0.##",CultureInfo.InvariantCulture)+"-"+end.ToString("0.##",CultureInfo.InvariantCulture)+" hours"+(kind=="per_hr"?" / hour":" (base)");
                 else continue;rows.Add(new FareRow{Label=label,Amount=amount.ToString("0.00",CultureInfo.InvariantCulture)});
             }
             return Newtonsoft.Json.JsonConvert.SerializeObject(rows);
@@ -345,7 +345,7 @@ namespace ValreDex.Utils
             // without a label, with labels over 100 characters, or with negative or unparsable
             // amounts are dropped.
             if(string.IsNullOrWhiteSpace(snapshot)||snapshot.Length>32000) return new List<FareRow>();
-            try{return (Newtonsoft.Json.JsonConvert.DeserializeObject<List<FareRow>>(snapshot)??new List<FareRow>()).Where(row=>row!=null&&!string.IsNullOrWhiteSpace(row.Label)&&row.Label.Length<=100&&decimal.TryParse(row.Amount,NumberStyles.Number,CultureInfo.InvariantCulture,out decimal n)&&n>=0).ToList();}
+            try{return (Newtonsoft.Json.JsonConvert.DeserializeObject<List<FareRow>>(snapshot)??new List<FareRow>()).Where(row=>row!=null&&!string.IsNullOrWhiteSpace(row.Label)&&row.Label.Length<=100&&decimal.TryParse(row.Amount,NumberStyles.Number,CultureInfo.InvariantCulture,out decimal amount)&&amount>=0).ToList();}
             catch(Newtonsoft.Json.JsonException){return new List<FareRow>();}
         }
     }

@@ -19,11 +19,11 @@ namespace ValreDex.Utils
         public static GraphicsPath Shape(Rectangle bounds, int radius)
         {
             var path = new GraphicsPath();
-            int d = System.Math.Max(1, System.Math.Min(radius * 2, System.Math.Min(bounds.Width, bounds.Height)));
-            path.AddArc(bounds.Left, bounds.Top, d, d, 180, 90);
-            path.AddArc(bounds.Right - d, bounds.Top, d, d, 270, 90);
-            path.AddArc(bounds.Right - d, bounds.Bottom - d, d, d, 0, 90);
-            path.AddArc(bounds.Left, bounds.Bottom - d, d, d, 90, 90);
+            int diameter = System.Math.Max(1, System.Math.Min(radius * 2, System.Math.Min(bounds.Width, bounds.Height)));
+            path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
+            path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 90);
+            path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0, 90);
+            path.AddArc(bounds.Left, bounds.Bottom - diameter, diameter, diameter, 90, 90);
             path.CloseFigure();
             return path;
         }
