@@ -148,23 +148,22 @@ namespace ValreDex.Payments
             greeting.Visible = true;
             foreach (SurfaceCard card in welcomeCards) if (card != null) card.Visible = false;
 
-            JObject tariffSnapshotBmp = CustomerBranding.Snapshot(Session == null);
-            string logoSnapshotBmp = (string)tariffSnapshotBmp["clientLogo"];
+            JObject snapshot = CustomerBranding.Snapshot(Session == null);
+            string logoData = (string)snapshot["clientLogo"];
             // The image is only decoded again when the snapshot string changes. The previous image
             // is disposed after the swap so the PictureBox never holds a disposed image.
-            if (lastLogo != logoSnapshotBmp) { lastLogo = logoSnapshotBmp; var oldz = clientLogo.Image; clientLogo.Image = CustomerBranding.Decode(logoSnapshotBmp); if (oldz != null) oldz.Dispose(); }
-            string tariffPngBmp = (string)tariffSnapshotBmp["tariff"];
-            if (lastTariff != tariffPngBmp) { lastTariff = tariffPngBmp; var oldr = tariff.Image; tariff.Image = CustomerBranding.Decode(tariffPngBmp); if (oldr != null) oldr.Dispose(); }
+            if (lastLogo != logoData) { lastLogo = logoData; var oldLogo = clientLogo.Image; clientLogo.Image = CustomerBranding.Decode(logoData); if (oldLogo != null) oldLogo.Dispose(); }
+            string tariffData = (string)snapshot["tariff"];
+            if (lastTariff != tariffData) { lastTariff = tariffData; var oldTariff = tariff.Image; tariff.Image = CustomerBranding.Decode(tariffData); if (oldTariff != null) oldTariff.Dispose(); }
             // The tariff image only appears on the idle screen, and only when it decoded to an
             // image.
             tariff.Visible = Session == null && tariff.Image != null;
             place(tariff, 48, 224, 1184, 406, 0);
             greeting.BackColor = receiptView ? Color.FromArgb(238, 244, 255) : LightTheme.Canvas;
-            Label logoStaticBmp = client, greetingStaticBmp = greeting, helpStaticBmp = help;
             // Idle text is left-aligned beside the client logo when one exists. Otherwise it is
             // centred across the wider column.
             ContentAlignment staticAlign = Session == null && clientLogo.Image != null ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleCenter;
-            helpStaticBmp.TextAlign = greetingStaticBmp.TextAlign = logoStaticBmp.TextAlign = staticAlign;
+            help.TextAlign = greeting.TextAlign = client.TextAlign = staticAlign;
 
             // The branches below are checked in order, so it matters which view takes priority.
             // The idle screen wins, then the receipt, then the QR surface, then activity, then the
@@ -174,8 +173,8 @@ namespace ValreDex.Payments
                 artwork.Visible = false;
                 vehicle.Visible = status.Visible = method.Visible = amount.Visible = false;
                 greeting.Text = "Welcome to"; help.Text = "आपका स्वागत है";
-                bool hasLogoBmp = clientLogo.Image != null;
-                int welcomeX = hasLogoBmp ? 550 : 140, welcomeW = hasLogoBmp ? 600 : 1000;
+                bool hasLogo = clientLogo.Image != null;
+                int welcomeX = hasLogo ? 550 : 140, welcomeW = hasLogo ? 600 : 1000;
                 place(clientLogo, 280, 96, 240, 116, 0);
                 place(greeting, welcomeX, 92, welcomeW, 32, 23);
                 place(client, welcomeX, 126, welcomeW, 58, 40);
@@ -186,7 +185,7 @@ namespace ValreDex.Payments
                 place(netc, 1025, 10, 220, 66, 0);
                 place(footer, 400, 670, 480, 30, 14);
                 countdown.Visible = true;
-                countdown.Text = tariff.Image == null ? (string)tariffSnapshotBmp["tariffStatus"] : (string)tariffSnapshotBmp["tariffPage"];
+                countdown.Text = tariff.Image == null ? (string)snapshot["tariffStatus"] : (string)snapshot["tariffPage"];
                 place(countdown, 60, 632, 1160, 18, 11);
             }
             else if (receiptView)

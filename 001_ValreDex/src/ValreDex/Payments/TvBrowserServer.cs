@@ -57,8 +57,8 @@ namespace ValreDex.Payments
         }
         private static byte[] Resource(string name)
         {
-            using (var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
-            using (var m = new MemoryStream()) { s.CopyTo(m); return m.ToArray(); }
+            using (var input = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
+            using (var output = new MemoryStream()) { input.CopyTo(output); return output.ToArray(); }
         }
         internal static string[] Addresses() => System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && n.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
@@ -76,10 +76,10 @@ namespace ValreDex.Payments
             if (IPAddress.IsLoopback(peer)) return true;
             if (loopbackOnly || !TvLanWire.LocalAddress(peer.ToString())) return false;
             var remote = peer.GetAddressBytes();
-            foreach (var n in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+            foreach (var adapter in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up))
-                foreach (var a in n.GetIPProperties().UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)) {
-                    var ip = a.Address.GetAddressBytes(); var mask = a.IPv4Mask.GetAddressBytes();
+                foreach (var unicast in adapter.GetIPProperties().UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)) {
+                    var ip = unicast.Address.GetAddressBytes(); var mask = unicast.IPv4Mask.GetAddressBytes();
                     if (Enumerable.Range(0, 4).All(i => (ip[i] & mask[i]) == (remote[i] & mask[i]))) return true;
                 }
             return false;
@@ -119,14 +119,14 @@ namespace ValreDex.Payments
                 // With expired entries pruned first, this caps outstanding codes at 16. A null
                 // here becomes a 429 reply.
                 if (pending.Count >= 16) return null;
-                var raw = new byte[32]; using (var n = RandomNumberGenerator.Create()) n.GetBytes(raw);
+                var raw = new byte[32]; using (var random = RandomNumberGenerator.Create()) random.GetBytes(raw);
                 // URL-safe base64 with the padding removed. Only the SHA-256 of this token is
                 // kept, so the token itself lives only on the TV.
                 string token = Convert.ToBase64String(raw).TrimEnd('=').Replace('+', '-').Replace('/', '_');
                 // Draws fresh random bytes until the six-digit code differs from every pending
                 // code, so Approve matches exactly one entry. The modulo gives 0 to 999999, padded
                 // to six digits, so 42 becomes "000042".
-                string code; do { using (var n = RandomNumberGenerator.Create()) n.GetBytes(raw); code = (BitConverter.ToUInt32(raw, 0) % 1000000).ToString("D6"); } while (pending.Any(p => p.Code == code));
+                string code; do { using (var random = RandomNumberGenerator.Create()) random.GetBytes(raw); code = (BitConverter.ToUInt32(raw, 0) % 1000000).ToString("D6"); } while (pending.Any(p => p.Code == code));
                 pending.Add(new Pending { Hash = Hash(token), Code = code, Until = DateTime.UtcNow.AddMinutes(2) });
                 return new { Token = token, Code = code, Timeout = 120 };
             }
@@ -134,12 +134,12 @@ namespace ValreDex.Payments
         private void Serve(TcpClient client)
         {
             try { using (client) {
-                client.ReceiveTimeout = client.SendTimeout = 2000; using (var s = client.GetStream()) {
+                client.ReceiveTimeout = client.SendTimeout = 2000; using (var stream = client.GetStream()) {
                     var data = new List<byte>(); var wait = DateTime.UtcNow.AddSeconds(3);
                     // Reads the request head one byte at a time and stops at the first blank line,
                     // so no body bytes are consumed. The read gives up after 4096 bytes or three
                     // seconds, whichever comes first.
-                    while (data.Count < 4096 && DateTime.UtcNow < wait) { int b = s.ReadByte(); if (b < 0) return; data.Add((byte)b); int n = data.Count; if (n >= 4 && data[n - 4] == 13 && data[n - 3] == 10 && data[n - 2] == 13 && data[n - 1] == 10) break; }
+                    while (data.Count < 4096 && DateTime.UtcNow < wait) { int b = stream.ReadByte(); if (b < 0) return; data.Add((byte)b); int n = data.Count; if (n >= 4 && data[n - 4] == 13 && data[n - 3] == 10 && data[n - 2] == 13 && data[n - 1] == 10) break; }
                     // Any head that hit the size cap or the deadline without a blank line is
                     // dropped without a reply.
                     if (data.Count >= 4096 || DateTime.UtcNow >= wait) return;
@@ -153,31 +153,31 @@ namespace ValreDex.Payments
                     // be exactly that host over http. Requests that carry a body (chunked, or a
                     // non-zero Content-Length) are refused before routing.
                     if (first.Length != 3 || !headers.TryGetValue("Host", out host) || !Urls.Any(u => new Uri(u).Authority == host)
-                        || (headers.TryGetValue("Origin", out var origin) && origin != "http://" + host) || headers.ContainsKey("Transfer-Encoding") || (headers.TryGetValue("Content-Length", out var cl) && cl != "0")) { Reply(s, 403, "text/plain", new byte[0]); return; }
+                        || (headers.TryGetValue("Origin", out var origin) && origin != "http://" + host) || headers.ContainsKey("Transfer-Encoding") || (headers.TryGetValue("Content-Length", out var contentLength) && contentLength != "0")) { Reply(stream, 403, "text/plain", new byte[0]); return; }
                     var path = first[1];
-                    if (first[0] == "GET" && path == "/") { Reply(s, 200, "text/html; charset=utf-8", html); return; }
-                    if (first[0] == "GET" && path == "/logo") { Reply(s, 200, "image/png", logo); return; }
-                    if (first[0] == "GET" && path == "/art/car-3d-v1.png") { Reply(s, 200, "image/png", car, true); return; }
-                    if (first[0] == "GET" && path == "/art/bike-3d-v1.png") { Reply(s, 200, "image/png", bike, true); return; }
+                    if (first[0] == "GET" && path == "/") { Reply(stream, 200, "text/html; charset=utf-8", html); return; }
+                    if (first[0] == "GET" && path == "/logo") { Reply(stream, 200, "image/png", logo); return; }
+                    if (first[0] == "GET" && path == "/art/car-3d-v1.png") { Reply(stream, 200, "image/png", car, true); return; }
+                    if (first[0] == "GET" && path == "/art/bike-3d-v1.png") { Reply(stream, 200, "image/png", bike, true); return; }
                     // Only the page and its images are served without the X-ValreDex-TV: 1
                     // header. Pairing and state calls need it.
-                    if (!headers.TryGetValue("X-ValreDex-TV", out var marker) || marker != "1") { Reply(s, 403, "text/plain", new byte[0]); return; }
-                    if (first[0] == "POST" && path == "/pair") { var pair = BeginPair(); Json(s, pair == null ? 429 : 200, pair ?? (object)new { error = "Wait two minutes before requesting another code." }); return; }
-                    if (first[0] != "GET" || path != "/state") { Reply(s, 404, "text/plain", new byte[0]); return; }
+                    if (!headers.TryGetValue("X-ValreDex-TV", out var marker) || marker != "1") { Reply(stream, 403, "text/plain", new byte[0]); return; }
+                    if (first[0] == "POST" && path == "/pair") { var pair = BeginPair(); Json(stream, pair == null ? 429 : 200, pair ?? (object)new { error = "Wait two minutes before requesting another code." }); return; }
+                    if (first[0] != "GET" || path != "/state") { Reply(stream, 404, "text/plain", new byte[0]); return; }
                     // The header must be "Bearer " followed by the token, at most 100 characters
                     // in total. Substring(7) strips that prefix.
-                    if (!headers.TryGetValue("Authorization", out var auth) || !auth.StartsWith("Bearer ") || auth.Length > 100) { Reply(s, 401, "text/plain", new byte[0]); return; }
+                    if (!headers.TryGetValue("Authorization", out var auth) || !auth.StartsWith("Bearer ") || auth.Length > 100) { Reply(stream, 401, "text/plain", new byte[0]); return; }
                     var digest = Hash(auth.Substring(7));
                     lock (gate) {
                         // The approved token gets the display snapshot and refreshes lastSeen,
                         // which drives Connected.
-                        if (approvedHash != null && TvLanWire.SameKey(digest, approvedHash)) { lastSeen = DateTime.UtcNow; Reply(s, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(state.Snapshot(out var _))); return; }
+                        if (approvedHash != null && TvLanWire.SameKey(digest, approvedHash)) { lastSeen = DateTime.UtcNow; Reply(stream, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(state.Snapshot(out var _))); return; }
                         var match = pending.FirstOrDefault(p => TvLanWire.SameKey(p.Hash, digest) && p.Until > DateTime.UtcNow);
                         // A token that is pending but not yet approved gets its code back with the
                         // seconds remaining, so the TV can keep showing it.
-                        if (match != null) { Json(s, 202, new { pairingCode = match.Code, timeoutSeconds = (int)(match.Until - DateTime.UtcNow).TotalSeconds }); return; }
+                        if (match != null) { Json(stream, 202, new { pairingCode = match.Code, timeoutSeconds = (int)(match.Until - DateTime.UtcNow).TotalSeconds }); return; }
                     }
-                    Reply(s, 401, "text/plain", new byte[0]);
+                    Reply(stream, 401, "text/plain", new byte[0]);
                 }
             } } catch { } finally { lock (gate) connections.Remove(client); }
         }
@@ -227,23 +227,23 @@ namespace ValreDex.Payments
         internal static void Stop() { server?.Dispose(); server = null; }
         internal static void Choose(Form owner)
         {
-            using (var d = new Form { Text = "ValreDex · Connect TV", ClientSize = new System.Drawing.Size(610, 230), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
+            using (var dialog = new Form { Text = "ValreDex · Connect TV", ClientSize = new System.Drawing.Size(610, 230), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
             {
-                var t = new Label { Text = "Choose how to connect your TV", Bounds = new System.Drawing.Rectangle(24, 20, 560, 36), Font = new System.Drawing.Font("Segoe UI", 18, System.Drawing.FontStyle.Bold) };
-                var b = new Label { Text = "Welcome, UPI QR and FASTag status on your customer TV.", Bounds = new System.Drawing.Rectangle(24, 65, 560, 32) };
+                var title = new Label { Text = "Choose how to connect your TV", Bounds = new System.Drawing.Rectangle(24, 20, 560, 36), Font = new System.Drawing.Font("Segoe UI", 18, System.Drawing.FontStyle.Bold) };
+                var intro = new Label { Text = "Welcome, UPI QR and FASTag status on your customer TV.", Bounds = new System.Drawing.Rectangle(24, 65, 560, 32) };
                 var browser = new Button { Text = "Smart TV browser\nOpen a LAN link · no installation", Bounds = new System.Drawing.Rectangle(24, 112, 270, 80), DialogResult = DialogResult.OK };
                 var android = new Button { Text = "Android / Google TV app\nInstall ValreDex TV once", Bounds = new System.Drawing.Rectangle(310, 112, 276, 80), DialogResult = DialogResult.Yes };
-                d.Controls.AddRange(new Control[] { t, b, browser, android }); LightTheme.Apply(d);
-                var result = d.ShowDialog(owner);
+                dialog.Controls.AddRange(new Control[] { title, intro, browser, android }); LightTheme.Apply(dialog);
+                var result = dialog.ShowDialog(owner);
                 if (result == DialogResult.OK) Configure(owner); else if (result == DialogResult.Yes) TvLan.Configure(owner);
             }
         }
         internal static void Configure(Form owner)
         {
-            using (var d = new Form { Text = "ValreDex · Browser TV", ClientSize = new System.Drawing.Size(630, 430), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
+            using (var dialog = new Form { Text = "ValreDex · Browser TV", ClientSize = new System.Drawing.Size(630, 430), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
             {
-                var t = new Label { Text = "Connect any TV with a web browser", Bounds = new System.Drawing.Rectangle(24, 18, 580, 34), Font = new System.Drawing.Font("Segoe UI", 17, System.Drawing.FontStyle.Bold) };
-                var b = new Label { Text = "1. Keep the TV on this PC's router / LAN.\n2. Open the link below in the TV browser.\n3. Enter the 6-digit code shown on that TV.", Bounds = new System.Drawing.Rectangle(24, 67, 580, 64) };
+                var title = new Label { Text = "Connect any TV with a web browser", Bounds = new System.Drawing.Rectangle(24, 18, 580, 34), Font = new System.Drawing.Font("Segoe UI", 17, System.Drawing.FontStyle.Bold) };
+                var steps = new Label { Text = "1. Keep the TV on this PC's router / LAN.\n2. Open the link below in the TV browser.\n3. Enter the 6-digit code shown on that TV.", Bounds = new System.Drawing.Rectangle(24, 67, 580, 64) };
                 var urls = new ComboBox { Bounds = new System.Drawing.Rectangle(24, 145, 580, 32), DropDownStyle = ComboBoxStyle.DropDownList, Font = new System.Drawing.Font("Segoe UI", 14) };
                 var code = new TextBox { Bounds = new System.Drawing.Rectangle(24, 200, 170, 38), MaxLength = 6, Font = new System.Drawing.Font("Segoe UI", 18), TextAlign = HorizontalAlignment.Center };
                 var pair = new Button { Text = "Pair this TV", Bounds = new System.Drawing.Rectangle(212, 197, 190, 43) };
@@ -252,9 +252,9 @@ namespace ValreDex.Payments
                 var start = new Button { Text = "Start / reconnect", Bounds = new System.Drawing.Rectangle(24, 357, 180, 42) };
                 var stop = new Button { Text = "Disconnect", Bounds = new System.Drawing.Rectangle(220, 357, 180, 42) };
                 var close = new Button { Text = "Done", Bounds = new System.Drawing.Rectangle(416, 357, 188, 42) };
-                d.Controls.AddRange(new Control[] { t, b, urls, code, pair, forget, status, start, stop, close }); LightTheme.Apply(d);
+                dialog.Controls.AddRange(new Control[] { title, steps, urls, code, pair, forget, status, start, stop, close }); LightTheme.Apply(dialog);
                 // Pairing is enabled only while the server runs and exactly six digits are typed.
-                Action refresh = () => { if (d.IsDisposed) return; pair.Enabled = server != null && code.Text.Length == 6 && code.Text.All(char.IsDigit); forget.Enabled = server != null && server.ApprovedHash != null; };
+                Action refresh = () => { if (dialog.IsDisposed) return; pair.Enabled = server != null && code.Text.Length == 6 && code.Text.All(char.IsDigit); forget.Enabled = server != null && server.ApprovedHash != null; };
                 Action enable = () => { try { Start(); saved.Enabled = true; Save(); urls.Items.Clear(); urls.Items.AddRange(server.Urls); if (urls.Items.Count > 0) urls.SelectedIndex = 0; status.Text = urls.Items.Count == 0 ? "Connect this PC to your router / LAN first." : "Open this link on TV. If it cannot open, allow ValreDex Desktop on your private Windows network."; } catch (Exception ex) { status.Text = ex.Message; } refresh(); };
                 // If the approval cannot be saved, the in-memory pairing is dropped too, so memory
                 // and disk stay in step.
@@ -263,15 +263,15 @@ namespace ValreDex.Payments
                 start.Click += (s, e) => enable();
                 stop.Click += (s, e) => { Stop(); saved.Enabled = false; try { Save(); } catch { } status.Text = "TV display stopped. Select Start / reconnect to resume."; refresh(); };
                 code.TextChanged += (s, e) => refresh();
-                close.Click += (s, e) => { d.Close(); };
-                d.Shown += (s, e) => enable();
+                close.Click += (s, e) => { dialog.Close(); };
+                dialog.Shown += (s, e) => enable();
                 using (var timer = new System.Windows.Forms.Timer { Interval = 1000 })
                 {
                     // This only ever sets the connected message and never clears it, so later
                     // status messages can overwrite it.
                     timer.Tick += (s, e) => { if (server != null && server.Connected) status.Text = "TV connected · Keep its browser open. Reconnects automatically after a brief interruption."; };
                     timer.Start();
-                    d.ShowDialog(owner);
+                    dialog.ShowDialog(owner);
                 }
             }
         }

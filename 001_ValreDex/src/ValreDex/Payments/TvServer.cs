@@ -178,7 +178,7 @@ namespace ValreDex.Payments {
             string[] data = null;
             // Polls for up to about 10 s (100 × 100 ms). The file counts only once it has at least
             // two lines, and the first line must be the port.
-            for(int a = 0; a < 100; a++) {
+            for(int attempt = 0; attempt < 100; attempt++) {
                 lifetime.Token.ThrowIfCancellationRequested();
                 try { if(File.Exists(portFile)) data = File.ReadAllLines(portFile); } catch(IOException) { }
                 if(data != null && data.Length >= 2) break;
@@ -212,8 +212,8 @@ namespace ValreDex.Payments {
             for(int retry = 0; retry < 50; retry++) {
                 // Retries up to 50 times until the page's 'client' element exists and readyState
                 // is "complete". Each evaluation waits up to 12 s.
-                var state = await Command("Runtime.evaluate", new { expression = "({ready:document.readyState,customerPage:!!document.getElementById('client'),secure:window.isSecureContext,presentation:typeof PresentationRequest,origin:location.origin})", returnByValue = true }, 12000);
-                documentState = state["result"]?["result"]?["value"] as JObject;
+                var evaluation = await Command("Runtime.evaluate", new { expression = "({ready:document.readyState,customerPage:!!document.getElementById('client'),secure:window.isSecureContext,presentation:typeof PresentationRequest,origin:location.origin})", returnByValue = true }, 12000);
+                documentState = evaluation["result"]?["result"]?["value"] as JObject;
                 if(documentState?["customerPage"] != null && (bool)documentState["customerPage"] && (string)documentState["ready"] == "complete") break;
                 await Task.Delay(100, lifetime.Token);
             }

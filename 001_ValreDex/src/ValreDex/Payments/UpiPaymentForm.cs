@@ -176,7 +176,7 @@ namespace ValreDex.Payments
                 Close();
             };
             SizeChanged += delegate { LayoutForHeight(); };
-            Load += delegate { FitToPage(Screen.FromControl(Owner ?? (Control)this).WorkingArea, Owner == null ? Rectangle.Empty : Owner.Bounds); };
+            Load += delegate { FitToPage(Screen.FromControl(Owner ?? this).WorkingArea, Owner == null ? Rectangle.Empty : Owner.Bounds); };
             Shown += async delegate
             {
                 if (!GlobalData.PreviewOnly)
@@ -808,16 +808,16 @@ namespace ValreDex.Payments
                     {
                         var bytes = Convert.FromBase64String(image.Substring(image.IndexOf(',') + 1));
                         using (var stream = new MemoryStream(bytes))
-                        using (var quickResponse = Image.FromStream(stream))
+                        using (var decoded = Image.FromStream(stream))
                         {
                             // Only square images from 64 to 2048 px are accepted; others are
                             // ignored and the previous QR stays.
-                            if (quickResponse.Width < 64 || quickResponse.Width > 2048 || quickResponse.Height != quickResponse.Width) return;
+                            if (decoded.Width < 64 || decoded.Width > 2048 || decoded.Height != decoded.Width) return;
                             var old = qr.Image;
                             // The image is copied into a new Bitmap because the stream-backed
                             // image is disposed at the end of the using block; the old one is
                             // freed only after the swap.
-                            qr.Image = new Bitmap(quickResponse);
+                            qr.Image = new Bitmap(decoded);
                             old?.Dispose();
                         }
                         lastImage = image;
