@@ -29,11 +29,11 @@ namespace TorreRia
         public static IEnumerable<LanAdapter> Adapters()
         {
             var list = new List<LanAdapter>();
-            foreach (var n in NetworkInterface.GetAllNetworkInterfaces())
+            foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
-                if (n.OperationalStatus != OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                var ips = n.GetIPProperties().UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Select(a => a.Address.ToString()).Where(Private).ToArray();
-                if (ips.Length > 0) list.Add(new LanAdapter { Addresses = ips, Source = ips[0], Index = n.GetIPProperties().GetIPv4Properties().Index, Mac = Mac(n.GetPhysicalAddress().GetAddressBytes()) });
+                if (adapter.OperationalStatus != OperationalStatus.Up || adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                var ips = adapter.GetIPProperties().UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Select(a => a.Address.ToString()).Where(Private).ToArray();
+                if (ips.Length > 0) list.Add(new LanAdapter { Addresses = ips, Source = ips[0], Index = adapter.GetIPProperties().GetIPv4Properties().Index, Mac = Mac(adapter.GetPhysicalAddress().GetAddressBytes()) });
             }
             return list;
         }
@@ -42,8 +42,8 @@ namespace TorreRia
         public static bool Private(string ip)
         {
             if (!IPAddress.TryParse(ip, out IPAddress address) || address.AddressFamily != AddressFamily.InterNetwork) return false;
-            var a = address.GetAddressBytes();
-            return a[0] == 10 || a[0] == 172 && a[1] >= 16 && a[1] <= 31 || a[0] == 192 && a[1] == 168;
+            var octets = address.GetAddressBytes();
+            return octets[0] == 10 || octets[0] == 172 && octets[1] >= 16 && octets[1] <= 31 || octets[0] == 192 && octets[1] == 168;
         }
 
         /// <summary>The /24 prefix with its trailing dot, e.g. "192.168.1.".</summary>
@@ -84,8 +84,8 @@ namespace TorreRia
                 string device = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.GetIPProperties().UnicastAddresses.Any(a => a.Address.ToString() == sourceIp))?.Name;
                 foreach (var line in File.ReadAllLines("/proc/net/arp").Skip(1))
                 {
-                    var f = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (f.Length >= 6 && f[0] == ip && f[5] == device && (Convert.ToInt32(f[2], 16) & 2) != 0) return f[3].ToUpperInvariant().Replace(':', '-');
+                    var fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Length >= 6 && fields[0] == ip && fields[5] == device && (Convert.ToInt32(fields[2], 16) & 2) != 0) return fields[3].ToUpperInvariant().Replace(':', '-');
                 }
                 return null;
             }

@@ -90,14 +90,14 @@ namespace ValreDex.Hardware
             var list = rows.OrderBy(r => r.FirstSeen).ToList();
             var output = new StringBuilder();
             output.AppendLine("Account,Camera time IST,Last seen IST,Lane,Vehicle number,Status,Booking ID,Recorded time IST,OCR confidence,Repeat reads,Checked at IST,Review note");
-            foreach (AuditObservation e in list)
-                output.AppendLine(string.Join(",", new[] { account, India(e.FirstSeen).ToString("yyyy-MM-dd HH:mm:ss"),
-                    India(e.LastSeen).ToString("yyyy-MM-dd HH:mm:ss"), e.Lane, e.Plate,
-                    Status(e, context ?? list, now),
-                    string.Join(" / ", e.Bookings.Select(b => b.Id)),
-                    string.Join(" / ", e.Bookings.Select(b => India(b.Time).ToString("yyyy-MM-dd HH:mm:ss"))),
-                    e.Confidence.ToString("P0", CultureInfo.InvariantCulture), e.Reads.ToString(),
-                    e.CheckedAt > 0 ? India(e.CheckedAt).ToString("yyyy-MM-dd HH:mm:ss") : "", e.Note
+            foreach (AuditObservation row in list)
+                output.AppendLine(string.Join(",", new[] { account, India(row.FirstSeen).ToString("yyyy-MM-dd HH:mm:ss"),
+                    India(row.LastSeen).ToString("yyyy-MM-dd HH:mm:ss"), row.Lane, row.Plate,
+                    Status(row, context ?? list, now),
+                    string.Join(" / ", row.Bookings.Select(b => b.Id)),
+                    string.Join(" / ", row.Bookings.Select(b => India(b.Time).ToString("yyyy-MM-dd HH:mm:ss"))),
+                    row.Confidence.ToString("P0", CultureInfo.InvariantCulture), row.Reads.ToString(),
+                    row.CheckedAt > 0 ? India(row.CheckedAt).ToString("yyyy-MM-dd HH:mm:ss") : "", row.Note
                 }.Select(Cell)));
             return output.ToString();
         }

@@ -44,9 +44,9 @@ namespace ValreDex.Hardware
             if (!System.Net.IPAddress.TryParse(mask, out ipMask) || ipMask.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                 throw new InvalidDataException("Invalid local network mask.");
             byte[] subnet = ipMask.GetAddressBytes();
-            uint m = (uint)(subnet[0] << 24 | subnet[1] << 16 | subnet[2] << 8 | subnet[3]);
-            uint inverse = ~m;
-            if (m == 0 || (inverse & (inverse + 1)) != 0)
+            uint maskBits = (uint)(subnet[0] << 24 | subnet[1] << 16 | subnet[2] << 8 | subnet[3]);
+            uint inverse = ~maskBits;
+            if (maskBits == 0 || (inverse & (inverse + 1)) != 0)
                 throw new InvalidDataException("Invalid local network mask.");
             for (int host = 1; host < 255; host++)
             {

@@ -118,7 +118,7 @@ namespace ValreDex.Hardware
                     string lane = i == 0 ? "in" : "out";
                     // Only the first row per direction is shown; later rows with the same
                     // direction are ignored.
-                    var row = Enumerable.FirstOrDefault(photos.OfType<JObject>(), p => (string)p["direction"] == lane);
+                    var row = photos.OfType<JObject>().FirstOrDefault(p => (string)p["direction"] == lane);
                     if (row == null) { captions[i].Text = lane.ToUpperInvariant() + " photo\nNo saved photo for this visit"; continue; }
                     Guid captureId;
                     // The capture id is parsed and rewritten in hyphenated form, so only a plain

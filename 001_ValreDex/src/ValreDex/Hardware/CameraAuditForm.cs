@@ -47,17 +47,17 @@ namespace ValreDex.Hardware
             preview = samples;
             Text = "ValreDex · Camera audit"; StartPosition = FormStartPosition.CenterParent; Size = new Size(1120, 760); MinimumSize = new Size(850, 600);
             BackColor = Color.FromArgb(245, 248, 253); Font = new Font("Segoe UI", 10);
-            var w = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 7 };
-            foreach (int h in new[] { 48, 38, 50, 42 }) w.RowStyles.Add(new RowStyle(SizeType.Absolute, h));
-            w.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); w.RowStyles.Add(new RowStyle(SizeType.Absolute, 135)); w.RowStyles.Add(new RowStyle(SizeType.Absolute, 45));
-            Controls.Add(w);
-            w.Controls.Add(summary, 0, 0); w.Controls.Add(coverage, 0, 1);
+            var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 7 };
+            foreach (int height in new[] { 48, 38, 50, 42 }) layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 135)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 45));
+            Controls.Add(layout);
+            layout.Controls.Add(summary, 0, 0); layout.Controls.Add(coverage, 0, 1);
             var tools = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
             filter.Items.AddRange(new object[] { "All observations", "Needs review", "Matched", "Pending" }); filter.SelectedIndex = 0;
             var refresh = Button("Refresh", 100); var export = Button("Daily CSV", 115);
             tools.Controls.Add(date); tools.Controls.Add(filter); tools.Controls.Add(refresh); tools.Controls.Add(export);
-            w.Controls.Add(tools, 0, 2);
-            w.Controls.Add(verification, 0, 3);
+            layout.Controls.Add(tools, 0, 2);
+            layout.Controls.Add(verification, 0, 3);
             grid.Dock = DockStyle.Fill; grid.ReadOnly = true; grid.AllowUserToAddRows = false; grid.AllowUserToDeleteRows = false; grid.RowHeadersVisible = false; grid.MultiSelect = false;
             grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill; grid.BackgroundColor = Color.White;
             grid.BorderStyle = BorderStyle.None; grid.GridColor = Color.FromArgb(226, 233, 243); grid.EnableHeadersVisualStyles = false; grid.ColumnHeadersHeight = 42;
@@ -66,11 +66,11 @@ namespace ValreDex.Hardware
             grid.DefaultCellStyle = new DataGridViewCellStyle { Font = Font, ForeColor = LightTheme.Ink, BackColor = Color.White, SelectionBackColor = Color.FromArgb(220, 234, 255), SelectionForeColor = LightTheme.Ink, Padding = new Padding(8), WrapMode = DataGridViewTriState.True };
             Column("Vehicle", 160, 120); Column("Lane", 60, 55); Column("Camera time · IST", 160, 115); Column("Audit result", 210, 150); Column("Booking", 95, 75);
             grid.Columns[0].DefaultCellStyle.Font = new Font("Segoe UI", 14, FontStyle.Bold);
-            w.Controls.Add(grid, 0, 4);
+            layout.Controls.Add(grid, 0, 4);
             var lower = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(0, 10, 0, 0) };
             lower.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 240)); lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             lower.Controls.Add(photo, 0, 0); lower.Controls.Add(details, 1, 0); details.Padding = new Padding(14, 0, 0, 0);
-            w.Controls.Add(lower, 0, 5);
+            layout.Controls.Add(lower, 0, 5);
             var review = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, Padding = new Padding(0, 6, 0, 0) };
             review.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90));
             review.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -80,7 +80,7 @@ namespace ValreDex.Hardware
             var save = Button("Save note", 100);
             save.Dock = DockStyle.Fill;
             review.Controls.Add(save, 2, 0);
-            w.Controls.Add(review, 0, 6);
+            layout.Controls.Add(review, 0, 6);
             // The day is pushed to the monitor before Refresh so the store is read for the picked
             // date; with no monitor only the view is redrawn.
             refresh.Click += (s, e) => { if (monitor != null) { monitor.SelectedDay = date.Value.ToString("yyyy-MM-dd"); monitor.Refresh(); } Render(); };

@@ -414,8 +414,8 @@ namespace ValreDex.Hardware
                             // the whole pass.
                             string id = (string)sourceClip["id"], sha = (string)sourceClip["sha256"];
                             byte[] bytes = LocalAnprConnection.ClipBytes(settings, scope, id);
-                            using (var h = System.Security.Cryptography.SHA256.Create())
-                                if (BitConverter.ToString(h.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant() != sha)
+                            using (var hash = System.Security.Cryptography.SHA256.Create())
+                                if (BitConverter.ToString(hash.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant() != sha)
                                     throw new InvalidDataException("Movement checksum mismatch.");
                             var clip = new JObject { ["action"] = "clip", ["journal"] = source["journal"], ["event_id"] = id,
                                 ["sha256"] = sha, ["started"] = sourceClip["started"], ["ended"] = sourceClip["ended"],

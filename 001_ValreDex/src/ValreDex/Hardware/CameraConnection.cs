@@ -12,7 +12,7 @@ namespace ValreDex.Hardware
         /// <summary>
         /// The SDK returns a negative id on failure, so zero counts as a valid user id.
         /// </summary>
-        internal bool Success => this.UserId >= 0;
+        internal bool Success => UserId >= 0;
     }
 
     internal static class CameraConnection

@@ -268,9 +268,8 @@ namespace ValreDex.Hardware
             tiles.Clear();
             var visible = CameraLiveRules.Page(devices, page);
             var index = 0;
-            foreach (var item in visible)
+            foreach (var device in visible)
             {
-                var device = item;
                 var tile = new Tile(device, async () => await Configure((string)device["host"]));
                 tiles[(string)device["key"]] = tile;
                 grid.Controls.Add(tile, index % 2, index / 2);

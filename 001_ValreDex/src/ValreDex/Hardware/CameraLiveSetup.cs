@@ -63,12 +63,12 @@ namespace ValreDex.Hardware
             add("Camera username", user);
             add("Camera password", password);
             add("Channel", channel);
-            int note = table.RowCount++;
+            int noteRow = table.RowCount++;
             table.RowStyles.Add(new RowStyle(SizeType.Absolute, 62));
-            table.Controls.Add(new Label { Text = "CP Plus / Dahua stream · Preview uses the substream. Saved separately from vehicle IN/OUT camera settings.", Dock = DockStyle.Fill }, 0, note);
+            table.Controls.Add(new Label { Text = "CP Plus / Dahua stream · Preview uses the substream. Saved separately from vehicle IN/OUT camera settings.", Dock = DockStyle.Fill }, 0, noteRow);
             // The note label spans both columns so the long text is not squeezed into the 150 px
             // label column.
-            table.SetColumnSpan(table.GetControlFromPosition(0, note), 2);
+            table.SetColumnSpan(table.GetControlFromPosition(0, noteRow), 2);
             int messageRow = table.RowCount++;
             table.RowStyles.Add(new RowStyle(SizeType.Absolute, 78));
             table.Controls.Add(status, 0, messageRow);

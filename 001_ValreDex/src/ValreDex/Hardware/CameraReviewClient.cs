@@ -25,19 +25,19 @@ namespace ValreDex.Hardware
         {
             if (!Current) throw new InvalidOperationException("Login changed. Reopen Camera review.");
             payload["vendor_id"] = vendor; payload["staff_id"] = staff;
-            var web = (HttpWebRequest)DesktopVersion.Create("https://parking-service.example/staff/api/desktop_camera_review.php");
+            var request = (HttpWebRequest)DesktopVersion.Create("https://parking-service.example/staff/api/desktop_camera_review.php");
             // Redirects are turned off so the bearer token is only ever sent to the configured
             // endpoint.
-            web.Method = "POST"; web.AllowAutoRedirect = false; web.ContentType = "application/json"; web.Headers[HttpRequestHeader.Authorization] = "Bearer " + token; web.Timeout = web.ReadWriteTimeout = 45000;
+            request.Method = "POST"; request.AllowAutoRedirect = false; request.ContentType = "application/json"; request.Headers[HttpRequestHeader.Authorization] = "Bearer " + token; request.Timeout = request.ReadWriteTimeout = 45000;
             byte[] body = Encoding.UTF8.GetBytes(payload.ToString(Newtonsoft.Json.Formatting.None));
             // The size limit applies to the UTF-8 encoded JSON, so a payload with base64 clip data
             // counts at its encoded length.
             if (body.Length > 5700000) throw new InvalidDataException("Movement clip too large.");
-            web.ContentLength = body.Length;
+            request.ContentLength = body.Length;
             try
             {
-                using (Stream output = web.GetRequestStream()) output.Write(body, 0, body.Length);
-                using (HttpWebResponse response = (HttpWebResponse)web.GetResponse())
+                using (Stream output = request.GetRequestStream()) output.Write(body, 0, body.Length);
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
                     JObject result = Read(response);
                     // Checked again after the response arrives, because the login can change while

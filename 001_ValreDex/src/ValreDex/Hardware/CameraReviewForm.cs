@@ -15,13 +15,13 @@ namespace ValreDex.Hardware
         private readonly CameraReviewClient api = new CameraReviewClient();
         private readonly DateTimePicker day = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "dd MMM yyyy", Width = 160 };
         private readonly DataGridView grid = new DataGridView();
-        private readonly Label status = L("Loading review queue…", 10F), detail = L("Select a reading to inspect evidence.", 10F);
+        private readonly Label status = Label("Loading review queue…", 10F), detail = Label("Select a reading to inspect evidence.", 10F);
         private readonly PictureBox photo = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(235, 241, 248) };
         private readonly TextBox plate = new TextBox { CharacterCasing = CharacterCasing.Upper, MaxLength = 12, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 16F, FontStyle.Bold) };
         private readonly TextBox reason = new TextBox { MaxLength = 240, Dock = DockStyle.Fill };
         private readonly ComboBox candidates = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly CheckBox confirm = new CheckBox { Text = "I checked the plate photo and booking details", AutoSize = true };
-        private readonly Button save = B("Save correction & match", 215), refresh = B("Refresh", 95), previous = B("Previous", 95), next = B("Next", 85);
+        private readonly Button save = Button("Save correction & match", 215), refresh = Button("Refresh", 95), previous = Button("Previous", 95), next = Button("Next", 85);
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 30000 };
         private bool busy, drawing, editing;
         private int generation, selection, page = 1;
@@ -29,19 +29,19 @@ namespace ValreDex.Hardware
         {
             Text = "ValreDex · Camera review"; Size = new Size(1180, 820); MinimumSize = new Size(980, 720); StartPosition = FormStartPosition.CenterParent; Font = new Font("Segoe UI", 10F); BackColor = Color.FromArgb(245, 248, 253);
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(24), RowCount = 5, ColumnCount = 1 };
-            foreach (var h in new[] { 48, 40, 48 }) root.RowStyles.Add(new RowStyle(SizeType.Absolute, h));
+            foreach (var height in new[] { 48, 40, 48 }) root.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100F)); root.RowStyles.Add(new RowStyle(SizeType.Absolute, 240F));
             Controls.Add(root);
-            root.Controls.Add(L("Camera review", 22F), 0, 0);
-            root.Controls.Add(L("Only unresolved readings · Correct the camera plate and match the booking", 11F), 0, 1);
+            root.Controls.Add(Label("Camera review", 22F), 0, 0);
+            root.Controls.Add(Label("Only unresolved readings · Correct the camera plate and match the booking", 11F), 0, 1);
             var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false }; toolbar.Controls.AddRange(new Control[] { day, refresh, previous, next }); status.Dock = DockStyle.None; status.Width = 500; status.Height = 38; toolbar.Controls.Add(status); root.Controls.Add(toolbar, 0, 2);
             grid.Dock = DockStyle.Fill; grid.ReadOnly = true; grid.AllowUserToAddRows = grid.AllowUserToDeleteRows = false; grid.MultiSelect = false; grid.RowHeadersVisible = false; grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill; grid.BackgroundColor = Color.White; grid.BorderStyle = BorderStyle.None; grid.EnableHeadersVisualStyles = false; grid.ColumnHeadersHeight = 42; grid.RowTemplate.Height = 55; grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(230, 239, 250), ForeColor = Color.FromArgb(35, 54, 78), Font = new Font("Segoe UI", 10F, FontStyle.Bold) }; grid.DefaultCellStyle = new DataGridViewCellStyle { Font = Font, BackColor = Color.White, ForeColor = Color.FromArgb(35, 54, 78), SelectionBackColor = Color.FromArgb(220, 235, 254), SelectionForeColor = Color.FromArgb(35, 54, 78), Padding = new Padding(6), WrapMode = DataGridViewTriState.True };
-            foreach (var c in new[] { "Camera plate", "Lane", "Time · IST", "Needs review", "Possible booking" }) grid.Columns.Add(c, c);
+            foreach (var header in new[] { "Camera plate", "Lane", "Time · IST", "Needs review", "Possible booking" }) grid.Columns.Add(header, header);
             root.Controls.Add(grid, 0, 3);
             var details = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(0, 16, 0, 0) }; details.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 280F)); details.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F)); root.Controls.Add(details, 0, 4);
             var left = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 2 }; left.RowStyles.Add(new RowStyle(SizeType.Percent, 65F)); left.RowStyles.Add(new RowStyle(SizeType.Percent, 35F)); left.Controls.Add(photo, 0, 0); left.Controls.Add(detail, 0, 1); details.Controls.Add(left, 0, 0);
-            var form = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20, 0, 0, 0), ColumnCount = 2, RowCount = 5 }; form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 125F)); form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F)); foreach (var h in new[] { 40, 46, 40, 40, 44 }) form.RowStyles.Add(new RowStyle(SizeType.Absolute, h));
-            form.Controls.Add(L("Possible booking", 10F), 0, 0); form.Controls.Add(candidates, 1, 0); form.Controls.Add(L("Correct plate", 10F), 0, 1); form.Controls.Add(plate, 1, 1); form.Controls.Add(L("Reason", 10F), 0, 2); form.Controls.Add(reason, 1, 2); form.Controls.Add(confirm, 1, 3); form.Controls.Add(save, 1, 4); details.Controls.Add(form, 1, 0);
+            var form = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20, 0, 0, 0), ColumnCount = 2, RowCount = 5 }; form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 125F)); form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F)); foreach (var height in new[] { 40, 46, 40, 40, 44 }) form.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
+            form.Controls.Add(Label("Possible booking", 10F), 0, 0); form.Controls.Add(candidates, 1, 0); form.Controls.Add(Label("Correct plate", 10F), 0, 1); form.Controls.Add(plate, 1, 1); form.Controls.Add(Label("Reason", 10F), 0, 2); form.Controls.Add(reason, 1, 2); form.Controls.Add(confirm, 1, 3); form.Controls.Add(save, 1, 4); details.Controls.Add(form, 1, 0);
             // These handlers mark the form as being edited only for user changes, never for values
             // filled in while drawing. The 30-second tick and the reload after Save both skip
             // while editing is set.
@@ -51,7 +51,7 @@ namespace ValreDex.Hardware
             // Picking a suggestion fills the plate and a default reason but always clears
             // confirmation, so the photo must be rechecked for that booking. The placeholder at
             // index 0 is a string, not a Candidate, so choosing it fills nothing.
-            candidates.SelectedIndexChanged += (s, e) => { if (!drawing && candidates.SelectedItem is Candidate c) { plate.Text = c.Plate; reason.Text = "Corrected OCR after checking camera evidence"; confirm.Checked = false; } };
+            candidates.SelectedIndexChanged += (s, e) => { if (!drawing && candidates.SelectedItem is Candidate candidate) { plate.Text = candidate.Plate; reason.Text = "Corrected OCR after checking camera evidence"; confirm.Checked = false; } };
             // Changing the day always restarts at page 1.
             grid.SelectionChanged += async (s, e) => { if (!drawing) await SelectRow(); }; refresh.Click += async (s, e) => await LoadQueue(); day.ValueChanged += async (s, e) => { page = 1; await LoadQueue(); };
             // Previous never goes below page 1.
@@ -62,8 +62,8 @@ namespace ValreDex.Hardware
             // so a tick can never race the initial fill.
             Shown += async (s, e) => { await LoadQueue(); if (!IsDisposed) timer.Start(); }; FormClosed += (s, e) => { generation++; selection++; timer.Dispose(); photo.Image?.Dispose(); }; save.Enabled = false;
         }
-        private static Label L(string text, float size) => new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(35, 54, 78), Font = new Font("Segoe UI", size, size > 15F ? FontStyle.Bold : FontStyle.Regular) };
-        private static Button B(string text, int width) => new Button { Text = text, UseMnemonic = false, Width = width, Height = 36, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(224, 238, 255), ForeColor = Color.FromArgb(26, 80, 151), Font = new Font("Segoe UI", 10F, FontStyle.Bold), FlatAppearance = { BorderSize = 0 } };
+        private static Label Label(string text, float size) => new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(35, 54, 78), Font = new Font("Segoe UI", size, size > 15F ? FontStyle.Bold : FontStyle.Regular) };
+        private static Button Button(string text, int width) => new Button { Text = text, UseMnemonic = false, Width = width, Height = 36, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(224, 238, 255), ForeColor = Color.FromArgb(26, 80, 151), Font = new Font("Segoe UI", 10F, FontStyle.Bold), FlatAppearance = { BorderSize = 0 } };
         private JObject Selected => grid.CurrentRow?.Tag as JObject;
         private async Task LoadQueue()
         {
@@ -115,7 +115,7 @@ namespace ValreDex.Hardware
             if (row == null) { detail.Text = "Matched entries are removed from this review queue."; drawing = false; return; }
             detail.Text = "Original: " + (string)row["plate"] + " · " + (string)row["lane"] + "\nOCR " + ((double)row["confidence"]).ToString("P0") + " · Booking data stays unchanged";
             candidates.Items.Add("Choose after checking the photo");
-            foreach (var c in (row["suggestions"] as JArray ?? new JArray()).OfType<JObject>()) candidates.Items.Add(new Candidate { Plate = (string)c["plate"], Id = (string)c["id"] });
+            foreach (var suggestion in (row["suggestions"] as JArray ?? new JArray()).OfType<JObject>()) candidates.Items.Add(new Candidate { Plate = (string)suggestion["plate"], Id = (string)suggestion["id"] });
             candidates.SelectedIndex = 0; drawing = false;
             try
             {

@@ -329,8 +329,8 @@ namespace ValreDex.Hardware
             if (!fixedLane || lane == "OUT") { add(new Label { Text = "OUT barrier · opens after the server confirms vehicle OUT" }, 27); add(exit, 42); }
             add(new Label { Text = fixedLane ? "Choose the relay wired to this boom once. This PC controls only the " + lane + " gate. Repeated Open clicks are ignored while a command is running and for 5 seconds afterwards." : "Select the relay wired to each lane. Leave an unwired barrier as Not connected. The controller connection comes from Door Setup.", ForeColor = System.Drawing.Color.FromArgb(60, 75, 95) }, 65);
             add(new Label { Text = "Cash / UPI / FASTag: one opening after successful OUT. FASTag settlement may remain pending. Failed OUT does not open. Closing and safety sensors remain controlled by the barrier hardware; uncertain commands are not retried.", ForeColor = System.Drawing.Color.FromArgb(60, 75, 95) }, 70);
-            var save2 = new Button { Name = "SaveBarrierSettings", Text = "Save barrier settings", BackColor = System.Drawing.Color.FromArgb(28, 98, 215), ForeColor = System.Drawing.Color.White, FlatStyle = FlatStyle.Flat };
-            save2.Click += (s, e) =>
+            var saveSettings = new Button { Name = "SaveBarrierSettings", Text = "Save barrier settings", BackColor = System.Drawing.Color.FromArgb(28, 98, 215), ForeColor = System.Drawing.Color.White, FlatStyle = FlatStyle.Flat };
+            saveSettings.Click += (s, e) =>
             {
                 try
                 {
@@ -349,7 +349,7 @@ namespace ValreDex.Hardware
                 }
                 catch (Exception ex) { MessageBox.Show(this, ex.Message, "Barrier settings"); }
             };
-            add(save2, 45);
+            add(saveSettings, 45);
         }
         static ComboBox Channel(int value)
         {

@@ -91,12 +91,12 @@ namespace ValreDex.Hardware
         {
             // Redirects are refused and both timeouts are 3 s, so a tick never waits long on the
             // server.
-            var r=(HttpWebRequest)DesktopVersion.Create(Api);r.Method="POST";r.ContentType="application/json";r.AllowAutoRedirect=false;r.Timeout=r.ReadWriteTimeout=3000;
-            r.Headers[HttpRequestHeader.Authorization]="Bearer "+auth;r.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
-            byte[] body=Encoding.UTF8.GetBytes(request.ToString(Formatting.None));r.ContentLength=body.Length;
-            using(var stream=r.GetRequestStream())stream.Write(body,0,body.Length);
+            var webRequest=(HttpWebRequest)DesktopVersion.Create(Api);webRequest.Method="POST";webRequest.ContentType="application/json";webRequest.AllowAutoRedirect=false;webRequest.Timeout=webRequest.ReadWriteTimeout=3000;
+            webRequest.Headers[HttpRequestHeader.Authorization]="Bearer "+auth;webRequest.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
+            byte[] body=Encoding.UTF8.GetBytes(request.ToString(Formatting.None));webRequest.ContentLength=body.Length;
+            using(var stream=webRequest.GetRequestStream())stream.Write(body,0,body.Length);
             // An error status's response is disposed too, so its connection is released.
-            HttpWebResponse response;try{response=(HttpWebResponse)r.GetResponse();}catch(WebException error){error.Response?.Dispose();throw;}
+            HttpWebResponse response;try{response=(HttpWebResponse)webRequest.GetResponse();}catch(WebException error){error.Response?.Dispose();throw;}
             using(response)using(var reader=new StreamReader(response.GetResponseStream()))
             {
                 // One char more than 32768 is read so a response of exactly the limit can be told

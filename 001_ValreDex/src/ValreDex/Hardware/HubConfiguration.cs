@@ -71,44 +71,44 @@ namespace ValreDex.Hardware
                 throw new InvalidDataException("Invalid camera LAN connection.");
             return url;
         }
-        static void ValidateProfile(JObject p, string lane)
+        static void ValidateProfile(JObject profile, string lane)
         {
-            if (p == null || (string)p["lane"] != lane || !Regex.IsMatch((string)p["id"] ?? "", "^[a-f0-9]{32}$")
-                || string.IsNullOrWhiteSpace((string)p["name"]) || ((string)p["name"]).Length > 60 || ((string)p["name"]).Any(c => c < 32))
+            if (profile == null || (string)profile["lane"] != lane || !Regex.IsMatch((string)profile["id"] ?? "", "^[a-f0-9]{32}$")
+                || string.IsNullOrWhiteSpace((string)profile["name"]) || ((string)profile["name"]).Length > 60 || ((string)profile["name"]).Any(c => c < 32))
                 throw new InvalidDataException("Invalid saved camera.");
-            var roi = p["roi"];
+            var roi = profile["roi"];
             if (roi != null && roi.Type != JTokenType.Null)
             {
-                var a = roi as JArray;
-                if (a == null || a.Count != 4 || a.Any(x => x.Type != JTokenType.Float && x.Type != JTokenType.Integer)) throw new InvalidDataException("Invalid camera crop.");
-                var v = a.Values<double>().ToArray();
+                var crop = roi as JArray;
+                if (crop == null || crop.Count != 4 || crop.Any(x => x.Type != JTokenType.Float && x.Type != JTokenType.Integer)) throw new InvalidDataException("Invalid camera crop.");
+                var bounds = crop.Values<double>().ToArray();
                 // The crop is [x, y, width, height] as fractions of the frame. Width and height
                 // must be positive and the box must stay inside the frame; for example, 0.6 plus
                 // 0.5 is greater than 1 and is rejected.
-                if (v.Any(x => double.IsNaN(x) || double.IsInfinity(x) || x < 0 || x > 1) || v[2] <= 0 || v[3] <= 0 || v[0] + v[2] > 1 || v[1] + v[3] > 1)
+                if (bounds.Any(x => double.IsNaN(x) || double.IsInfinity(x) || x < 0 || x > 1) || bounds[2] <= 0 || bounds[3] <= 0 || bounds[0] + bounds[2] > 1 || bounds[1] + bounds[3] > 1)
                     throw new InvalidDataException("Invalid camera crop.");
             }
         }
         static JObject Selected(string lane, out string folder)
         {
-            var s = LocalAnprConnection.ReadSettings(LocalAnprConnection.SettingsPath, lane);
+            var settings = LocalAnprConnection.ReadSettings(LocalAnprConnection.SettingsPath, lane);
             // Both the enabled and the auto_start flags must be exactly true. A missing value or
             // null counts as not set.
-            if (s?["enabled"]?.ToObject<bool?>() != true || s?["auto_start"]?.ToObject<bool?>() != true || (string)s?["lane"] != lane)
+            if (settings?["enabled"]?.ToObject<bool?>() != true || settings?["auto_start"]?.ToObject<bool?>() != true || (string)settings?["lane"] != lane)
                 throw new InvalidDataException("Both camera lanes need saved automatic startup.");
             // The lane must point at the bundled ANPR folder, compared case-insensitively as full
             // paths, and that folder must contain hub_fence.py.
-            if (!string.Equals(Path.GetFullPath((string)s["studio_folder"]), Path.GetFullPath(LocalAnprStartup.BundledFolder), StringComparison.OrdinalIgnoreCase)
-                || !File.Exists(Path.Combine((string)s["studio_folder"], "valredex_anpr", "hub_fence.py")))
+            if (!string.Equals(Path.GetFullPath((string)settings["studio_folder"]), Path.GetFullPath(LocalAnprStartup.BundledFolder), StringComparison.OrdinalIgnoreCase)
+                || !File.Exists(Path.Combine((string)settings["studio_folder"], "valredex_anpr", "hub_fence.py")))
                 throw new InvalidDataException("Connect both lanes to the bundled ANPR update before automatic handover.");
-            folder = Path.Combine(LocalAnprConnection.RuntimeFolder((string)s["studio_folder"]), lane);
+            folder = Path.Combine(LocalAnprConnection.RuntimeFolder((string)settings["studio_folder"]), lane);
             var data = Read(Path.Combine(folder, "camera-profiles.json"));
             if ((int?)data["schema"] != 1) throw new InvalidDataException();
             // SingleOrDefault throws if two profiles share the auto-start id. A missing id gives
             // null, which ValidateProfile then rejects.
-            var p = (data["profiles"] as JArray)?.OfType<JObject>().SingleOrDefault(x => (string)x["id"] == (string)s["auto_start_profile"]);
-            ValidateProfile(p, lane);
-            return (JObject)p.DeepClone();
+            var profile = (data["profiles"] as JArray)?.OfType<JObject>().SingleOrDefault(x => (string)x["id"] == (string)settings["auto_start_profile"]);
+            ValidateProfile(profile, lane);
+            return (JObject)profile.DeepClone();
         }
         static JObject Pins(string folder)
         {
@@ -126,13 +126,13 @@ namespace ValreDex.Hardware
         static JObject ExportCamera(string lane)
         {
             string folder;
-            var p = Selected(lane, out folder);
+            var profile = Selected(lane, out folder);
             var pins = Pins(folder);
             var cameraPins = new JObject();
             foreach (var name in new[] { "secret", "preview_secret" })
             {
-                if (p[name] == null) continue;
-                string url = Transform((string)p[name], true);
+                if (profile[name] == null) continue;
+                string url = Transform((string)profile[name], true);
                 var addr = CameraAddress(url);
                 if (addr.Scheme == "rtsps")
                 {
@@ -143,18 +143,18 @@ namespace ValreDex.Hardware
                 // The export carries camera addresses decrypted. Import encrypts them again under
                 // the receiving user's scope, because CurrentUser protection cannot be read on
                 // another PC.
-                p[name] = url;
+                profile[name] = url;
             }
-            var main = CameraAddress((string)p["secret"]);
-            if (p["preview_secret"] != null)
+            var main = CameraAddress((string)profile["secret"]);
+            if (profile["preview_secret"] != null)
             {
-                var preview = CameraAddress((string)p["preview_secret"]);
+                var preview = CameraAddress((string)profile["preview_secret"]);
                 // The preview stream must use the same scheme, host and port as the main stream,
                 // so one pin covers both.
                 if (main.Scheme != preview.Scheme || main.Host != preview.Host || main.Port != preview.Port)
                     throw new InvalidDataException("Preview camera differs from lane camera.");
             }
-            return new JObject { ["profile"] = p, ["pins"] = cameraPins,
+            return new JObject { ["profile"] = profile, ["pins"] = cameraPins,
                 ["forward"] = LocalAnprConnection.ReadSettings(LocalAnprConnection.SettingsPath, lane)?["auto_start_forward"]
                     ?.ToObject<bool?>() == true };
         }
@@ -294,7 +294,7 @@ namespace ValreDex.Hardware
                 File.WriteAllText(pending, "1");
                 // Every profile and trust file is validated and built in memory first. The writes
                 // happen only here, after all lane checks have passed.
-                foreach (var f in files) { Backup(f.Key); LocalAnprConnection.Write(f.Key, f.Value); }
+                foreach (var file in files) { Backup(file.Key); LocalAnprConnection.Write(file.Key, file.Value); }
                 Backup(RfidReaders.PathName); RfidReaders.Save(readers);
                 Backup(TrafficLedStore.DefaultPath); new TrafficLedStore(null).Save(led);
                 Backup(LocalAnprConnection.SettingsPath);

@@ -119,10 +119,10 @@ namespace ValreDex.Hardware
                 // Each row is 24 bytes after a 4-byte count, and the size check stops the loop
                 // even if the count overstates the buffer.
                 for (int i = 0; i < rows && 4 + (i + 1) * 24 <= size; i++) {
-                    int o = 4 + i * 24;
-                    if (BitConverter.ToInt32(bytes, o) == 2 && bytes[o + 4] == 127 && bytes[o + 5] == 0 &&
-                        bytes[o + 6] == 0 && bytes[o + 7] == 1 && bytes[o + 8] * 256 + bytes[o + 9] == port)
-                        return BitConverter.ToInt32(bytes, o + 20);
+                    int offset = 4 + i * 24;
+                    if (BitConverter.ToInt32(bytes, offset) == 2 && bytes[offset + 4] == 127 && bytes[offset + 5] == 0 &&
+                        bytes[offset + 6] == 0 && bytes[offset + 7] == 1 && bytes[offset + 8] * 256 + bytes[offset + 9] == port)
+                        return BitConverter.ToInt32(bytes, offset + 20);
                 }
             } finally { Marshal.FreeHGlobal(buffer); }
             return 0;
@@ -197,7 +197,7 @@ namespace ValreDex.Hardware
                 using (var source = response.GetResponseStream()) {
                     // Images must declare a length of 4 bytes to 2 MiB and carry this connection's
                     // session and lane headers, so a response from another service is rejected.
-                    if (response.ContentLength < 4 || response.ContentLength > 2097152 ||
+                    if (response.ContentLength < 4 || response.ContentLength > LocalAnprPreview.MaxBytes ||
                         response.ContentType != "image/jpeg" || response.Headers["X-ValreDex-Session"] != (string)connection["session"] ||
                         response.Headers["X-ValreDex-Lane"] != lane) throw new InvalidDataException();
                     var bytes = new byte[(int)response.ContentLength]; int offset = 0, read;

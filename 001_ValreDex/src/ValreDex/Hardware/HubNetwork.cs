@@ -86,10 +86,10 @@ namespace ValreDex.Hardware
                         // The elevated copy of this program is started with --hardware-firewall;
                         // it must exit with 0 within 60 seconds and the rule must then check out,
                         // or setup counts as failed.
-                        var p = Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--hardware-firewall") { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden });
-                        using (p)
+                        var process = Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--hardware-firewall") { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden });
+                        using (process)
                         {
-                            if (!p.WaitForExit(60000) || p.ExitCode != 0 || !FirewallReady())
+                            if (!process.WaitForExit(60000) || process.ExitCode != 0 || !FirewallReady())
                                 throw new IOException("Windows shared-device setup was not completed.");
                         }
                     }
@@ -109,8 +109,8 @@ namespace ValreDex.Hardware
                             string helper = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HardwareTools", "ValreDex-Display-Network.exe");
                             if (!File.Exists(helper)) throw new IOException("Reinstall the latest setup to restore display network tools.");
                             Status = "Approve Windows setup for this PC's display network";
-                            using (var p = Process.Start(new ProcessStartInfo(helper, item.Adapter.Index + " " + item.Adapter.Mac + " " + item.Adapter.Source + " " + display.IP + " " + display.Port + " " + item.Mac) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }))
-                            { await Task.Run(() => p.WaitForExit()); if (p.ExitCode != 0) throw new IOException("Display network setup was not completed."); }
+                            using (var process = Process.Start(new ProcessStartInfo(helper, item.Adapter.Index + " " + item.Adapter.Mac + " " + item.Adapter.Source + " " + display.IP + " " + display.Port + " " + item.Mac) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }))
+                            { await Task.Run(() => process.WaitForExit()); if (process.ExitCode != 0) throw new IOException("Display network setup was not completed."); }
                         }
                     }
                     // Every failure ends in a status message and never an exception, because this
@@ -133,13 +133,13 @@ namespace ValreDex.Hardware
                 if (!File.Exists(FirewallProgram) || !File.Exists(installedHost) || HubProtocol.Hash(File.ReadAllBytes(FirewallProgram)) != HubProtocol.Hash(File.ReadAllBytes(installedHost)))
                     throw new IOException("Shared hardware listener is not installed.");
                 dynamic firewall = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
-                dynamic r = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
-                r.Name = Rule; r.Description = "Authenticated camera, RFID and display sharing on the parking LAN"; r.ApplicationName = FirewallProgram;
-                r.Protocol = 6; r.LocalPorts = "41835"; r.RemoteAddresses = "LocalSubnet"; r.Direction = 1; r.Action = 1; r.Profiles = 7; r.Enabled = true; r.EdgeTraversal = false;
+                dynamic rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+                rule.Name = Rule; rule.Description = "Authenticated camera, RFID and display sharing on the parking LAN"; rule.ApplicationName = FirewallProgram;
+                rule.Protocol = 6; rule.LocalPorts = "41835"; rule.RemoteAddresses = "LocalSubnet"; rule.Direction = 1; rule.Action = 1; rule.Profiles = 7; rule.Enabled = true; rule.EdgeTraversal = false;
                 // Removing by name first keeps a single rule under this name; the removal fails
                 // silently when no such rule exists.
                 try { firewall.Rules.Remove(Rule); } catch { }
-                firewall.Rules.Add(r);
+                firewall.Rules.Add(rule);
                 Environment.ExitCode = FirewallReady() ? 0 : 1;
             }
             catch { Environment.ExitCode = 1; }
@@ -147,21 +147,21 @@ namespace ValreDex.Hardware
 
         internal static void Show(Form parent)
         {
-            using (var f = new Form { Text = "ValreDex · Shared hardware", Width = 650, Height = 330, StartPosition = FormStartPosition.CenterParent })
+            using (var dialog = new Form { Text = "ValreDex · Shared hardware", Width = 650, Height = 330, StartPosition = FormStartPosition.CenterParent })
             {
-                var l = new Label { Dock = DockStyle.Fill, Padding = new Padding(22), Font = new System.Drawing.Font("Segoe UI", 11) };
+                var summary = new Label { Dock = DockStyle.Fill, Padding = new Padding(22), Font = new System.Drawing.Font("Segoe UI", 11) };
                 var retry = new Button { Dock = DockStyle.Bottom, Height = 48, Text = "Complete / retry this PC's Windows setup" };
-                f.Controls.Add(l); f.Controls.Add(retry);
+                dialog.Controls.Add(summary); dialog.Controls.Add(retry);
                 // Readiness is checked again on every tick, which queries the firewall and
                 // adapters once a second while the window is open.
-                Action refresh = () => l.Text = HardwareHub.Status + (HardwareHub.IsOwner ? "\nOther PCs connected: " + HardwareHub.PeerCount : "") + "\n\n" + Status + "\n\n" + (Ready() ? "This PC can take over when the current shared PC closes." : HubConfiguration.Error) + "\n\nKeep ValreDex open on at least one prepared PC. All participating PCs need this update, internet and the same parking LAN.";
+                Action refresh = () => summary.Text = HardwareHub.Status + (HardwareHub.IsOwner ? "\nOther PCs connected: " + HardwareHub.PeerCount : "") + "\n\n" + Status + "\n\n" + (Ready() ? "This PC can take over when the current shared PC closes." : HubConfiguration.Error) + "\n\nKeep ValreDex open on at least one prepared PC. All participating PCs need this update, internet and the same parking LAN.";
                 retry.Click += (s, e) => MaybePrepare(true);
-                using (var t = new System.Windows.Forms.Timer { Interval = 1000 })
+                using (var timer = new System.Windows.Forms.Timer { Interval = 1000 })
                 {
-                    t.Tick += (s, e) => refresh();
+                    timer.Tick += (s, e) => refresh();
                     refresh();
-                    t.Start();
-                    f.ShowDialog(parent);
+                    timer.Start();
+                    dialog.ShowDialog(parent);
                 }
             }
         }

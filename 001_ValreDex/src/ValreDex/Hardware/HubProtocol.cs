@@ -64,10 +64,10 @@ namespace ValreDex.Hardware
         internal static HubPacket Read(Stream stream, int limit)
         {
             byte[] header = Exactly(stream, 8);
-            int json = header[0] << 24 | header[1] << 16 | header[2] << 8 | header[3], bytes = header[4] << 24 | header[5] << 16 | header[6] << 8 | header[7];
+            int jsonLength = header[0] << 24 | header[1] << 16 | header[2] << 8 | header[3], byteLength = header[4] << 24 | header[5] << 16 | header[6] << 8 | header[7];
             if (limit <= 0) limit = DefaultLimit;
-            if (json <= 0 || bytes < 0 || (long)json + bytes > limit) throw new InvalidDataException("Invalid shared hardware packet.");
-            return new HubPacket(JObject.Parse(Encoding.UTF8.GetString(Exactly(stream, json))), Exactly(stream, bytes));
+            if (jsonLength <= 0 || byteLength < 0 || (long)jsonLength + byteLength > limit) throw new InvalidDataException("Invalid shared hardware packet.");
+            return new HubPacket(JObject.Parse(Encoding.UTF8.GetString(Exactly(stream, jsonLength))), Exactly(stream, byteLength));
         }
 
         internal static void Write(Stream stream, HubPacket packet)

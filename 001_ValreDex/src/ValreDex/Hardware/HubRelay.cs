@@ -28,7 +28,7 @@ namespace ValreDex.Hardware
         readonly CancellationTokenSource stop = new CancellationTokenSource();
         readonly ConcurrentDictionary<NamedPipeServerStream, byte> pipes = new ConcurrentDictionary<NamedPipeServerStream, byte>();
         Process process;
-        string ready;
+        string readyFile;
 
         internal static string ExecutablePath => Path.Combine(HardwareHub.Folder, "Host", "ValreDex-Hardware-Hub.exe");
         internal string Pin { get; private set; }
@@ -65,7 +65,7 @@ namespace ValreDex.Hardware
             Directory.CreateDirectory(Path.GetDirectoryName(ExecutablePath));
             InstallFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HardwareTools", "ValreDex-Hardware-Hub.exe"), ExecutablePath);
             InstallFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Newtonsoft.Json.dll"), Path.Combine(Path.GetDirectoryName(ExecutablePath), "Newtonsoft.Json.dll"));
-            ready = Path.Combine(HardwareHub.Folder, name + ".ready.json");
+            readyFile = Path.Combine(HardwareHub.Folder, name + ".ready.json");
             // The accept loop starts before the helper launches, so the pipe is already listening
             // when the helper first connects.
             _ = Task.Run(Accept);
@@ -79,7 +79,7 @@ namespace ValreDex.Hardware
             // Polls every 100 ms for up to 8 seconds. It stops early if the helper exits or
             // Dispose cancels.
             for (; timer.ElapsedMilliseconds < 8000 && !process.HasExited && !stop.IsCancellationRequested; Thread.Sleep(100))
-                if (File.Exists(ready)) { var reply = LocalAnprConnection.ReadFile(ready); int? sender = (int?)reply?["pid"]; if (sender != process.Id || !Regex.IsMatch((string)reply?["pin"] ?? "", "^[a-f0-9]{64}$")) throw new IOException("Shared hardware listener did not verify."); Pin = (string)reply["pin"]; return; }
+                if (File.Exists(readyFile)) { var reply = LocalAnprConnection.ReadFile(readyFile); int? sender = (int?)reply?["pid"]; if (sender != process.Id || !Regex.IsMatch((string)reply?["pin"] ?? "", "^[a-f0-9]{64}$")) throw new IOException("Shared hardware listener did not verify."); Pin = (string)reply["pin"]; return; }
             // Reached on timeout, on helper exit, or on cancellation without a valid ready file.
             throw new IOException("Another ValreDex window owns this PC's shared hardware listener.");
         }
@@ -152,7 +152,7 @@ namespace ValreDex.Hardware
             foreach (var pipe in pipes.Keys) pipe.Dispose();
             try { if (process != null && !process.HasExited) process.Kill(); } catch { }
             process?.Dispose();
-            try { if (ready != null && File.Exists(ready)) File.Delete(ready); } catch { }
+            try { if (readyFile != null && File.Exists(readyFile)) File.Delete(readyFile); } catch { }
         }
     }
 }

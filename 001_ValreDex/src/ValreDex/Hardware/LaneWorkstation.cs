@@ -242,7 +242,7 @@ namespace ValreDex.Hardware
                     legacy.Remove("lanes");
                     legacy.Remove("dual_camera");
                     // A lane missing from legacy data is taken from the assigned role; either way
-                    // it becomes the lane key, so the check at 209 matches.
+                    // it becomes the lane key, so the lane check below matches.
                     var lane = IsLane((string)legacy["lane"]) ? (string)legacy["lane"] : assigned;
                     legacy["lane"] = lane;
                     legacy["studio_folder"] = folder;
@@ -362,7 +362,7 @@ namespace ValreDex.Hardware
     {
         internal LaneWorkstationSettings(DrabeVio.Dashboard dashboard)
         {
-            var Vendor = LaneWorkstation.Vendor;
+            var vendor = LaneWorkstation.Vendor;
             Text = "ValreDex · This PC and lane devices"; Name = "LaneWorkstationSetup";
             StartPosition = FormStartPosition.CenterParent;
             ClientSize = new Size(700, 590);
@@ -384,7 +384,7 @@ namespace ValreDex.Hardware
                 var role = new ComboBox { Name = "WorkstationRole", DropDownStyle = ComboBoxStyle.DropDownList };
                 role.Items.AddRange(new object[] { "IN PC", "OUT PC", "Development / hardware OFF" });
                 string current = null;
-                try { current = LaneWorkstation.ReadRole(LaneWorkstation.SettingsPath, Vendor); } catch { }
+                try { current = LaneWorkstation.ReadRole(LaneWorkstation.SettingsPath, vendor); } catch { }
                 role.SelectedIndex = current == "IN" ? 0 : current == "OUT" ? 1 : current == "DEVELOPMENT" ? 2 : -1;
                 add(role, 44);
                 var note = new Label { Name = "WorkstationStatus", Text = LaneWorkstation.Status };

@@ -14,7 +14,7 @@ namespace ValreDex.Hardware
     {
         internal static bool Allowed(string address, int port)
         {
-            return Uri.TryCreate(address, UriKind.Absolute, out var u) && u.Scheme == "http" && u.Host == "127.0.0.1" && u.Port == port && String.IsNullOrEmpty(u.UserInfo);
+            return Uri.TryCreate(address, UriKind.Absolute, out var uri) && uri.Scheme == "http" && uri.Host == "127.0.0.1" && uri.Port == port && String.IsNullOrEmpty(uri.UserInfo);
         }
         private readonly int port;
         private readonly WebView2 browser = new WebView2 { Dock = DockStyle.Fill };
@@ -93,19 +93,19 @@ namespace ValreDex.Hardware
         {
             // Null means auto-start must not run. A non-null result is compared as a string on
             // every pass, so any change in folder, profile, forward flag or lane cancels.
-            if ((bool?)settings?["enabled"]!=true || (bool?)settings?["auto_start"]!=true) return null; var bundled = (string)settings["studio_folder"]; var profile = (string)settings["auto_start_profile"]; if (!LocalAnprConnection.LocalPath(bundled) || !Regex.IsMatch(profile ?? "", "^[a-f0-9]{32}$") || settings["auto_start_forward"]?.Type != Newtonsoft.Json.Linq.JTokenType.Boolean) return null;
+            if ((bool?)settings?["enabled"]!=true || (bool?)settings?["auto_start"]!=true) return null; var folder = (string)settings["studio_folder"]; var profile = (string)settings["auto_start_profile"]; if (!LocalAnprConnection.LocalPath(folder) || !Regex.IsMatch(profile ?? "", "^[a-f0-9]{32}$") || settings["auto_start_forward"]?.Type != Newtonsoft.Json.Linq.JTokenType.Boolean) return null;
             var lane=(string)settings["lane"]; if (lane != null && lane != "IN" && lane != "OUT") return null;
             // The stored connection file must equal the handshake derived from the folder and
             // lane. A mismatch means the settings are stale.
-            if (!string.Equals(LocalAnprConnection.Handshake(Path.GetFullPath(bundled), lane), (string)settings["connection_file"], StringComparison.OrdinalIgnoreCase)) return null; return Path.GetFullPath(bundled).ToUpperInvariant()+"\n"+profile+"\n"+((bool)settings["auto_start_forward"])+"\n"+lane;
+            if (!string.Equals(LocalAnprConnection.Handshake(Path.GetFullPath(folder), lane), (string)settings["connection_file"], StringComparison.OrdinalIgnoreCase)) return null; return Path.GetFullPath(folder).ToUpperInvariant()+"\n"+profile+"\n"+((bool)settings["auto_start_forward"])+"\n"+lane;
         }
         internal static string Run(Dependencies io)
         {
             try {
-                var saved=io.ReadSettings(); var which=Signature(saved); if(which==null) return "Auto-start is off."; bool launched=false; bool sawStudio=false; string lastSession=null; long? lastRun=null; var age=System.Diagnostics.Stopwatch.StartNew();
+                var saved=io.ReadSettings(); var signature=Signature(saved); if(signature==null) return "Auto-start is off."; bool launched=false; bool sawStudio=false; string lastSession=null; long? lastRun=null; var age=System.Diagnostics.Stopwatch.StartNew();
                 // The loop is bounded by both 60 passes and 30 seconds, whichever comes first.
                 // Each pass rereads settings, and any change to the signature cancels the run.
-                for(int i=0;i<60&&age.Elapsed<TimeSpan.FromSeconds(30);i++){ if(io.Cancelled()||which!=Signature(io.ReadSettings())) return "Auto-start cancelled; settings changed or app closed."; var settings=io.Resolve(saved); Newtonsoft.Json.Linq.JObject version=null; if(settings!=null) try{ version=io.Request(settings,"/api/state",null);}catch{}
+                for(int i=0;i<60&&age.Elapsed<TimeSpan.FromSeconds(30);i++){ if(io.Cancelled()||signature!=Signature(io.ReadSettings())) return "Auto-start cancelled; settings changed or app closed."; var settings=io.Resolve(saved); Newtonsoft.Json.Linq.JObject version=null; if(settings!=null) try{ version=io.Request(settings,"/api/state",null);}catch{}
                 // Studio is launched at most once. If it answered earlier and now does not, the
                 // run ends rather than launching a second copy.
                 if(version==null) { if(sawStudio) return "Studio disconnected. Open ANPR Setup to reconnect."; if(!launched) { io.Launch((string)saved["studio_folder"]); launched=true; } io.Pause(); continue; }
@@ -124,7 +124,7 @@ namespace ValreDex.Hardware
                 var selected=profiles.OfType<Newtonsoft.Json.Linq.JObject>().SingleOrDefault(p=>(string)p["id"]==(string)saved["auto_start_profile"]);if(selected==null || ((string)selected["lane"]!="IN" && (string)selected["lane"]!="OUT")) return "Saved startup camera was removed. Select it again in ANPR Setup."; if(saved["lane"]!=null && ((string)selected["lane"]!=(string)saved["lane"] || (string)state["fixed_lane"]!=(string)saved["lane"])) return "Camera lane does not match this setup. Open ANPR Setup.";
                 // Cancellation and settings are checked again just before the start request, the
                 // last point where the run can be cancelled before Studio is told to start.
-                if(io.Cancelled()||which!=Signature(io.ReadSettings())) return "Auto-start cancelled; settings changed or app closed."; var body=new Newtonsoft.Json.Linq.JObject { ["session"]=session, ["run_id"]=run.Value, ["action"]="start", ["profile_id"]=(string)selected["id"], ["forward"]=(bool)saved["auto_start_forward"] }; io.Request(settings,"/api/desktop/camera",body); return "Auto-start requested · "+(string)selected["lane"]+" camera. Check live status above."; }
+                if(io.Cancelled()||signature!=Signature(io.ReadSettings())) return "Auto-start cancelled; settings changed or app closed."; var body=new Newtonsoft.Json.Linq.JObject { ["session"]=session, ["run_id"]=run.Value, ["action"]="start", ["profile_id"]=(string)selected["id"], ["forward"]=(bool)saved["auto_start_forward"] }; io.Request(settings,"/api/desktop/camera",body); return "Auto-start requested · "+(string)selected["lane"]+" camera. Check live status above."; }
                 return "Studio startup timed out. Open ANPR Setup to try again.";
             } catch { return "Auto-start not confirmed. Check the current camera status in ANPR Setup."; }
         }

@@ -119,16 +119,16 @@ namespace ValreDex.Hardware {
             }
         }
         internal static void SaveStartup(string path, string studio, string profile, bool enabled, bool forward, string lane = null) {
-            JObject root = ReadFile(path), c = SettingsFor(root, lane);
-            if (c == null || !LocalPath(studio) || !string.Equals((string)c["studio_folder"], Path.GetFullPath(studio), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Connect this ANPR Studio folder first.");
+            JObject root = ReadFile(path), entry = SettingsFor(root, lane);
+            if (entry == null || !LocalPath(studio) || !string.Equals((string)entry["studio_folder"], Path.GetFullPath(studio), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Connect this ANPR Studio folder first.");
             // Auto-start needs an enabled link and a profile id of 32 lowercase hex characters.
             // Disabling it removes the profile and forward keys.
-            if (enabled && ((bool?)c["enabled"] != true || !System.Text.RegularExpressions.Regex.IsMatch(profile ?? "", @"^[a-f0-9]{32}$"))) throw new InvalidDataException("Enable the desktop link and select a saved camera.");
-            c["auto_start"] = enabled;
-            if (enabled) { c["auto_start_profile"] = profile; c["auto_start_forward"] = forward; } else { c.Remove("auto_start_profile"); c.Remove("auto_start_forward"); }
+            if (enabled && ((bool?)entry["enabled"] != true || !System.Text.RegularExpressions.Regex.IsMatch(profile ?? "", @"^[a-f0-9]{32}$"))) throw new InvalidDataException("Enable the desktop link and select a saved camera.");
+            entry["auto_start"] = enabled;
+            if (enabled) { entry["auto_start_profile"] = profile; entry["auto_start_forward"] = forward; } else { entry.Remove("auto_start_profile"); entry.Remove("auto_start_forward"); }
             // A lane entry goes back with its own stored enabled flag, not the clone's root
             // override; single-camera settings are the root itself.
-            if (c != root) { c["enabled"] = root["lanes"][lane]["enabled"]; root["lanes"][lane] = c; Write(path, root); } else Write(path, c);
+            if (entry != root) { entry["enabled"] = root["lanes"][lane]["enabled"]; root["lanes"][lane] = entry; Write(path, root); } else Write(path, entry);
         }
         internal static void Write(string path, JObject data) {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -142,12 +142,12 @@ namespace ValreDex.Hardware {
         internal static JObject Request(JObject connection, string route, JObject command = null) {
             if ((bool?)connection?["shared"] == true) {
                 if (!HardwareHub.ValidCamera(connection)) throw new IOException("Shared camera changed. Reconnecting...");
-                JObject r = HardwareHub.ExchangePacket("camera", new JObject { ["lane"] = (string)connection["lane"], ["route"] = route, ["command"] = command }, "json-" + (string)connection["lane"]).Data["result"] as JObject;
+                JObject reply = HardwareHub.ExchangePacket("camera", new JObject { ["lane"] = (string)connection["lane"], ["route"] = route, ["command"] = command }, "json-" + (string)connection["lane"]).Data["result"] as JObject;
                 // The hub is checked both before and after the exchange, and the reply session
                 // must match, so a camera that changes during the call is reported rather than
                 // trusted.
-                if (!HardwareHub.ValidCamera(connection) || r == null || (string)r["session"] != (string)connection["session"]) throw new IOException("Shared camera changed. Reconnecting...");
-                return r;
+                if (!HardwareHub.ValidCamera(connection) || reply == null || (string)reply["session"] != (string)connection["session"]) throw new IOException("Shared camera changed. Reconnecting...");
+                return reply;
             }
             if (HardwareHub.Managed && !HardwareHub.IsOwner) throw new IOException("This PC is receiving shared cameras.");
             return LocalRequest(connection, route, command);

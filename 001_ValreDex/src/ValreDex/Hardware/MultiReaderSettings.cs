@@ -267,17 +267,17 @@ namespace ValreDex.Hardware
                 if (result.Success && !IsDisposed)
                 {
                     profile.Protocol = result.Protocol;
-                    using (var lane = new Form { Text = "RFID · Choose lane", ClientSize = new Size(420, 180), StartPosition = FormStartPosition.CenterParent, Font = Font })
+                    using (var dialog = new Form { Text = "RFID · Choose lane", ClientSize = new Size(420, 180), StartPosition = FormStartPosition.CenterParent, Font = Font })
                     {
                         var prompt = new Label { Text = "Verified reader " + endpoint + "\nChoose the lane this reader serves.", Location = new Point(20, 20), Size = new Size(380, 50) };
                         var direction = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(20, 80), Width = 160 };
                         direction.Items.AddRange(LaneWorkstation.Enabled ? new object[] { LaneWorkstation.Role ?? "IN" } : new object[] { "IN", "OUT" });
                         var ok = new Button { Text = "Save & connect", Location = new Point(200, 80), Width = 180, Height = 36, Enabled = false, DialogResult = DialogResult.OK };
                         direction.SelectedIndexChanged += (s, e) => ok.Enabled = direction.SelectedIndex >= 0;
-                        lane.Controls.AddRange(new Control[] { prompt, direction, ok });
+                        dialog.Controls.AddRange(new Control[] { prompt, direction, ok });
                         // Closing the lane dialog without OK skips only this reader and goes on
                         // with the next. The using block still disposes the form.
-                        if (lane.ShowDialog(this) != DialogResult.OK) continue;
+                        if (dialog.ShowDialog(this) != DialogResult.OK) continue;
                         profile.Lane = (string)direction.SelectedItem;
                         // Only readers whose lane was chosen in the dialog are switched On.
                         profile.Enabled = true;

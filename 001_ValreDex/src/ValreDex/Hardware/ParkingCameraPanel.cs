@@ -143,7 +143,7 @@ namespace ValreDex.Hardware
             int run = ++this.generation;
             // Read on the UI thread before the await, since the control handle must not be created
             // from the worker thread.
-            IntPtr liveHandle = this.live.Handle;
+            IntPtr playWindow = this.live.Handle;
             string username = Settings1.Default.camera_username;
             string password = Settings1.Default.camera_password;
             this.ShowStatus("Connecting camera…");
@@ -194,7 +194,7 @@ namespace ValreDex.Hardware
                 var preview = new NET_SDK_CLIENTINFO {
                     lChannel = 0,
                     streamType = 1,
-                    hPlayWnd = liveHandle,
+                    hPlayWnd = playWindow,
                     bNoDecode = 0
                 };
                 this.liveHandle = DevSdkHelper.NET_SDK_LivePlay(

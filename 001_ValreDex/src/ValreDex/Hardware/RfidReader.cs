@@ -172,7 +172,7 @@ namespace ValreDex.Hardware
         /// </summary>
         private static string Configuration(ReaderProfile p) { return p.Protocol + "|" + p.Lane + "|" + p.Name; }
         internal static bool IsRunning(ReaderProfile p)
-        { lock (Workers) return Workers.TryGetValue(Endpoint(p), out Process x) && !x.HasExited; }
+        { lock (Workers) return Workers.TryGetValue(Endpoint(p), out Process process) && !process.HasExited; }
         internal static string[] RunningIPs()
         { lock (Workers) return Workers.Keys.Select(x => x.Split(':')[0]).Distinct().ToArray(); }
         internal static string Status(ReaderProfile profile)

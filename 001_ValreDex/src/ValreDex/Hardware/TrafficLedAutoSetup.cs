@@ -93,7 +93,7 @@ namespace ValreDex.Hardware
                     // Windows raises Win32Exception here when the operator declines the elevation
                     // prompt, which the catch turns into its own message. A nonzero exit code
                     // counts as a failed or cancelled network setup.
-                    var a=selected.Adapter;using(var process=Process.Start(new ProcessStartInfo(setup,a.Index+" "+a.Mac+" "+a.Source+" "+selected.IP+" "+selected.Port+" "+selected.Mac){UseShellExecute=true,Verb="runas",WindowStyle=ProcessWindowStyle.Hidden})){await Task.Run(()=>process.WaitForExit());if(process.ExitCode!=0)throw new InvalidOperationException("LAN setup was cancelled or did not finish. Display settings were not saved.");}
+                    var adapter=selected.Adapter;using(var process=Process.Start(new ProcessStartInfo(setup,adapter.Index+" "+adapter.Mac+" "+adapter.Source+" "+selected.IP+" "+selected.Port+" "+selected.Mac){UseShellExecute=true,Verb="runas",WindowStyle=ProcessWindowStyle.Hidden})){await Task.Run(()=>process.WaitForExit());if(process.ExitCode!=0)throw new InvalidOperationException("LAN setup was cancelled or did not finish. Display settings were not saved.");}
                 }
                 bool live=await Task.Run(()=>TorreRia.DisplayNetwork.IsDisplay(selected.IP,selected.Port));
                 if(!live)throw new InvalidOperationException("The SE-1050 model and TCP connection could not be verified. No display settings saved.");

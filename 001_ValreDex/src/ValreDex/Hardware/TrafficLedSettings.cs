@@ -28,25 +28,25 @@ namespace ValreDex.Hardware
             add(new Label { Text = "Idle: saved parking name.\nOnly this PC lane sends vehicle details to its assigned display." }, 58);
             // If loading fails, the form opens with default options and shows the load error in
             // the message area instead of closing.
-            TrafficLedOptions o; try { o = store.Load(); } catch (Exception ex) { o = new TrafficLedOptions(); message.Text = ex.Message; }
-            add(new Label { Text = "Parking: " + (string.IsNullOrWhiteSpace(o.ParkingName) ? "Sign in to ValreDex" : o.ParkingName), Name = "LedParkingName" }, 30);
+            TrafficLedOptions loaded; try { loaded = store.Load(); } catch (Exception ex) { loaded = new TrafficLedOptions(); message.Text = ex.Message; }
+            add(new Label { Text = "Parking: " + (string.IsNullOrWhiteSpace(loaded.ParkingName) ? "Sign in to ValreDex" : loaded.ParkingName), Name = "LedParkingName" }, 30);
             for (int i = 0; i < 2; i++)
             {
                 var row = new FlowLayoutPanel { WrapContents = false }; row.Controls.Add(new Label { Text = "Display " + (i + 1), Width = 82, Height = 32, TextAlign = ContentAlignment.MiddleLeft });
-                addresses[i] = new TextBox { Name = "LedIp" + (i + 1), Width = 150, Text = i < o.Displays.Count ? o.Displays[i].IP : "" };
-                ports[i] = new NumericUpDown { Name = "LedPort" + (i + 1), Minimum = 1, Maximum = 65535, Value = i < o.Displays.Count ? o.Displays[i].Port : 4001, Width = 75 };
+                addresses[i] = new TextBox { Name = "LedIp" + (i + 1), Width = 150, Text = i < loaded.Displays.Count ? loaded.Displays[i].IP : "" };
+                ports[i] = new NumericUpDown { Name = "LedPort" + (i + 1), Minimum = 1, Maximum = 65535, Value = i < loaded.Displays.Count ? loaded.Displays[i].Port : 4001, Width = 75 };
                 // The lane list offers only IN and OUT; a saved lane outside this list leaves the
                 // box with no selection, so the status refresh and save read a null lane.
-                lanes[i] = new ComboBox { Name = "LedLane" + (i + 1), Width = 90, DropDownStyle = ComboBoxStyle.DropDownList }; lanes[i].Items.AddRange(new object[] { "IN", "OUT" }); lanes[i].SelectedItem = i < o.Displays.Count ? o.Displays[i].Lane : (i == 0 ? "IN" : "OUT");
+                lanes[i] = new ComboBox { Name = "LedLane" + (i + 1), Width = 90, DropDownStyle = ComboBoxStyle.DropDownList }; lanes[i].Items.AddRange(new object[] { "IN", "OUT" }); lanes[i].SelectedItem = i < loaded.Displays.Count ? loaded.Displays[i].Lane : (i == 0 ? "IN" : "OUT");
                 row.Controls.Add(addresses[i]); row.Controls.Add(ports[i]); row.Controls.Add(new Label { Text = "Lane", Width = 40, Height = 32, TextAlign = ContentAlignment.MiddleLeft }); row.Controls.Add(lanes[i]); add(row, 38);
                 states[i] = new Label { Name = "LedStatus" + (i + 1), Text = "Not configured", AutoEllipsis = true }; add(states[i], 32);
             }
-            enabled.Checked = o.Enabled; add(enabled, 35); add(scroll, 35);
+            enabled.Checked = loaded.Enabled; add(enabled, 35); add(scroll, 35);
             var buttons = new FlowLayoutPanel(); var stop = new Button { Text = "Stop messages", Name = "StopLedMessages", Width = 155, Height = 40 }; buttons.Controls.Add(save); buttons.Controls.Add(stop); add(buttons, 50);
             var setup = new Button { Text = "Auto setup", Name = "AutoLedSetup", Width = 130, Height = 40 }; buttons.Controls.Add(setup);
             // After auto setup, the form reloads from the store so its fields show what the dialog
             // saved, not the values that were edited before it.
-            setup.Click += (s, e) => { if (busy) return; using (var dialog = new TrafficLedAutoSetup()) if (dialog.ShowDialog(this) == DialogResult.OK) { var updated = store.Load(); enabled.Checked = updated.Enabled; for (int i2 = 0; i2 < 2; i2++) { addresses[i2].Text = i2 < updated.Displays.Count ? updated.Displays[i2].IP : ""; ports[i2].Value = i2 < updated.Displays.Count ? updated.Displays[i2].Port : 4001; lanes[i2].SelectedItem = i2 < updated.Displays.Count ? updated.Displays[i2].Lane : (i2 == 0 ? "IN" : "OUT"); } message.Text = "Auto-setup saved. Display acknowledged the parking name."; } };
+            setup.Click += (s, e) => { if (busy) return; using (var dialog = new TrafficLedAutoSetup()) if (dialog.ShowDialog(this) == DialogResult.OK) { var updated = store.Load(); enabled.Checked = updated.Enabled; for (int i = 0; i < 2; i++) { addresses[i].Text = i < updated.Displays.Count ? updated.Displays[i].IP : ""; ports[i].Value = i < updated.Displays.Count ? updated.Displays[i].Port : 4001; lanes[i].SelectedItem = i < updated.Displays.Count ? updated.Displays[i].Lane : (i == 0 ? "IN" : "OUT"); } message.Text = "Auto-setup saved. Display acknowledged the parking name."; } };
             var tests = new FlowLayoutPanel { WrapContents = false };
             var inDemo = new Button { Text = "Test IN", Name = "TestLedIn", Width = 110, Height = 40 };
             var outDemo = new Button { Text = "Test OUT", Name = "TestLedOut", Width = 110, Height = 40 };
