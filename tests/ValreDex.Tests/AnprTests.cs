@@ -32,7 +32,7 @@ namespace ValreDex.Tests
         private static string VehicleIn(string plate)
         {
             string json = new RestClient("https://api.backend-one.example/staff/api/vehicle_in.php", HttpVerb.GET).MakeRequest("?request=" + new JObject {
-                ["vendor_id"] = GlobalData.VendroId.ToString(), ["staff_id"] = GlobalData.StaffId.ToString(), ["vehicle_number"] = plate,
+                ["vendor_id"] = GlobalData.VendorId.ToString(), ["staff_id"] = GlobalData.StaffId.ToString(), ["vehicle_number"] = plate,
                 ["vehicle_type"] = "car", ["payment_type"] = "Cash", ["parking_type"] = "Normal", ["amount"] = "" }.ToString(Formatting.None));
             Assert.Equal(200, (int)JObject.Parse(json)["response"]["error_code"]);
             return (string)JObject.Parse(json)["response"]["booking_id"];

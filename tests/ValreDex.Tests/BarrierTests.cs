@@ -118,7 +118,7 @@ namespace ValreDex.Tests
         /// <summary>Staff 21 of vendor 7 signed in on this PC's IN lane; the main window shows the IN page.</summary>
         static Dashboard SignedInMainWindow()
         {
-            GlobalData.VendroId = 7; GlobalData.StaffId = 21; GlobalData.PreviewOnly = false;
+            GlobalData.VendorId = 7; GlobalData.StaffId = 21; GlobalData.PreviewOnly = false;
             foreach (var field in new[] { ("vendor", (object)"7"), ("role", "IN"), ("running", true) })
                 typeof(LaneWorkstation).GetField(field.Item1, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, field.Item2);
             var dashboard = new Dashboard();
@@ -148,7 +148,7 @@ namespace ValreDex.Tests
         {
             var message = Find<Label>(page, "lblMessage");
             message.Text = "";
-            page.mOpenHideOpenDoorForm();
+            page.OpenBarrier();
             await Until(() => message.Text != "");
             return message.Text;
         }

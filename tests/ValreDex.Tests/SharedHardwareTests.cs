@@ -63,7 +63,7 @@ namespace ValreDex.Tests
         [Fact]
         public void MainWindowOpensSharedHardwareShowingThisPcsOwnConnection() => UiThread.Run(async () =>
         {
-            GlobalData.VendroId = 7; GlobalData.StaffId = 21; GlobalData.PreviewOnly = false;
+            GlobalData.VendorId = 7; GlobalData.StaffId = 21; GlobalData.PreviewOnly = false;
             using (var dashboard = new Dashboard())
             {
                 dashboard.Shown -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), dashboard, typeof(Dashboard).GetMethod("Dashboard_Shown", BindingFlags.NonPublic | BindingFlags.Instance));

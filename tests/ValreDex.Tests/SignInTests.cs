@@ -57,7 +57,7 @@ namespace ValreDex.Tests
             }
             await SignIn("asha", "asha-pass-21");
             Assert.Equal(21, GlobalData.StaffId);
-            Assert.Equal(7, GlobalData.VendroId);
+            Assert.Equal(7, GlobalData.VendorId);
             Assert.Matches("^[a-f0-9]{64}$", GlobalData.AuthToken);
             Assert.Same(RememberedGate.Current.Token, GlobalData.AuthToken);
             Assert.False(string.IsNullOrEmpty(GlobalData.StaffName));

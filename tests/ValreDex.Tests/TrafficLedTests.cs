@@ -26,7 +26,7 @@ namespace ValreDex.Tests
         /// <summary>This PC runs the IN lane of vendor 7, as a running lane workstation does.</summary>
         static void StartLane()
         {
-            GlobalData.VendroId = 7; GlobalData.StaffId = 21; GlobalData.PreviewOnly = false;
+            GlobalData.VendorId = 7; GlobalData.StaffId = 21; GlobalData.PreviewOnly = false;
             foreach (var field in new[] { ("vendor", (object)"7"), ("role", "IN"), ("running", true) })
                 typeof(LaneWorkstation).GetField(field.Item1, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, field.Item2);
         }

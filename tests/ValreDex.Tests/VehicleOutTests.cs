@@ -44,7 +44,7 @@ namespace ValreDex.Tests
         /// <summary>Records the vehicle IN through vehicle_in.php (freeing the plate first) and returns its reply.</summary>
         static JObject Park(string plate, string type, string tag = null)
         {
-            string staff = GlobalData.StaffId.ToString(), vendor = GlobalData.VendroId.ToString();
+            string staff = GlobalData.StaffId.ToString(), vendor = GlobalData.VendorId.ToString();
             Server("https://api.backend-one.example/staff/api/vehicle_out.php", new { staff_id = staff, vendor_id = vendor, vehicle_number = plate, payment_type = "Staff" });
             string message = tag == null ? null : (string)JObject.Parse(Server("https://api.backend-two.example/staff/api/vehicleInSync.php", new { vendor_id = vendor, staff_id = staff, tag_id = tag }))["response"]["data"]["msgId"];
             var reply = JObject.Parse(Server("https://api.backend-one.example/staff/api/vehicle_in.php", new { staff_id = staff, vendor_id = vendor, vehicle_number = plate, vehicle_type = type, payment_type = "", amount = "", parking_type = "", tagId = tag, fastag_entry_msg_id = message }));
@@ -295,7 +295,7 @@ namespace ValreDex.Tests
         public void SavedUpiAttemptIsReusedPerPlateAndBlocksAnotherBooking()
         {
             PendingPayments.Folder = Path.Combine(Path.GetTempPath(), "vdx-upi-" + Guid.NewGuid().ToString("N"));
-            GlobalData.VendroId = 7; GlobalData.StaffId = 22;
+            GlobalData.VendorId = 7; GlobalData.StaffId = 22;
             try
             {
                 var first = PendingPayments.GetOrCreate(new DrabeVio.RequestModals.RM_VehicleOut { vehicle_number = "KA01AB1234", booking_id = "1001", amount = "40" }, new System.Collections.Generic.Dictionary<string, string>());

@@ -129,7 +129,7 @@ namespace DrabeVio
 
         private async void btnSessionSignIn_Click(object sender, EventArgs e)
         {
-            if (GlobalData.StaffId <= 0 || GlobalData.VendroId <= 0) return;
+            if (GlobalData.StaffId <= 0 || GlobalData.VendorId <= 0) return;
             using (var signIn = new SessionSignInForm())
                 if (signIn.ShowDialog(this) != DialogResult.OK) return;
             SessionChanged();

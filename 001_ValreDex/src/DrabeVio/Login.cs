@@ -103,7 +103,7 @@ namespace DrabeVio
             RememberedGate.Current = session;
             GlobalData.AuthToken = session.Token;
             GlobalData.StaffId = int.Parse(profile.staff_id);
-            GlobalData.VendroId = int.Parse(profile.vendor_id);
+            GlobalData.VendorId = int.Parse(profile.vendor_id);
             GlobalData.StaffName = profile.staff_name;
             GlobalData.ParkingName = profile.vendor_details.parking_name;
             GlobalData.ParkingAddress = profile.vendor_details.address;
@@ -112,7 +112,7 @@ namespace DrabeVio
             GlobalData.fare_info_price = profile.fare_info_price ?? new Dictionary<string, List<FareInfo>>();
             GlobalData.AutoInOut = ValreDex.Properties.Settings.Default.auto_inout;
             GlobalData.AutoClose = ValreDex.Properties.Settings.Default.auto_close;
-            GlobalData.ShowSeperateDateTime = ValreDex.Properties.Settings.Default.date_separate;
+            GlobalData.ShowSeparateDateTime = ValreDex.Properties.Settings.Default.date_separate;
             SessionRecovery.Reset();
         }
 
@@ -122,7 +122,7 @@ namespace DrabeVio
             RememberedGate.Current = null;
             GlobalData.AuthToken = null;
             GlobalData.StaffId = 0;
-            GlobalData.VendroId = 0;
+            GlobalData.VendorId = 0;
             GlobalData.StaffName = null;
             GlobalData.ParkingName = null;
             GlobalData.ParkingAddress = null;

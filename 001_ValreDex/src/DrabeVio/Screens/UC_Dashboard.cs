@@ -40,7 +40,7 @@ namespace DrabeVio.Screens
             try
             {
                 var client = new RestClient(GlobalVariables.endpoint + "dashboard.php", HttpVerb.GET);
-                string request = JsonConvert.SerializeObject(new RequestModals.RM_Dashboard { vendor_id = GlobalData.VendroId.ToString() });
+                string request = JsonConvert.SerializeObject(new RequestModals.RM_Dashboard { vendor_id = GlobalData.VendorId.ToString() });
                 string json = await Task.Run(() => client.MakeRequest("?request=" + request));
                 if (IsDisposed) return;
                 var reply = string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<DashboardModal.DashboardResponse>(json);

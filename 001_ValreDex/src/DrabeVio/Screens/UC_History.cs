@@ -97,7 +97,7 @@ namespace DrabeVio.Screens
                 var request = new RequestModals.RM_History
                 {
                     staff_id = Convert.ToString(GlobalData.StaffId),
-                    vendor_id = Convert.ToString(GlobalData.VendroId),
+                    vendor_id = Convert.ToString(GlobalData.VendorId),
                     start_date = dtpicker_from.Value.ToString("yyyy-MM-dd"),
                     end_date = dtpicker_from.Value.Date == dtpicker_to.Value.Date ? dtpicker_to.Value.AddDays(1).ToString("yyyy-MM-dd") : dtpicker_to.Value.ToString("yyyy-MM-dd")
                 };

@@ -65,7 +65,7 @@ namespace DrabeVio.Screens
         private PictureBox picBoxSignal;
         private RadioButton rBtnFastTag;
         private Label lblTagStatus;
-        public System.Windows.Forms.Timer timer1;
+        public System.Windows.Forms.Timer rfidPollTimer;
         private Button btnPrint;
         private Label lblMessage;
         private Button btnScanAgain;
@@ -81,7 +81,7 @@ namespace DrabeVio.Screens
         /// </summary>
         void CustomerEntryPreview()
         {
-            if (!Visible || GlobalData.PreviewOnly || inRequestBusy || !isClicked) return;
+            if (!Visible || GlobalData.PreviewOnly || inRequestBusy || !entryReady) return;
             string plate = txtVehicleNumber.Text.Trim();
             if (plate.Length < 6)
             {
@@ -108,7 +108,7 @@ namespace DrabeVio.Screens
         readonly ReceiptCopy lastInReceipt = new ReceiptCopy();
         private string _TAGSignature = "";
         private string _fare_amount = "";
-        public bool isClicked = true;
+        public bool entryReady = true;
         bool entrySaveBusy;
         readonly Dictionary<System.Windows.Forms.Control, bool> entryControlStates = new Dictionary<System.Windows.Forms.Control, bool>();
         string completedTag;
@@ -122,7 +122,7 @@ namespace DrabeVio.Screens
         void SetEntrySaveBusy(bool busy)
         {
             entrySaveBusy = busy;
-            isClicked = !busy;
+            entryReady = !busy;
             if (busy)
             {
                 foreach (string name in new[] { "ParkingFields", "PaymentChoices", "btnVehicleIn", "btnImageCapture" })
@@ -183,7 +183,7 @@ namespace DrabeVio.Screens
             DesktopLayout.Parking(this, false);
             // The callback fills the form from a camera plate. It clears any tag state first, so a
             // plate read never inherits payment details from an earlier tag.
-            detection = new VehicleDetection(this, () => entrySaveBusy || tagLookupBusy || inRequestBusy || !isClicked, () => txtVehicleNumber.Text, plate =>
+            detection = new VehicleDetection(this, () => entrySaveBusy || tagLookupBusy || inRequestBusy || !entryReady, () => txtVehicleNumber.Text, plate =>
             {
                 TAGSTATUS = null; TAGSignature = txtTagId.Text = ""; rBtnFastTag.Checked = false; rBtnFastTag.Enabled = false; rBtnCash.Checked = true;
                 txtVehicleNumber.Text = plate; automaticReadScope = AutoParkingController.Scope();
@@ -278,7 +278,7 @@ namespace DrabeVio.Screens
         async private void btnVehicleIn_Click(object sender, EventArgs e)
         {
             automaticParking?.CancelCurrent();
-            if (isClicked)
+            if (entryReady)
             {
                 await VehicleIn();
                 lblVehicleNoByCamera.Visible = false;
@@ -295,7 +295,7 @@ namespace DrabeVio.Screens
         }
         async Task LoadBookingTypesCore()
         {
-            int staff = GlobalData.StaffId, vendor = GlobalData.VendroId;
+            int staff = GlobalData.StaffId, vendor = GlobalData.VendorId;
             // Yield makes the shared task visible in bookingLoadTask before any work runs.
             await Task.Yield();
             try
@@ -307,7 +307,7 @@ namespace DrabeVio.Screens
                 string json = await Task.Run(() => restClient.MakeRequest(parameters));
                 // The result is dropped if the control is disposed or the login changed during the
                 // request.
-                if (IsDisposed || staff != GlobalData.StaffId || vendor != GlobalData.VendroId) return;
+                if (IsDisposed || staff != GlobalData.StaffId || vendor != GlobalData.VendorId) return;
                 SetBookingTypes(BookingTypeCatalog.Parse(json));
             }
             catch
@@ -339,7 +339,7 @@ namespace DrabeVio.Screens
         /// </summary>
         async Task VehicleIn() 
         {
-            if (entrySaveBusy || !isClicked) return;
+            if (entrySaveBusy || !entryReady) return;
             if (!String.IsNullOrWhiteSpace(txtTagId.Text) && !FastagScanPolicy.Matches(txtTagId.Text, txtVehicleNumber.Text, bankConfirmedTag, bankConfirmedVehicle))
             {
                 lblMessage.Text = "Verify this FASTag with the bank before Vehicle IN.";
@@ -381,11 +381,11 @@ namespace DrabeVio.Screens
                 // The fare rows are captured before the request so the receipt shows the rates
                 // that applied when the entry was made.
                 string receiptFare = EntryTicket.CaptureFare(GlobalData.fare_info_price, (cmbVehicleType.SelectedItem as FareComboItem).VehicleType);
-                isClicked = false;
+                entryReady = false;
                 imgLoader.Visible = true;
                 RequestModals.RM_VehicleIn rmVehicleIn = new RequestModals.RM_VehicleIn();
                 rmVehicleIn.staff_id = Convert.ToString(GlobalData.StaffId);
-                rmVehicleIn.vendor_id = Convert.ToString(GlobalData.VendroId);
+                rmVehicleIn.vendor_id = Convert.ToString(GlobalData.VendorId);
                 rmVehicleIn.vehicle_number = txtVehicleNumber.Text;
                 rmVehicleIn.mobile_number = txtMobileNumber.Text;
                 rmVehicleIn.vehicle_type = (cmbVehicleType.SelectedItem as FareComboItem).VehicleType;
@@ -510,7 +510,7 @@ namespace DrabeVio.Screens
         }
         /// <summary>
         /// Polls the reader buffer directly and is used only when no bound reader is active (see
-        /// timer1_Tick). Each record starts with a length byte, and j advances by that length plus
+        /// rfidPollTimer_Tick). Each record starts with a length byte, and j advances by that length plus
         /// one to reach the next record.
         /// </summary>
         void recvData()
@@ -627,7 +627,7 @@ namespace DrabeVio.Screens
                 lblMessage.Text = ex.Message;
             }
         }
-        private void timer1_Tick(object sender, EventArgs e)
+        private void rfidPollTimer_Tick(object sender, EventArgs e)
         {
             // Skipped when a bound reader delivers tags through RfidReaders, so the same tag is
             // not handled twice.
@@ -641,7 +641,7 @@ namespace DrabeVio.Screens
         async Task<string> CheckExistingAutomaticEntry(AutoParkingSnapshot value)
         {
             if (GlobalData.PreviewOnly || value.Scope != AutoParkingController.Scope()) return null;
-            var request = new { staff_id = Convert.ToString(GlobalData.StaffId), vendor_id = Convert.ToString(GlobalData.VendroId), vehicle_number = value.Plate };
+            var request = new { staff_id = Convert.ToString(GlobalData.StaffId), vendor_id = Convert.ToString(GlobalData.VendorId), vehicle_number = value.Plate };
             try
             {
                 const string endpoint = "https://api.backend-one.example/staff/api/vehicle_detail.php";
@@ -677,7 +677,7 @@ namespace DrabeVio.Screens
             var fare = cmbVehicleType.SelectedItem as FareComboItem;
             // LocalConfirmed holds only when the camera read was made in the current lane scope.
             return new AutoParkingSnapshot { Lane = "IN", SourceLane = detection?.LocalReadLane, Plate = txtVehicleNumber.Text, ReadKey = detection?.LocalReadKey, ReadUtc = detection?.LocalReadUtc ?? DateTime.MinValue,
-                LocalConfirmed = !String.IsNullOrEmpty(detection?.LocalReadKey) && automaticReadScope == AutoParkingController.Scope(), Visible = Visible, Busy = entrySaveBusy || tagLookupBusy || inRequestBusy || !isClicked,
+                LocalConfirmed = !String.IsNullOrEmpty(detection?.LocalReadKey) && automaticReadScope == AutoParkingController.Scope(), Visible = Visible, Busy = entrySaveBusy || tagLookupBusy || inRequestBusy || !entryReady,
                 VehicleType = fare?.VehicleType, TypeChosen = fare?.Fare != null, BookingType = ddnType.SelectedItem as string, BookingTypeAllowed = bookingTypes?.Match(ddnType.SelectedItem as string) != null,
                 PaymentScreen = GlobalData.PayScreen, CashSelected = rBtnCash.Checked, Amount = txtAmount.Text, PaymentPending = !String.IsNullOrWhiteSpace(txtVehicleNumber.Text) && PendingPayments.HasVehicle(txtVehicleNumber.Text) };
         }
@@ -689,7 +689,7 @@ namespace DrabeVio.Screens
         /// </summary>
         private async void txtTagId_TextChanged(object sender, EventArgs e)
         {
-            if (entrySaveBusy || tagLookupBusy || !isClicked || txtTagId.Text.Trim().Length<20)
+            if (entrySaveBusy || tagLookupBusy || !entryReady || txtTagId.Text.Trim().Length<20)
             {
                 return;
             }
@@ -779,7 +779,7 @@ namespace DrabeVio.Screens
             string tag = txtTagId.Text.Trim();
             if (!FastagScanPolicy.IsCandidate(tag)) return;
             inRequestBusy = true;
-            int epoch = ++tagLookupVersion, staff = GlobalData.StaffId, vendor = GlobalData.VendroId;
+            int epoch = ++tagLookupVersion, staff = GlobalData.StaffId, vendor = GlobalData.VendorId;
             string auth = GlobalData.AuthToken;
             // The form is cleared before the request so that no details from a previous vehicle
             // stay next to the tag that is now being verified.
@@ -796,7 +796,7 @@ namespace DrabeVio.Screens
                 string endpoint = "https://api.backend-two.example/staff/api/vehicleInSync.php";
                 RestClient restClient = new RestClient(endpoint, HttpVerb.GET);
                 string json = await Task.Run(() => restClient.MakeRequest("?request=" + parameters));
-                if (IsDisposed || epoch != tagLookupVersion || txtTagId.Text.Trim() != tag || staff != GlobalData.StaffId || vendor != GlobalData.VendroId || auth != GlobalData.AuthToken) return;
+                if (IsDisposed || epoch != tagLookupVersion || txtTagId.Text.Trim() != tag || staff != GlobalData.StaffId || vendor != GlobalData.VendorId || auth != GlobalData.AuthToken) return;
                 ValreDex.ResponseModals.VehicleDetailByTag.VehicleDetailByTagResponse result = JsonConvert.DeserializeObject<ValreDex.ResponseModals.VehicleDetailByTag.VehicleDetailByTagResponse>(json);
                 if (!AcceptBankTag(tag, result)) return;
                 // Automatic entry follows only when the tag produced a plate and a rate, auto
@@ -862,7 +862,7 @@ namespace DrabeVio.Screens
             {
                 imgLoader.Visible = true;
                 string _vehicle_number = vehicle_number;
-                string _vendor_id = Convert.ToString(GlobalData.VendroId);
+                string _vendor_id = Convert.ToString(GlobalData.VendorId);
                 string _staff_id = Convert.ToString(GlobalData.StaffId);
                 RequestModals.RM_VehicleDetail rmVehicleDetail = new RequestModals.RM_VehicleDetail();
                 rmVehicleDetail.staff_id = _staff_id;
@@ -968,7 +968,7 @@ namespace DrabeVio.Screens
         {
             string bookingId;
             Dictionary<string, string> receipt = _printData.TryGetValue("booking_id", out bookingId) && !String.IsNullOrWhiteSpace(bookingId)
-                ? _printData : lastInReceipt.Read(GlobalData.VendroId, GlobalData.StaffId);
+                ? _printData : lastInReceipt.Read(GlobalData.VendorId, GlobalData.StaffId);
             if (receipt == null) { lblMessage.Text = "No receipt available. Search the booking in Vehicle history to reprint."; return; }
             try { lblMessage.Text = ValreDex.Utils.PrintReceipt.Send(receipt); }
             catch (Exception exe) { lblMessage.Text = ValreDex.Utils.PrintReceipt.Failure(exe); }
@@ -981,8 +981,8 @@ namespace DrabeVio.Screens
         {
             try
             {
-                lastInReceipt.Save(_printData, GlobalData.VendroId, GlobalData.StaffId);
-                return ValreDex.Utils.PrintReceipt.Send(lastInReceipt.Read(GlobalData.VendroId, GlobalData.StaffId));
+                lastInReceipt.Save(_printData, GlobalData.VendorId, GlobalData.StaffId);
+                return ValreDex.Utils.PrintReceipt.Send(lastInReceipt.Read(GlobalData.VendorId, GlobalData.StaffId));
             }
             catch (Exception exe) { return ValreDex.Utils.PrintReceipt.Failure(exe); }
         }
@@ -1004,7 +1004,7 @@ namespace DrabeVio.Screens
                 imgLoader.Visible = true;
                 RequestModals.RM_VehicleScanQr scanQr = new RequestModals.RM_VehicleScanQr();
                 scanQr.staff_id = Convert.ToString(GlobalData.StaffId);
-                scanQr.vendor_id = Convert.ToString(GlobalData.VendroId);
+                scanQr.vendor_id = Convert.ToString(GlobalData.VendorId);
                 scanQr.qr_code = code;
 
 
@@ -1135,20 +1135,20 @@ namespace DrabeVio.Screens
         }
         private void btnOpenDoor_Click(object sender, EventArgs e)
         {
-            mOpenHideOpenDoorForm();
+            OpenBarrier();
         }
         /// <summary>
         /// The button is disabled during the request so a second press cannot send a second open
         /// command.
         /// </summary>
-        public async void mOpenHideOpenDoorForm()
+        public async void OpenBarrier()
         {
             if (!btnOpenDoor.Enabled) return;
             btnOpenDoor.Enabled = false;
             try { lblMessage.Text = await BarrierControl.Manual(this, "IN"); }
             finally { if (!IsDisposed) btnOpenDoor.Enabled = true; }
         }
-        public async void mGetDetails(bool skip = false)
+        public async void GetTagDetails(bool skip = false)
         {
             if (entrySaveBusy) return;
             if (txtTagId.Text != "")
@@ -1173,7 +1173,7 @@ namespace DrabeVio.Screens
             code_time.Clear();
             ClearData();
             this.Refresh();
-            timer1.Enabled = true;
+            rfidPollTimer.Enabled = true;
             txtTagId.Text = String.Empty;
             lblVehicleNoByCamera.Visible = false;
         }
@@ -1221,7 +1221,7 @@ namespace DrabeVio.Screens
             txtTagId = new TextBox();
             lblTagId = new Label();
             lblVehicleNumber = new Label();
-            timer1 = new System.Windows.Forms.Timer(components);
+            rfidPollTimer = new System.Windows.Forms.Timer(components);
             panelMain.SuspendLayout();
             ((ISupportInitialize)picBoxSignal).BeginInit();
             ((ISupportInitialize)imgLoader).BeginInit();
@@ -1555,8 +1555,8 @@ namespace DrabeVio.Screens
             lblVehicleNumber.Size = new Size(115, 17);
             lblVehicleNumber.TabIndex = 0;
             lblVehicleNumber.Text = "Vehicle Number";
-            // timer1
-            timer1.Tick += new EventHandler(timer1_Tick);
+            // rfidPollTimer
+            rfidPollTimer.Tick += new EventHandler(rfidPollTimer_Tick);
             // UC_VehicleIn
             AutoScaleDimensions = new SizeF(6F, 13F);
             AutoScaleMode = AutoScaleMode.Font;

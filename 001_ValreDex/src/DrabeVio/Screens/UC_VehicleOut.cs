@@ -113,7 +113,7 @@ namespace DrabeVio.Screens
         {
             if (outBusy) return false;
             string serial = EntryTicket.Serial(input), plate = null;
-            int version = ++lookupVersion, staff = GlobalData.StaffId, vendor = GlobalData.VendroId;
+            int version = ++lookupVersion, staff = GlobalData.StaffId, vendor = GlobalData.VendorId;
             ClearDetails();
             try
             {
@@ -123,7 +123,7 @@ namespace DrabeVio.Screens
                 RequestModals.RM_VehicleDetail request = new RequestModals.RM_VehicleDetail { staff_id = Convert.ToString(staff), vendor_id = Convert.ToString(vendor), vehicle_number = plate, serial_number = serial };
                 RestClient restClient = new RestClient(DetailUrl, HttpVerb.GET);
                 string json = await Task.Run(() => restClient.MakeJsonRequest(request));
-                if (IsDisposed || version != lookupVersion || staff != GlobalData.StaffId || vendor != GlobalData.VendroId) return false;
+                if (IsDisposed || version != lookupVersion || staff != GlobalData.StaffId || vendor != GlobalData.VendorId) return false;
                 if (json == "") { lblMessage.Text = restClient.LastFailure ?? "Vehicle details unavailable."; return false; }
                 JObject reply = JObject.Parse(json);
                 Root model = reply.ToObject<Root>();
@@ -179,7 +179,7 @@ namespace DrabeVio.Screens
                 ClearDetails();
                 txtTagId.Text = epc; lblTagStatus.Text = ""; tagPlate = null;
                 lblMessage.Text = "Reading FASTag with bank…";
-                var request = new { vendor_id = Convert.ToString(GlobalData.VendroId), staff_id = Convert.ToString(GlobalData.StaffId), tag_id = epc };
+                var request = new { vendor_id = Convert.ToString(GlobalData.VendorId), staff_id = Convert.ToString(GlobalData.StaffId), tag_id = epc };
                 RestClient restClient = new RestClient(BankUrl, HttpVerb.GET);
                 string json = await Task.Run(() => restClient.MakeJsonRequest(request));
                 if (IsDisposed || txtTagId.Text != epc) return;
@@ -273,7 +273,7 @@ namespace DrabeVio.Screens
             {
                 entry = FastagJournal.Begin(booking, tag);
                 lblMessage.Text = "Requesting FASTag debit…";
-                RequestModals.RM_PayAsync request = new RequestModals.RM_PayAsync { staff_id = Convert.ToString(GlobalData.StaffId), vendor_id = Convert.ToString(GlobalData.VendroId), vehicle_number = detail.vehicle_number, mobile_number = detail.mobile_number, vehicle_type = detail.vehicle_type, vehicle_in_time = detail.vehicle_in_date_time, payment_type = "Fastag", amount = due, tagId = tag, tagSignature = tagSignature };
+                RequestModals.RM_PayAsync request = new RequestModals.RM_PayAsync { staff_id = Convert.ToString(GlobalData.StaffId), vendor_id = Convert.ToString(GlobalData.VendorId), vehicle_number = detail.vehicle_number, mobile_number = detail.mobile_number, vehicle_type = detail.vehicle_type, vehicle_in_time = detail.vehicle_in_date_time, payment_type = "Fastag", amount = due, tagId = tag, tagSignature = tagSignature };
                 RestClient restClient = new RestClient(FastagPayUrl, HttpVerb.GET);
                 string json = await Task.Run(() => restClient.MakeJsonRequest(request));
                 RequestModals.PayAsyncResponse debit = json == "" ? null : JsonConvert.DeserializeObject<RequestModals.PayAsyncResponse>(json);
@@ -290,7 +290,7 @@ namespace DrabeVio.Screens
         /// </summary>
         async Task<bool> CheckFastag(bool manual)
         {
-            string booking = detail.booking_id, plate = detail.vehicle_number, tag = txtTagId.Text.Trim(), vendor = Convert.ToString(GlobalData.VendroId), scope = FastagScope();
+            string booking = detail.booking_id, plate = detail.vehicle_number, tag = txtTagId.Text.Trim(), vendor = Convert.ToString(GlobalData.VendorId), scope = FastagScope();
             FastagEntry entry = FastagJournal.Read(booking);
             RestClient restClient = new RestClient(FastagStatusUrl, HttpVerb.GET);
             RequestModals.RM_FastagStatus request = new RequestModals.RM_FastagStatus { vendor_id = vendor, tagId = tag };
@@ -372,7 +372,7 @@ namespace DrabeVio.Screens
             slip["transaction_id"] = sent.transaction_id ?? "";
             ServerBookingTime.Apply(slip, reply.response.vehicle_in_epoch, reply.response.vehicle_out_epoch, "Out");
             string receiptResult;
-            try { lastOutReceipt.Save(slip, GlobalData.VendroId, GlobalData.StaffId); receiptResult = ValreDex.Utils.PrintReceipt.Send(slip); }
+            try { lastOutReceipt.Save(slip, GlobalData.VendorId, GlobalData.StaffId); receiptResult = ValreDex.Utils.PrintReceipt.Send(slip); }
             catch (Exception exe) { receiptResult = ValreDex.Utils.PrintReceipt.Failure(exe); }
             bool photoQueued = PhotoQueue.Save(photo, sent.booking_id, "out");
             CustomerDisplay.Recorded("OUT", sent.vehicle_number, sent.vehicle_type);
@@ -390,7 +390,7 @@ namespace DrabeVio.Screens
         {
             return new RequestModals.RM_VehicleOut
             {
-                staff_id = Convert.ToString(GlobalData.StaffId), vendor_id = Convert.ToString(GlobalData.VendroId),
+                staff_id = Convert.ToString(GlobalData.StaffId), vendor_id = Convert.ToString(GlobalData.VendorId),
                 vehicle_number = detail.vehicle_number, mobile_number = detail.mobile_number, vehicle_type = detail.vehicle_type,
                 vehicle_in_time = detail.vehicle_in_date_time, transaction_id = transaction, payment_type = payType, amount = amount,
                 tagId = payType == "Fastag" ? txtTagId.Text.Trim() : null, tagSignature = payType == "Fastag" ? tagSignature : null,
@@ -499,7 +499,7 @@ namespace DrabeVio.Screens
         /// <summary>Reprints the last exit slip of this staff member.</summary>
         private void btnPrint_Click(object sender, EventArgs e)
         {
-            Dictionary<string, string> receipt = lastOutReceipt.Read(GlobalData.VendroId, GlobalData.StaffId);
+            Dictionary<string, string> receipt = lastOutReceipt.Read(GlobalData.VendorId, GlobalData.StaffId);
             if (receipt == null) { lblMessage.Text = "No receipt available. Search the booking in Vehicle history to reprint."; return; }
             try { lblMessage.Text = ValreDex.Utils.PrintReceipt.Send(receipt); }
             catch (Exception exe) { lblMessage.Text = ValreDex.Utils.PrintReceipt.Failure(exe); }

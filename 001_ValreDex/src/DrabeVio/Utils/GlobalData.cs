@@ -14,7 +14,7 @@ namespace DrabeVio.Utils
         /// <summary>Bearer token from sign-in, 64 lowercase hex.</summary>
         public static string AuthToken;
         public static int StaffId;
-        public static int VendroId;
+        public static int VendorId;
         public static string StaffName;
         public static string ParkingName;
         public static string ParkingAddress;
@@ -27,6 +27,6 @@ namespace DrabeVio.Utils
         public static bool AutoInOut;
         public static bool AutoClose;
         /// <summary>Slip date and time on separate lines; mirrors the date_separate setting.</summary>
-        public static bool ShowSeperateDateTime;
+        public static bool ShowSeparateDateTime;
     }
 }

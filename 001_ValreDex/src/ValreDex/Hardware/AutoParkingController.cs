@@ -56,9 +56,9 @@ namespace ValreDex.Hardware
         {
             // No scope without a signed-in vendor and staff, which disables automation and store
             // writes.
-            if (GlobalData.VendroId <= 0 || GlobalData.StaffId <= 0) return null;
+            if (GlobalData.VendorId <= 0 || GlobalData.StaffId <= 0) return null;
             return "https://www.lotdesk.example/counter/staff/api/|" +
-                GlobalData.VendroId + "|" + GlobalData.StaffId;
+                GlobalData.VendorId + "|" + GlobalData.StaffId;
         }
 
         internal static void RecordSaved(string scope, string lane, string plate, string bookingId)

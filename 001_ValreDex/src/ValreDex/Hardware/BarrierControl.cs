@@ -166,8 +166,8 @@ namespace ValreDex.Hardware
             {
                 // Scope is null until a vendor is signed in; it joins a fixed service URL and the
                 // vendor id.
-                return GlobalData.VendroId <= 0 ? null
-                    : "https://parking.example/staff/api/|" + GlobalData.VendroId;
+                return GlobalData.VendorId <= 0 ? null
+                    : "https://parking.example/staff/api/|" + GlobalData.VendorId;
             }
         }
         internal static BarrierStore Store

@@ -38,7 +38,7 @@ namespace ValreDex.Hardware
         {
             booking = bookingId;
             token = GlobalData.AuthToken;
-            vendor = Convert.ToString(GlobalData.VendroId);
+            vendor = Convert.ToString(GlobalData.VendorId);
             staff = Convert.ToString(GlobalData.StaffId);
             Text = "Vehicle photos · " + vehicle + " · Booking " + booking;
             Size = new Size(1050, 650); MinimumSize = new Size(700, 450);
@@ -77,7 +77,7 @@ namespace ValreDex.Hardware
         private bool Current
         {
             get { return !IsDisposed && !cancel.IsCancellationRequested
-                && token == GlobalData.AuthToken && vendor == Convert.ToString(GlobalData.VendroId)
+                && token == GlobalData.AuthToken && vendor == Convert.ToString(GlobalData.VendorId)
                 && staff == Convert.ToString(GlobalData.StaffId); }
         }
 

@@ -52,10 +52,10 @@ namespace ValreDex.Hardware
 
         internal CameraAuditMonitor()
         {
-            vendor = Convert.ToString(GlobalData.VendroId);
+            vendor = Convert.ToString(GlobalData.VendorId);
             staff = Convert.ToString(GlobalData.StaffId);
             account = GlobalData.ParkingName;
-            scope = AuditRules.Scope("https://www.lotportal.example/staff/api/", GlobalData.VendroId);
+            scope = AuditRules.Scope("https://www.lotportal.example/staff/api/", GlobalData.VendorId);
             string parent = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "ValreDex", "Desktop", "CameraAudit");
@@ -79,7 +79,7 @@ namespace ValreDex.Hardware
             get
             {
                 return !disposed
-                    && vendor == Convert.ToString(GlobalData.VendroId)
+                    && vendor == Convert.ToString(GlobalData.VendorId)
                     && staff == Convert.ToString(GlobalData.StaffId)
                     && !string.IsNullOrEmpty(GlobalData.AuthToken);
             }

@@ -26,7 +26,7 @@ namespace ValreDex.Hardware
         /// Account ids are captured when the form opens; RenderFrames compares them against the
         /// current sign-in on every tick.
         /// </summary>
-        private readonly int vendor = GlobalData.VendroId;
+        private readonly int vendor = GlobalData.VendorId;
         private readonly int staff = GlobalData.StaffId;
         private CameraLiveBridge bridge;
         private JArray devices = new JArray();
@@ -316,7 +316,7 @@ namespace ValreDex.Hardware
         {
             if (bridge == null) return;
             // Nothing from a previous account may remain on screen.
-            if (GlobalData.VendroId != vendor || GlobalData.StaffId != staff) { Close(); return; }
+            if (GlobalData.VendorId != vendor || GlobalData.StaffId != staff) { Close(); return; }
             // Seconds since the Unix epoch, on the same scale as the frames' captured_at values.
             var now = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             foreach (var item in bridge.TakeFrames())

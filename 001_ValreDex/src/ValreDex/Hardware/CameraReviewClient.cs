@@ -14,12 +14,12 @@ namespace ValreDex.Hardware
     /// </summary>
     internal sealed class CameraReviewClient
     {
-        private readonly string vendor = Convert.ToString(GlobalData.VendroId), staff = Convert.ToString(GlobalData.StaffId), token = GlobalData.AuthToken;
+        private readonly string vendor = Convert.ToString(GlobalData.VendorId), staff = Convert.ToString(GlobalData.StaffId), token = GlobalData.AuthToken;
         /// <summary>
         /// Credentials are captured at construction and compared with the live globals, so a switch
         /// of user, vendor or token during review is refused.
         /// </summary>
-        internal bool Current { get { return !GlobalData.PreviewOnly && !string.IsNullOrEmpty(token) && token == GlobalData.AuthToken && vendor == Convert.ToString(GlobalData.VendroId) && staff == Convert.ToString(GlobalData.StaffId); } }
+        internal bool Current { get { return !GlobalData.PreviewOnly && !string.IsNullOrEmpty(token) && token == GlobalData.AuthToken && vendor == Convert.ToString(GlobalData.VendorId) && staff == Convert.ToString(GlobalData.StaffId); } }
 
         internal JObject Request(JObject payload)
         {

@@ -56,7 +56,7 @@ namespace ValreDex.Hardware
         }
         internal static double Now=>(DateTime.UtcNow-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalSeconds+serverOffset;
         private static void StatusText(string value){info=value;}
-        private static bool Current=>lifetime!=null&&!lifetime.IsCancellationRequested&&vendor==Convert.ToString(GlobalData.VendroId)&&staff==Convert.ToString(GlobalData.StaffId)&&auth==GlobalData.AuthToken;
+        private static bool Current=>lifetime!=null&&!lifetime.IsCancellationRequested&&vendor==Convert.ToString(GlobalData.VendorId)&&staff==Convert.ToString(GlobalData.StaffId)&&auth==GlobalData.AuthToken;
         internal static void Start(Form owner)
         {
             if(GlobalData.PreviewOnly)return;
@@ -69,7 +69,7 @@ namespace ValreDex.Hardware
             // The stored identity must be 32 lowercase hex chars; anything else stops Start rather
             // than sending a bad id.
             if(!Regex.IsMatch(device,"^[a-f0-9]{32}$"))throw new InvalidDataException("Invalid device identity.");
-            vendor=Convert.ToString(GlobalData.VendroId);staff=Convert.ToString(GlobalData.StaffId);auth=GlobalData.AuthToken;
+            vendor=Convert.ToString(GlobalData.VendorId);staff=Convert.ToString(GlobalData.StaffId);auth=GlobalData.AuthToken;
             managed=File.Exists(Path.Combine(Folder,"enabled-"+vendor+".txt"));
             decided=false;
             lifetime=new CancellationTokenSource();

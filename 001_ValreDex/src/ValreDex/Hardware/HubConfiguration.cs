@@ -164,7 +164,7 @@ namespace ValreDex.Hardware
             {
                 // "check" validates against the signed-in vendor id without a vendor string of its
                 // own. Ready uses it to test whether this PC could export.
-                string expected = vendor == "check" ? Convert.ToString(GlobalData.VendroId) : vendor;
+                string expected = vendor == "check" ? Convert.ToString(GlobalData.VendorId) : vendor;
                 if (File.Exists(SiteFile) && File.ReadAllText(SiteFile) != expected)
                     throw new InvalidDataException("Saved hardware belongs to another parking. Configure this parking before sharing.");
                 var readers = RfidReaders.Load();

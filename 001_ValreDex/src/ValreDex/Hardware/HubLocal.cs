@@ -213,7 +213,7 @@ namespace ValreDex.Hardware
             }
             // The scope is inserted into the patterns unescaped, so any regex characters it holds
             // act as pattern syntax.
-            string scope = AuditRules.Scope("https://www.lot-portal.example/staff/api/", DrabeVio.Utils.GlobalData.VendroId);
+            string scope = AuditRules.Scope("https://www.lot-portal.example/staff/api/", DrabeVio.Utils.GlobalData.VendorId);
             bool publicRead = (route == "/api/state" || route == "/api/desktop/camera" ||
                                Regex.IsMatch(route ?? "", @"^/api/events\?after=[0-9]{1,18}$") ||
                                Regex.IsMatch(route ?? "", @"^/api/audit\?scope=" + scope + @"&after=[0-9]{1,18}$") ||

@@ -25,7 +25,7 @@ namespace ValreDex.Hardware
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "ValreDex", "Desktop", "Workstation", "station.json");
         internal static string Role => role;
-        internal static string Vendor => System.Convert.ToString(DrabeVio.Utils.GlobalData.VendroId);
+        internal static string Vendor => System.Convert.ToString(DrabeVio.Utils.GlobalData.VendorId);
         /// <summary>
         /// Becomes false as soon as the signed-in vendor changes or the session is preview-only,
         /// even before Stop runs.

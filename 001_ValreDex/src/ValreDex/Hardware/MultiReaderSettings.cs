@@ -120,7 +120,7 @@ namespace ValreDex.Hardware
             var dates = new CheckBox { Text = "Separate date / time", Checked = Properties.Settings.Default.date_separate, AutoSize = true };
             auto.CheckedChanged += (s, e) => { DrabeVio.Utils.GlobalData.AutoInOut = Properties.Settings.Default.auto_inout = auto.Checked; Properties.Settings.Default.Save(); };
             close.CheckedChanged += (s, e) => { DrabeVio.Utils.GlobalData.AutoClose = Properties.Settings.Default.auto_close = close.Checked; Properties.Settings.Default.Save(); };
-            dates.CheckedChanged += (s, e) => { DrabeVio.Utils.GlobalData.ShowSeperateDateTime = Properties.Settings.Default.date_separate = dates.Checked; Properties.Settings.Default.Save(); };
+            dates.CheckedChanged += (s, e) => { DrabeVio.Utils.GlobalData.ShowSeparateDateTime = Properties.Settings.Default.date_separate = dates.Checked; Properties.Settings.Default.Save(); };
             options.Controls.AddRange(new Control[] { auto, close, dates });
             Controls.Add(options);
             // A failure to list local prefixes leaves the subnet box empty instead of breaking the

@@ -25,7 +25,7 @@ namespace ValreDex.Payments
             // Only all-digit bookings reach the path, which keeps the name inside Folder and rules
             // out empty or null bookings.
             if (!Regex.IsMatch(booking ?? "", "^[0-9]+$")) throw new InvalidOperationException("Search the vehicle again before requesting FASTag.");
-            return Path.Combine(Folder, GlobalData.VendroId + "-" + booking + ".json");
+            return Path.Combine(Folder, GlobalData.VendorId + "-" + booking + ".json");
         }
 
         internal static bool Accepted(int code, string response)

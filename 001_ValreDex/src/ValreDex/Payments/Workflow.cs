@@ -176,7 +176,7 @@ namespace ValreDex.Payments
             if (!Directory.Exists(Folder)) return new List<PaymentAttempt>();
             // File names start with vendor and staff ids, so each staff member only sees their own
             // pending attempts.
-            string prefix = GlobalData.VendroId + "-" + GlobalData.StaffId + "-";
+            string prefix = GlobalData.VendorId + "-" + GlobalData.StaffId + "-";
             return Directory.GetFiles(Folder, prefix + "*.payment").Select(Read).ToList();
         }
         static PaymentAttempt Read(string path)
@@ -210,7 +210,7 @@ namespace ValreDex.Payments
             // the receipt to echo back.
             attempt.Out.zoho_order_id = attempt.Id;
             attempt.Out.transaction_id = attempt.Id;
-            attempt.FilePath = Path.Combine(Folder, GlobalData.VendroId + "-" + GlobalData.StaffId + "-" + attempt.Id + ".payment");
+            attempt.FilePath = Path.Combine(Folder, GlobalData.VendorId + "-" + GlobalData.StaffId + "-" + attempt.Id + ".payment");
             // The record is written before any network call so a crash after sending still leaves
             // a trace to reconcile.
             Save(attempt);

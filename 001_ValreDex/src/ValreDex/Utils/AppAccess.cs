@@ -70,7 +70,7 @@ namespace ValreDex.Utils
         {
             string token = GlobalData.AuthToken,
                 staff = GlobalData.StaffId.ToString(),
-                vendor = GlobalData.VendroId.ToString();
+                vendor = GlobalData.VendorId.ToString();
             RestClient client = null;
             try
             {

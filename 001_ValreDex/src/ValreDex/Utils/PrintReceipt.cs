@@ -184,7 +184,7 @@ namespace ValreDex.Utils
                 string label = key == "in_time" ? "In" : "Out", display = CompactTime(stamp);
                 // The split needs the 19 character dd/MM/yyyy HH:mm:ss form, with the space at
                 // index 10.
-                if (GlobalData.ShowSeperateDateTime && display.Length == 19 && display[10] == ' ') { layout.Pair(label + " date", display.Substring(0,10)); layout.Pair(label + " time", display.Substring(11)); }
+                if (GlobalData.ShowSeparateDateTime && display.Length == 19 && display[10] == ' ') { layout.Pair(label + " date", display.Substring(0,10)); layout.Pair(label + " time", display.Substring(11)); }
                 else layout.Pair(label, display);
             }
             layout.Pair("Staff", Value(data, "book_by")); layout.Pair("Company", Value(data, "company_name"));

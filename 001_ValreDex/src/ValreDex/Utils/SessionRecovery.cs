@@ -301,7 +301,7 @@ namespace ValreDex.Utils
 
             // Captured before the await to spot an account change made elsewhere while signing in.
             int staff = GlobalData.StaffId;
-            int vendor = GlobalData.VendroId;
+            int vendor = GlobalData.VendorId;
             string token = GlobalData.AuthToken;
             try
             {
@@ -310,7 +310,7 @@ namespace ValreDex.Utils
                         lifetime.Token);
                 // The form may have closed during the request; nothing is applied then.
                 if (IsDisposed || lifetime.IsCancellationRequested) return;
-                if (staff != GlobalData.StaffId || vendor != GlobalData.VendroId
+                if (staff != GlobalData.StaffId || vendor != GlobalData.VendorId
                     || token != GlobalData.AuthToken)
                     throw new InvalidOperationException(
                         "The active account changed. Close this dialog and try again.");
