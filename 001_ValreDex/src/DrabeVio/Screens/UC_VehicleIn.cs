@@ -667,7 +667,7 @@ namespace DrabeVio.Screens
         /// </summary>
         void SelectAutomaticCarRate()
         {
-            var cars = cmbVehicleType.Items.OfType<FareComboItem>().Cast<object>().ToArray().OfType<FareComboItem>().Where(item => AutoParkingRules.IsCar(item.VehicleType) && item.Fare != null).ToArray();
+            var cars = cmbVehicleType.Items.OfType<FareComboItem>().Where(item => AutoParkingRules.IsCar(item.VehicleType) && item.Fare != null).ToArray();
             cmbVehicleType.SelectedItem = cars.Length == 1 ? cars[0] : null;
             chkBaseFare.Checked = false;
             getBaseFare();
@@ -716,7 +716,7 @@ namespace DrabeVio.Screens
             try
             {
                 lblVehicleNoByCamera.Visible = false;
-                await VehicleInAsycTime();
+                await LookUpTagWithBank();
             }
             finally
             {
@@ -773,7 +773,7 @@ namespace DrabeVio.Screens
         /// captured before the await. If any of them differs when the reply arrives, the reply is
         /// ignored, so a late answer can never fill the form for a newer scan or another login.
         /// </summary>
-        private async Task VehicleInAsycTime()
+        private async Task LookUpTagWithBank()
         {
             if (entrySaveBusy || inRequestBusy) return;
             string tag = txtTagId.Text.Trim();
@@ -838,7 +838,7 @@ namespace DrabeVio.Screens
             if (txtTagId.Text != "")
             {
                 new EPC_ID_Splitter();
-                if (FastagScanPolicy.IsCandidate(txtTagId.Text)) await VehicleInAsycTime();
+                if (FastagScanPolicy.IsCandidate(txtTagId.Text)) await LookUpTagWithBank();
                 else { ClearTagVehicleDetails(); TAGSignature = ""; lblMessage.Text = "RFID ignored: not a valid FASTag. Use Scan QR for a parking pass."; }
                 if(TAGSignature=="")
                 {
@@ -1154,7 +1154,7 @@ namespace DrabeVio.Screens
             if (txtTagId.Text != "")
             {
                 new EPC_ID_Splitter();
-                if (FastagScanPolicy.IsCandidate(txtTagId.Text)) await VehicleInAsycTime();
+                if (FastagScanPolicy.IsCandidate(txtTagId.Text)) await LookUpTagWithBank();
                 else { ClearTagVehicleDetails(); TAGSignature = ""; lblMessage.Text = "RFID ignored: not a valid FASTag. Use Scan QR for a parking pass."; }
                 if(TAGSignature=="")
                 {

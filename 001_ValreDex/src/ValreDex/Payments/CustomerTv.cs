@@ -325,23 +325,16 @@ namespace ValreDex.Payments
                 string tariff = (string)branding["tariff"];
                 string tariffPage = (string)branding["tariffPage"];
                 string tariffStatus = (string)branding["tariffStatus"];
-                // Fields are copied under the lock so serialization below sees one consistent
-                // state.
-                string clientName = client, method2 = method, amount2 = amount, vehicle2 = vehicle, status2 = status,
-                    head2 = heading, help2 = help, art2 = art, qr2 = qr, direction2 = direction, stage2 = stage,
-                    vehicleType2 = vehicleType, tagStatus2 = tagStatus, tagTone2 = tagTone,
-                    movement2 = movement, reference2 = receiptReference, visit2 = visit;
-                bool paid2 = paid, activity2 = activity != null, idle2 = session == null && activity == null;
                 // Remaining QR lifetime in milliseconds, never negative, and zero with no QR.
                 int ttl = qr == null ? 0 : Math.Max(0, (int)(expires - DateTime.UtcNow).TotalMilliseconds);
                 return Newtonsoft.Json.JsonConvert.SerializeObject(new {
                     clientLogo, tariff, tariffPage, tariffStatus,
-                    client = clientName, method = method2, amount = amount2, vehicle = vehicle2, status = status2,
-                    heading = head2, help = help2, art = art2, qr = qr2, direction = direction2,
-                    stage = stage2, complete = paid2, vehicleType = vehicleType2, tagStatus = tagStatus2, tagTone = tagTone2,
-                    movement = movement2,
-                    receiptReference = reference2, visitLine = visit2,
-                    activity = activity2, idle = idle2, ttlMs = ttl
+                    client, method, amount, vehicle, status,
+                    heading, help, art, qr, direction,
+                    stage, complete = paid, vehicleType, tagStatus, tagTone,
+                    movement,
+                    receiptReference, visitLine = visit,
+                    activity = activity != null, idle = session == null && activity == null, ttlMs = ttl
                 });
             }
         }
